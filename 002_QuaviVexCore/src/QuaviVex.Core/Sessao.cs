@@ -1,0 +1,6 @@
+namespace QuaviVex.Core;
+
+public static class Sessao
+{
+    public static string Usuario { get; set; } = "";
+}
