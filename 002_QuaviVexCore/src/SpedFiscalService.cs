@@ -5,9 +5,6 @@ using static QuaviVex.Core.Models.Formatadores;
 
 namespace QuaviVex.Core.Fiscal
 {
-    /// <summary>Resultado da geração do SPED: o arquivo e um resumo para o operador.</summary>
-    public record SpedResultado(string Arquivo, int QuantidadeDocs, decimal ValorTotal,
-        decimal Debitos, string Resumo);
     
     /// <summary>
     /// Gerador do <b>EFD ICMS/IPI</b> (SPED Fiscal), versão 020.

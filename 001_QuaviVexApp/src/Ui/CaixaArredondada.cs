@@ -15,9 +15,14 @@ public sealed class CaixaArredondada : PainelArredondado
     /// <summary>Campo editável interno (TextBox de uma linha ou várias, se multiline).</summary>
     public TextBox Campo => _inner;
 
-    public CaixaArredondada(bool multiline = false)
+    /// <summary>Limite de caracteres do campo (delegado ao TextBox interno).</summary>
+    public int MaxLength { get => _inner.MaxLength; set => _inner.MaxLength = value; }
+
+    public CaixaArredondada(bool multiline = false, bool multilinha = false, bool somenteLeitura = false,
+        bool centralizado = false, bool minimalBorda = false)
     {
-        Raio = 8;
+        multiline |= multilinha;
+        Raio = minimalBorda ? 4 : 8;
         CorBorda = UiTheme.Borda;
         BackColor = Color.White;
 
@@ -28,6 +33,8 @@ public sealed class CaixaArredondada : PainelArredondado
             BackColor = Color.White,
             ForeColor = UiTheme.Texto,
             Multiline = multiline,
+            ReadOnly = somenteLeitura,
+            TextAlign = centralizado ? HorizontalAlignment.Center : HorizontalAlignment.Left,
         };
         if (multiline) _inner.ScrollBars = ScrollBars.Vertical;
 

@@ -42,4 +42,13 @@ public sealed record ResumoCaixa(
     decimal RecebidoDinheiro = 0,
     decimal RecebidoOutras = 0,
     decimal SaidasDinheiro = 0,
-    decimal RecebidoPixBanco = 0);
+    decimal RecebidoPixBanco = 0)
+{
+    // Nomes usados pelo fechamento do caixa (tela): mesmos valores.
+    public decimal FundoAbertura => Abertura;
+    public decimal Entradas => Suprimentos;
+    public decimal Saidas => Sangrias;
+    public decimal TotalVendas => PorEspecie.Sum(e => e.Total);
+    /// <summary>Σ vendas + suprimentos − sangrias.</summary>
+    public decimal TotalRecebidoEsperado => TotalVendas + Suprimentos - Sangrias;
+}

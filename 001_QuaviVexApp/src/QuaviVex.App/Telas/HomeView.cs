@@ -162,7 +162,7 @@ public sealed class HomeView : UserControl
 
     // ------------------------------------------------------------ atalhos (cards)
     /// <summary>Catálogo completo (chave, título, nome do ícone, emoji de reserva, tecla do Alt).</summary>
-    private static (string Chave, string Titulo, string Slug, string Emoji, char Tecla)[] ItensAtalhos() => new[]
+    internal static (string Chave, string Titulo, string Slug, string Emoji, char Tecla)[] ItensAtalhos() => new[]
     {
         ("cad.clientes",     "Clientes",            "clientes",      "👥", 'C'),
         ("cad.produtos",     "Produtos",            "produtos",      "📦", 'P'),

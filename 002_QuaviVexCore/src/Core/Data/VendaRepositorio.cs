@@ -385,7 +385,7 @@ public static class VendaRepositorio
         // fisico nao tiver saldo no deposito escolhido.
         if (v.Tipo == "FATURAMENTO" && !v.Efetivado && EmpresaRepositorio.Atual().EhMei)
             Servicos.EstoqueTrava.Garantir(Servicos.EstoqueTrava.DaVenda(lista), v.DepositoId, null, null,
-                validarLoteFefo: false);
+                travarLinhas: false);
 
         using var cn = Db.Abrir();
         using var tx = cn.BeginTransaction();
@@ -485,7 +485,7 @@ public static class VendaRepositorio
         {
             Servicos.EstoqueTrava.Garantir(
                 Servicos.EstoqueTrava.DaVenda(itens), v.DepositoId, cn, tx,
-                validarLoteFefo: true);
+                travarLinhas: true);
         }
         foreach (var it in itens.Where(i => i.TipoItem == "P" && i.RefId > 0))
         {

@@ -24,7 +24,7 @@ public static class CaixaRepositorio
         using var cn = Db.Abrir();
         using var tx = cn.BeginTransaction();
         QuaviVex.Core.Data.CaixaSessaoRepositorio.EstornarLancamentosCaixaDosTitulos(
-            cn, tx, new[] { tituloId }, "estorno de recebimento", hoje: false);
+            cn, tx, new[] { tituloId }, "estorno de recebimento", foraDoCaixa: false);
         tx.Commit();
     }
 

@@ -140,7 +140,7 @@ public static class CaixaSessaoRepositorio
         return s;
     }
 
-    public static void Fechar(int id, decimal valorContado, string? observacao)
+    public static void Fechar(int id, decimal valorContado, string? observacao = null)
     {
         // Congela o resumo no instante do fechamento: o resumo de um caixa fechado não pode
         // mudar depois (estorno, conta em outro caixa, ajuste).
@@ -615,7 +615,7 @@ public static class CaixaSessaoRepositorio
         {
             Abertura = r.Abertura, Suprimentos = r.Suprimentos, Sangrias = r.Sangrias,
             Recebimentos = r.Recebimentos, OutrasSaidas = r.OutrasSaidas, SaldoEsperado = r.SaldoEsperado,
-            PorEspecie = r.PorEspecie.Select(e => new ItemEspecie { Especie = e.Especie, Valor = e.Valor }).ToList(),
+            PorEspecie = r.PorEspecie.Select(e => new ItemEspecie { Especie = e.Especie, Valor = e.Total }).ToList(),
             RecebidoDinheiro = r.RecebidoDinheiro, RecebidoOutras = r.RecebidoOutras,
             SaidasDinheiro = r.SaidasDinheiro, RecebidoPixBanco = r.RecebidoPixBanco
         });

@@ -146,7 +146,7 @@ namespace QuaviVex.Core.Data
                     foreach (var a in antigos)
                         if (a.RefId > 0)
                             MovimentacaoEstoqueRepositorio.Registrar(cn, tx, a.RefId, -a.Quantidade,
-                                "S", "Estorno compra", "Re-salvamento da nota de entrada", Sessao.Usuario, valor: 0, descricao: $"Nota entrada {c.Numero}", variacaoId: a.VariacaoId, depositoId: c.DepositoId, loteId: a.LoteId);
+                                "S", "Estorno compra", "Re-salvamento da nota de entrada", Sessao.Usuario, custo: 0, documento: $"Nota entrada {c.Numero}", variacaoId: a.VariacaoId, depositoId: c.DepositoId, loteId: a.LoteId);
                 }
 
                 cn.Execute(SqlUpdate, c, tx);
@@ -180,7 +180,7 @@ namespace QuaviVex.Core.Data
                         : custoRateado;
 
                     MovimentacaoEstoqueRepositorio.Registrar(cn, tx, it.RefId, it.Quantidade,
-                        "E", "Compra", "Nota de Entrada", Sessao.Usuario, valor: custoRateado, descricao: $"Nota entrada {c.Numero}", variacaoId: it.VariacaoId, depositoId: c.DepositoId, loteId: it.LoteId);
+                        "E", "Compra", "Nota de Entrada", Sessao.Usuario, custo: custoRateado, documento: $"Nota entrada {c.Numero}", variacaoId: it.VariacaoId, depositoId: c.DepositoId, loteId: it.LoteId);
                     cn.Execute("UPDATE Produtos SET Custo = @custo, CustoMedio = @cm WHERE Id = @RefId",
                         new { custo = (double)it.ValorUnitario, cm = (double)novoCm, it.RefId }, tx);
                 }
@@ -227,7 +227,7 @@ namespace QuaviVex.Core.Data
                     foreach (var a in antigos)
                         if (a.RefId > 0)
                             MovimentacaoEstoqueRepositorio.Registrar(cn, tx, a.RefId, -a.Quantidade,
-                                "S", "Estorno compra", "Exclusão da nota de entrada", Sessao.Usuario, valor: 0, descricao: "Exclusão de nota",
+                                "S", "Estorno compra", "Exclusão da nota de entrada", Sessao.Usuario, custo: 0, documento: "Exclusão de nota",
                                 variacaoId: a.VariacaoId, depositoId: depId, loteId: a.LoteId);
                 }
 

@@ -1,3 +1,5 @@
+using QuaviVex.Core.Models;
+
 namespace QuaviVex.Core.Data;
 
 public sealed record ResumoEstoque(int Produtos, decimal Unidades, decimal Valor, int SemSaldo);

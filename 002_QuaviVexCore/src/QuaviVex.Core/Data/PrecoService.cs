@@ -47,11 +47,11 @@ public static class PrecoService
             var its = itens.Where(i => i.PromocaoId == p.Id).ToList();
             var regra = new SacolaCalculo.Regra(
                 p.Id, p.Nome, p.SacolaQtd, p.SacolaPreco, p.SacolaModo,
-                emTodos:      its.Any(i => i.Alvo == "TODOS"),
-                produtosAlvo: its.Where(i => i.Alvo == "PRODUTO" && i.ProdutoId > 0).Select(i => i.ProdutoId).ToHashSet(),
-                gruposAlvo:   its.Where(i => i.Alvo == "GRUPO").Select(i => (i.Grupo ?? "").Trim().ToLowerInvariant())
+                Todos:        its.Any(i => i.Alvo == "TODOS"),
+                Produtos:     its.Where(i => i.Alvo == "PRODUTO" && i.ProdutoId > 0).Select(i => i.ProdutoId).ToHashSet(),
+                Grupos:       its.Where(i => i.Alvo == "GRUPO").Select(i => (i.Grupo ?? "").Trim().ToLowerInvariant())
                                   .Where(g => g.Length > 0).ToHashSet(),
-                maxPorProduto: p.SacolaMaxPorProduto);
+                MaxPorProduto: p.SacolaMaxPorProduto);
             ctx.AdicionarSacola(regra);
         }
 

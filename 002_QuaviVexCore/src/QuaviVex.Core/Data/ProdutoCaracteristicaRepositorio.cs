@@ -1,5 +1,6 @@
 using System.Linq;
 using Dapper;
+using QuaviVex.Core.Models;
 
 namespace QuaviVex.Core.Data;
 

@@ -94,7 +94,7 @@ public static class ProdutoRepositorio
     }
 
     /// <summary>Procura um produto por código de barras, código ou nome (nessa ordem).</summary>
-    public static Produto? ObterPorReferencia(string? codigoBarras, string? codigo, string? nome)
+    public static Produto? ObterPorReferencia(string? codigoBarras, string? codigo = null, string? nome = null)
     {
         using var cn = Db.Abrir();
         Produto? Busca(string coluna, string? valor)

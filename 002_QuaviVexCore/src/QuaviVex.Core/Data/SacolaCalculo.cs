@@ -35,8 +35,8 @@ public static class SacolaCalculo
         decimal Preco,
         string Modo,
         bool Todos,
-        IReadOnlySet<int> Produtos,
-        IReadOnlySet<string> Grupos,
+        HashSet<int> Produtos,
+        HashSet<string> Grupos,
         int MaxPorProduto = 0)
     {
         public bool Casa(int produtoId, string? grupo)
@@ -67,7 +67,7 @@ public static class SacolaCalculo
     {
         var desc = new decimal[itens.Count];
         var promos = new string[itens.Count];
-        Array.Fill(promos, "");
+        for (int i = 0; i < promos.Length; i++) promos[i] = "";
         var sacolas = new List<Sacola>();
         var usado = new bool[itens.Count];
         var unid = new int[itens.Count];

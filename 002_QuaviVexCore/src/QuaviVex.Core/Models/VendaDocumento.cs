@@ -81,6 +81,8 @@ public sealed class Venda
     public decimal Outros { get; set; }
     public decimal ValorTotal { get; set; }
     public string CondicaoPagamento { get; set; } = "";
+    /// <summary>Forma de pagamento em texto livre (a condição digitada na venda).</summary>
+    public string FormaPagamento => CondicaoPagamento;
     public string Observacoes { get; set; } = "";
     public string Status { get; set; } = "ABERTO";
     public string Usuario { get; set; } = "";
@@ -207,6 +209,7 @@ public sealed class VendaPagamento
     public int VendaId { get; set; }
     public int Ordem { get; set; }
     public string Meio { get; set; } = "Dinheiro";
+    public string Modalidade => Meio;
     public decimal Valor { get; set; }
     public string Vencimento { get; set; } = "";
     public string Operadora { get; set; } = "";

@@ -3,7 +3,7 @@ namespace QuaviVex.Core.Utils;
 public static class CodigoBarras
 {
     /// <summary>Remove tudo que não é dígito (ignora letras/espaços).</summary>
-    public static string SoDigitos(string? s) => new(new string(s ?? "").Where(char.IsDigit).ToArray());
+    public static string SoDigitos(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
     /// <summary>Tira zeros à esquerda de um EAN lido por leitor/balança (preserva o código original).</summary>
     public static string SemZeroEsquerda(string codigo)

@@ -284,7 +284,7 @@ public sealed class InventariosView : UserControl
         if (_gridItens.Rows.Count > 0 && MessageBox.Show(this, "Carregar todos os produtos ativos? Os itens atuais serão substituídos.",
             "Inventário", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         _gridItens.Rows.Clear();
-        foreach (var pr in ProdutoRepositorio.Buscar("", ativo: "Todos", tamanhoPagina: 100000).Itens)
+        foreach (var pr in ProdutoRepositorio.Buscar("", "Todos", 1, 100000).Itens)
         {
             if (pr.ControlaGrade)
                 foreach (var v in ProdutoVariacaoRepositorio.DoProduto(pr.Id).Where(v => v.Ativo))

@@ -118,7 +118,7 @@ public sealed class DevolucoesView : UserControl
         var lm = Rot("Motivo da devolução", 0); _txtMotivo.SetBounds(0, 20, 500, 34);
         motivoRow.Controls.AddRange(new Control[] { lm, _txtMotivo });
         _depsDev.Clear();
-        foreach (var d in DepositoRepositorio.Listar(apenasAtivos: true)) _depsDev.Add((d.Id, d.Nome));
+        foreach (var d in DepositoRepositorio.Listar(somenteAtivos: true)) _depsDev.Add((d.Id, d.Nome));
         if (_depsDev.Count > 1)
         {
             var ld = Rot("Depósito (retorno)", 520);

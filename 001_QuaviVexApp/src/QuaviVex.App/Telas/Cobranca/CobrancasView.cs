@@ -87,7 +87,7 @@ public sealed class CobrancasView : UserControl
         if (!Ui.PermUi.PodeInserir(this, "Configurações")) return;
 
         // Contas com chave Pix cadastrada.
-        var contasPix = ContaBancariaRepositorio.Listar(apenasAtivas: true).Where(c => !string.IsNullOrWhiteSpace(c.ChavePix)).ToList();
+        var contasPix = ContaBancariaRepositorio.Listar(somenteAtivas: true).Where(c => !string.IsNullOrWhiteSpace(c.ChavePix)).ToList();
         if (contasPix.Count == 0)
         {
             MessageBox.Show(this,

@@ -313,7 +313,7 @@ public sealed class FolhaPagamentoView : UserControl
     private void AtualizarFixo()
     {
         var filtro = _cboPeriodicidade.SelectedItem?.ToString() ?? "Todas";
-        _dadosFixo = ColaboradorRepositorio.Listar(soAtivos: true)
+        _dadosFixo = ColaboradorRepositorio.Listar(somenteAtivos: true)
             .Where(c => c.RemuneracaoFixa && (filtro == "Todas" || c.PeriodicidadeFixa == filtro))
             .ToList();
         _gridFixo.Rows.Clear();

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Dapper;
 using QuaviVex.Core.Models;
+using QuaviVex.Core.Services;
 
 namespace QuaviVex.Core.Data;
 

@@ -68,7 +68,7 @@ public sealed class BancoDoBrasilPix : BancoPixBase
             Valor: Dec(px, "valor"),
             Quando: DataDe(Str(px, "horario")),
             PagadorNome: pagador.ValueKind == JsonValueKind.Object ? Str(pagador, "nome") : "",
-            PagadorCpfCnpj: cpfCnpj,
+            PagadorDoc: cpfCnpj,
             Info: Str(px, "infoPagador")));
     }
 

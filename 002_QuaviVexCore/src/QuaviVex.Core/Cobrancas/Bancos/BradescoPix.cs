@@ -73,7 +73,7 @@ public sealed class BradescoPix : BancoPixBase
             Valor: Dec(px, "valor"),
             Quando: DataDe(Str(px, "horario")),
             PagadorNome: pagador.ValueKind == JsonValueKind.Object ? Str(pagador, "nome") : "",
-            PagadorCpfCnpj: cpfCnpj,
+            PagadorDoc: cpfCnpj,
             Info: Str(px, "infoPagador")));
     }
 

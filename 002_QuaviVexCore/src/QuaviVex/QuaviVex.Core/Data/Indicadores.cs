@@ -151,7 +151,7 @@ public static class Indicadores
                AND {DataIso} BETWEEN @de AND @ate
              GROUP BY {coluna} ORDER BY ""Valor"" DESC LIMIT @top",
             new { de = IsoDe(de), ate = IsoDe(ate), top })
-            .Select(r => ((string)(r.Nome ?? ""), Convert.ToDecimal(r.Valor), Convert.ToInt32(r.Qtd))).ToList();
+            .Select<dynamic, (string, decimal, int)>(r => ((string)(r.Nome ?? ""), Convert.ToDecimal(r.Valor), Convert.ToInt32(r.Qtd))).ToList();
     }
 }
 

@@ -1,4 +1,5 @@
 using Dapper;
+using QuaviVex.Core.Models;
 
 namespace QuaviVex.Core.Data;
 

@@ -15,7 +15,7 @@ public sealed class InterPix : BancoPixBase
     protected override string BaseUrlPadrao => "https://cdpj.partners.bancointer.com.br";
 
     // -------- BancoPixBase --------
-    protected override (string Token, DateTime Vence) SolicitarToken(HttpClient http)
+    protected override (string Token, DateTime Expira) SolicitarToken(HttpClient http)
     {
         var form = new Dictionary<string, string>
         { ["client_id"] = C.ApiClientId, ["client_secret"] = C.ApiClientSecret,

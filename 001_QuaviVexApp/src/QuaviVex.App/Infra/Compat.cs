@@ -1,0 +1,125 @@
+using System.Text;
+
+namespace QuaviVex.App;
+
+/// <summary>
+/// APIs do .NET 6+ que o código usa e que o net48 não tem — um só lugar, visível em todo o
+/// QuaviVex.App (o namespace é ancestral de todas as telas, e ganha de qualquer polyfill público em System).
+/// </summary>
+internal static class Compat
+{
+    private const StringSplitOptions Aparar = (StringSplitOptions)2;   // valor do TrimEntries no .NET 5+
+
+    extension(StringSplitOptions)
+    {
+        /// <summary>Apara cada parte (com RemoveEmptyEntries, some a parte que ficar vazia).</summary>
+        public static StringSplitOptions TrimEntries => Aparar;
+    }
+
+    extension(string s)
+    {
+        public string[] Split(char separador, StringSplitOptions opcoes = StringSplitOptions.None) =>
+            Dividir(s.Split(new[] { separador }, opcoes & ~Aparar), opcoes);
+
+        public string[] Split(string separador, StringSplitOptions opcoes = StringSplitOptions.None) =>
+            Dividir(s.Split(new[] { separador }, opcoes & ~Aparar), opcoes);
+    }
+
+    private static string[] Dividir(string[] partes, StringSplitOptions opcoes)
+    {
+        if ((opcoes & Aparar) == 0) return partes;
+        var aparadas = partes.Select(p => p.Trim());
+        return ((opcoes & StringSplitOptions.RemoveEmptyEntries) != 0 ? aparadas.Where(p => p.Length > 0) : aparadas).ToArray();
+    }
+
+    extension(string)
+    {
+        public static string Join(char separador, IEnumerable<string> valores) => string.Join(separador.ToString(), valores);
+    }
+
+    extension(Math)
+    {
+        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+        public static long Clamp(long v, long min, long max) => v < min ? min : v > max ? max : v;
+        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+        public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
+        public static decimal Clamp(decimal v, decimal min, decimal max) => v < min ? min : v > max ? max : v;
+    }
+
+    extension(Encoding)
+    {
+        public static Encoding Latin1 => Encoding.GetEncoding(28591);
+    }
+
+    public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK chave, TV? padrao = default) =>
+        d.TryGetValue(chave, out var v) ? v : padrao;
+
+    /// <summary><c>foreach (var (k, v) in dicionario)</c>.</summary>
+    public static void Deconstruct<TK, TV>(this KeyValuePair<TK, TV> par, out TK chave, out TV valor)
+    {
+        chave = par.Key;
+        valor = par.Value;
+    }
+
+    /// <summary>Texto de dica (cue banner) do TextBox, como o PlaceholderText do WinForms novo:
+    /// cinza, só com o campo vazio e sem foco (ver <see cref="DicaTexto"/>).</summary>
+    extension(TextBox t)
+    {
+        public string PlaceholderText
+        {
+            get => DicaTexto.Obter(t);
+            set => DicaTexto.Definir(t, value ?? "");
+        }
+    }
+}
+
+/// <summary>Marca-d'água dos TextBox: um rótulo cinza por cima da área do texto, visível só com o campo
+/// vazio e sem foco (então não esconde o cursor). Funciona igual no Windows e no Mono.</summary>
+internal static class DicaTexto
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> _dicas = new();
+
+    public static string Obter(TextBox t) => _dicas.TryGetValue(t, out var l) ? l.Text : "";
+
+    public static void Definir(TextBox t, string texto)
+    {
+        var l = _dicas.GetValue(t, Criar);
+        l.Text = texto;
+        Atualizar(t, l);
+    }
+
+    private static Label Criar(TextBox t)
+    {
+        var l = new Label
+        {
+            Dock = DockStyle.Fill, AutoSize = false, AutoEllipsis = true, UseMnemonic = false,
+            ForeColor = Color.FromArgb(148, 163, 184), Cursor = Cursors.IBeam, Padding = new Padding(1, 0, 0, 0),
+        };
+        l.MouseDown += (_, _) => t.Focus();
+        EventHandler atualizar = (_, _) => Atualizar(t, l);
+        t.TextChanged += atualizar;
+        t.GotFocus += atualizar;
+        t.LostFocus += atualizar;
+        t.BackColorChanged += atualizar;
+        t.FontChanged += atualizar;
+        t.TextAlignChanged += atualizar;
+        t.Controls.Add(l);
+        return l;
+    }
+
+    private static void Atualizar(TextBox t, Label l)
+    {
+        l.Font = t.Font;
+        l.BackColor = t.BackColor;
+        l.TextAlign = (t.TextAlign, t.Multiline) switch
+        {
+            (HorizontalAlignment.Center, false) => ContentAlignment.MiddleCenter,
+            (HorizontalAlignment.Center, true) => ContentAlignment.TopCenter,
+            (HorizontalAlignment.Right, false) => ContentAlignment.MiddleRight,
+            (HorizontalAlignment.Right, true) => ContentAlignment.TopRight,
+            (_, false) => ContentAlignment.MiddleLeft,
+            _ => ContentAlignment.TopLeft,
+        };
+        l.Visible = l.Text.Length > 0 && t.TextLength == 0 && !t.Focused;
+    }
+}
