@@ -99,7 +99,7 @@ public sealed class FaturamentoLoteDialog : WinForms.Form
             if (faturadoNoCiclo) ja++;
             var idx = _faturas.ContarPorContrato(c.Id) + 1;
             var linha = _grid.Rows.Add(!faturadoNoCiclo, c.Id, c.Numero, c.DestNome, c.TipoCobrancaBr,
-                c.ValorFormatado, string.IsNullOrWhiteSpace(ultima) ? "—" : Formatadores.DataBr(ultima), $"{idx}ª");
+                c.ValorFormatado, string.IsNullOrWhiteSpace(ultima) ? "—" : QuaviVex.Core.Locacao.Formatadores.DataBr(ultima), $"{idx}ª");
             if (faturadoNoCiclo)
                 _grid.Rows[linha].DefaultCellStyle.ForeColor = UiTheme.Sub;
         }

@@ -6,6 +6,7 @@ using QuaviVex.Core.Fiscal;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// PDV — vendas sem nota (DNF).

@@ -101,8 +101,9 @@ internal sealed class CanvasImagem : ICanvas
     readonly Gdi.Graphics _g;
     readonly Dictionary<byte[], Gdi.Image?> _imagens;
     readonly Stack<GraphicsState> _pilha = new();
+    readonly float _k;
 
-    public CanvasImagem(Gdi.Graphics g, Dictionary<byte[], Gdi.Image?> imagens) { _g = g; _imagens = imagens; }
+    public CanvasImagem(Gdi.Graphics g, Dictionary<byte[], Gdi.Image?> imagens, float k) { _g = g; _imagens = imagens; _k = k; }
 
     static Gdi.SolidBrush Pincel(string cor) { var (a, r, g, b) = Cores.Ler(cor); return new Gdi.SolidBrush(Gdi.Color.FromArgb(a, r, g, b)); }
 
@@ -117,7 +118,18 @@ internal sealed class CanvasImagem : ICanvas
     {
         var (fonte, asc) = Fontes.FonteGdi(f);
         using var p = Pincel(cor);
-        if (espacamento == 0) { _g.DrawString(s, fonte, p, x, linhaBase - asc, Gdi.StringFormat.GenericTypographic); return; }
+        if (espacamento == 0)
+        {
+            // palavra a palavra, cada uma na posição medida pelo PDFsharp (o GDI+ mede um pouco diferente)
+            for (int i = 0, j; i < s.Length; i = j)
+            {
+                while (i < s.Length && s[i] == ' ') i++;
+                j = s.IndexOf(' ', i);
+                if (j < 0) j = s.Length;
+                if (j > i) _g.DrawString(s.Substring(i, j - i), fonte, p, x + Fontes.Largura(f, s.Substring(0, i), 0), linhaBase - asc, Gdi.StringFormat.GenericTypographic);
+            }
+            return;
+        }
         foreach (var ch in s)
         {
             _g.DrawString(ch.ToString(), fonte, p, x, linhaBase - asc, Gdi.StringFormat.GenericTypographic);
@@ -133,8 +145,9 @@ internal sealed class CanvasImagem : ICanvas
             _imagens[img.Dados] = im;
         }
         if (im == null) return;
-        _g.InterpolationMode = img.Nitida ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
-        _g.PixelOffsetMode = img.Nitida ? PixelOffsetMode.Half : PixelOffsetMode.Default;
+        bool nitida = img.Nitida && l * _k >= im.Width; // ampliando: sem suavizar; reduzindo, suaviza para não sumir com barras
+        _g.InterpolationMode = nitida ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
+        _g.PixelOffsetMode = nitida ? PixelOffsetMode.Half : PixelOffsetMode.Default;
         _g.DrawImage(im, new Gdi.RectangleF(x, y, l, a));
     }
 
@@ -393,7 +406,7 @@ internal static class Renderizador
             g.ScaleTransform(k, k);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAlias;
-            return new CanvasImagem(g, imagens);
+            return new CanvasImagem(g, imagens, k);
         }, () =>
         {
             g!.Dispose();

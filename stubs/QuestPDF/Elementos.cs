@@ -34,7 +34,7 @@ internal sealed class Contexto
     /// <summary>No topo de uma página vazia: o que não couber é desenhado assim mesmo (evita laço infinito).</summary>
     public bool Forcar;
     public TextStyle Estilo = TextStyle.Padrao;
-    public const float Folga = 0.01f;
+    public const float Folga = 0.01f, Infinito = 1e6f;
 }
 
 internal abstract class Elemento
@@ -116,7 +116,9 @@ internal sealed class Restricao : Recipiente
         {
             if (Altura.Value > a + Contexto.Folga && !c.Forcar) return Plano.NaoCabe;
             var f = Filho == null ? Plano.Total(0, 0) : Filho.Medir(c, L(l), Altura.Value);
-            return f.Tipo == TipoPlano.Vazio ? f : Plano.Total(Largura ?? f.L, Altura.Value);
+            if (f.Tipo == TipoPlano.Vazio) return f;
+            if (f.Tipo != TipoPlano.Total) f = Filho!.Medir(c, L(l), Contexto.Infinito);
+            return Plano.Total(Largura ?? f.L, Altura.Value);
         }
         var p = base.Medir(c, L(l), A(a));
         if (!p.Desenha) return p;
@@ -125,7 +127,15 @@ internal sealed class Restricao : Recipiente
         return new Plano(p.Tipo, Largura ?? p.L, p.Tipo == TipoPlano.Parcial ? Math.Min(h, a) : h);
     }
 
-    public override void Desenhar(Contexto c, float x, float y, float l, float a) => base.Desenhar(c, x, y, L(l), A(a));
+    public override void Desenhar(Contexto c, float x, float y, float l, float a)
+    {
+        float aa = A(a);
+        // conteúdo maior que a altura fixa: transborda em vez de sumir
+        if (Altura.HasValue && Filho != null && Filho.Medir(c, L(l), aa).Tipo != TipoPlano.Total)
+            aa = Math.Max(aa, Filho.Medir(c, L(l), Contexto.Infinito).A);
+        base.Desenhar(c, x, y, L(l), aa);
+    }
+
 }
 
 /// <summary>AlignLeft/Center/Right (horizontal) e AlignMiddle (vertical): o filho fica no tamanho natural dentro da caixa.</summary>
@@ -353,7 +363,6 @@ internal sealed class Tabela : Elemento
     List<List<(CelulaTabela Cel, int Col)>>? _cab, _linhas;
     int _i;
     bool _iniciada;
-    const float Infinito = 1e6f;
 
     public override void Reiniciar()
     {
@@ -396,7 +405,7 @@ internal sealed class Tabela : Elemento
         float h = 0;
         foreach (var (cel, col) in linha)
         {
-            var p = cel.Medir(c, LarguraCelula(ls, col, cel.Colunas), Infinito);
+            var p = cel.Medir(c, LarguraCelula(ls, col, cel.Colunas), Contexto.Infinito);
             if (p.Desenha) h = Math.Max(h, p.A);
         }
         return h;
@@ -481,7 +490,8 @@ internal sealed class Texto : Elemento
 
     List<LinhaTexto> Layout(Contexto c, float l)
     {
-        if (_cache != null && _lCache == l && _pagCache == c.Pagina && _totCache == c.TotalPaginas && ReferenceEquals(_estCache, c.Estilo)) return _cache;
+        bool numeros = Trechos.Any(t => t.Numero != 0);
+        if (_cache != null && _lCache == l && (!numeros || (_pagCache == c.Pagina && _totCache == c.TotalPaginas)) && ReferenceEquals(_estCache, c.Estilo)) return _cache;
         var linhas = new List<LinhaTexto>();
         var atual = new LinhaTexto();
         float x = 0, espLargura = 0;

@@ -34,8 +34,7 @@ public class Configuracao
                 throw new CertificadoDigitalException($"Arquivo do certificado digital não encontrado: {CertificadoArquivo}");
             try
             {
-                _certificado = new X509Certificate2(File.ReadAllBytes(CertificadoArquivo), CertificadoSenha ?? "",
-                    X509KeyStorageFlags.Exportable | X509KeyStorageFlags.MachineKeySet);
+                _certificado = new X509Certificate2(File.ReadAllBytes(CertificadoArquivo), CertificadoSenha ?? "", X509KeyStorageFlags.Exportable);
             }
             catch (CryptographicException ex)
             {

@@ -51,6 +51,90 @@ public sealed class MainForm : Form
     /// <summary>O mapa id → tela. Um Form abre como janela própria; null = tela ainda fora do build.</summary>
     private static Control? CriarTela(string chave) => chave switch
     {
+        // Cadastros
+        "cad.clientes" => new Telas.Clientes.ClientesView(),
+        "cad.fornecedores" => new Telas.Fornecedores.FornecedoresView(),
+        "cad.transportadoras" => new Telas.Transportadoras.TransportadorasView(),
+        "cad.veiculos" => new Telas.Cadastros.VeiculosCondutoresView(),
+        "cad.vendedores" => new Telas.Vendedores.VendedoresView(),
+        "cad.colaboradores" => new Telas.Colaboradores.ColaboradoresView(),
+        "cad.produtos" => new Telas.Produtos.ProdutosView(),
+        "cad.vencimentos" => new Telas.Produtos.VencimentosView(),
+        "cad.etiquetas" => new Telas.Produtos.EtiquetasView(),
+        "cad.categorias" => new Telas.Produtos.CategoriasProdutoView(),
+        "cad.depositos" => new Telas.Cadastros.DepositosView(),
+        "cad.tabelaspreco" => new Telas.Precos.TabelasPrecoView(),
+        "cad.servicos" => new Telas.Servicos.ServicosView(),
+        "cad.formaspagto" => new Telas.Auxiliares.FormasPagamentoView(),
+        // Entradas
+        "ent.pedidocompra" => new Telas.Compras.ComprasView("PEDIDO_COMPRA"),
+        "ent.notaentrada" => new Telas.Compras.ComprasView("NOTA_ENTRADA"),
+        "ent.comprarapida" => new Telas.Compras.CompraRapidaView(),
+        "ent.composicao" => new Telas.Composicao.MontagensView(),
+        "ent.inventario" => new Telas.Precos.InventariosView(),
+        "ent.transferencia" => new Telas.Produtos.TransferenciaEstoqueView(),
+        "ent.mde" => new Telas.Compras.MdeView(),
+        // Saídas
+        "sai.orcamentos" => new Telas.Vendas.VendasView("ORCAMENTO"),
+        "sai.pedidovenda" => new Telas.Vendas.VendasView("PEDIDO"),
+        "sai.prevenda" => new Telas.Vendas.VendasView("PRE_VENDA"),
+        "sai.os" => new Telas.Vendas.VendasView("ORDEM_SERVICO"),
+        "sai.faturamento" => new Telas.Vendas.VendasView("FATURAMENTO"),
+        "sai.devolucao" => new Telas.Vendas.DevolucoesView(),
+        "sai.expedicao" => new Telas.Vendas.ExpedicaoView(),
+        "sai.notaservico" => new Telas.Vendas.VendasView("NOTA_SERVICO"),
+        "sai.nfse" => new Telas.Fiscal.NfseView(),
+        "sai.promocoes" => new Telas.Precos.PromocoesView(),
+        "sai.mdfe" => new Telas.Vendas.MdfeListaView(),
+        "sai.cupomfiscal" => new Telas.Vendas.NfceGestaoView(),
+        // PDV (janela própria)
+        "pdv.abrir" => new Telas.Pdv.PdvForm(Sessao.Usuario),
+        // Locação
+        "loc.painel" => new Telas.Locacao.PainelView(),
+        "loc.equipamentos" => new Telas.Locacao.EquipamentosView(),
+        "loc.contratos" => new Telas.Locacao.ContratosView(),
+        "loc.faturas" => new Telas.Locacao.FaturasView(),
+        "loc.faturamento" => new Telas.Locacao.FaturamentoLoteDialog(),
+        "loc.relatorios" => new Telas.Locacao.RelatorioView(),
+        // Financeiro
+        "fin.receber" => new Telas.Financeiro.TitulosView("RECEBER"),
+        "fin.pagar" => new Telas.Financeiro.TitulosView("PAGAR"),
+        "fin.recorrentes" => new Telas.Financeiro.ContasRecorrentesView(),
+        "fin.comissoes" => new Telas.Financeiro.ComissoesView(),
+        "fin.folha" => new Telas.Financeiro.FolhaPagamentoView(),
+        "fin.caixa" => new Telas.Financeiro.CaixaView(),
+        "fin.comparativos" => new Telas.Financeiro.ComparativosView(),
+        "fin.volumevendas" => new Telas.Financeiro.VolumeVendasView(),
+        "fin.contas" => new Telas.Financeiro.ContasBancariasView(),
+        "fin.bancaria" => new Telas.Financeiro.MovimentacaoBancariaView(),
+        "fin.conciliacao" => new Telas.Financeiro.CentralConciliacaoView(),
+        // Auxiliares
+        "aux.agenda" => new Telas.Auxiliares.AgendaView(),
+        "aux.tributacoes" => new Telas.Auxiliares.TributacoesView(),
+        "aux.naturezas" => new Telas.Auxiliares.NaturezasView(),
+        "aux.cfop" => new Telas.Auxiliares.CfopView(),
+        "aux.ncm" => new Telas.Auxiliares.NcmsView(),
+        "aux.cest" => new Telas.Auxiliares.CestsView(),
+        "aux.spedfiscal" => new Telas.Auxiliares.SpedFiscalView(),
+        "aux.spedcontrib" => new Telas.Auxiliares.SpedContribuicoesView(),
+        "aux.boletos" => new Telas.Cobranca.CobrancasView(),
+        "aux.xmls" => new Telas.Auxiliares.XmlsView(),
+        // Relatórios
+        "rel.cadastros" => new Telas.Relatorios.RelatoriosView("cadastros"),
+        "rel.estoque" => new Telas.Relatorios.RelatoriosView("estoque"),
+        "rel.entradas" => new Telas.Relatorios.RelatoriosView("entradas"),
+        "rel.saidas" => new Telas.Relatorios.RelatoriosView("saidas"),
+        "rel.financeiro" => new Telas.Relatorios.RelatoriosView("financeiro"),
+        // Permissões e Configurações
+        "per.usuarios" => new Telas.Permissoes.UsuariosView(),
+        "per.grupos" => new Telas.Permissoes.GruposView(),
+        "cfg.empresa" => new Telas.Configuracoes.EmpresaView(),
+        "cfg.importar" => new Telas.Configuracoes.ImportadorView(),
+        "cfg.loja" => new Telas.Configuracoes.LojaVirtualView(),
+        "cfg.assinatura" => new Telas.Configuracoes.AssinaturaView(),
+        "cfg.auditoria" => new Telas.Configuracoes.AuditoriaView(),
+        "cfg.contrato" => new Telas.Configuracoes.ContratoView(),
+        "cfg.bancodados" => new Telas.Configuracoes.BancoDadosView(),
         _ => null,
     };
 
@@ -64,34 +148,86 @@ public sealed class MainForm : Form
         BackColor = UiTheme.Fundo;
         Font = UiTheme.Base;
         KeyPreview = true;
+        _licenca = LerLicenca();
         AtualizarTitulo();
 
-        var home = new HomeView { Dock = DockStyle.Fill };
-        home.AbrirModulo += (chave, titulo) => Abrir(chave, titulo);
-        var abaHome = new TabPage("Início") { Name = "home", BackColor = UiTheme.Fundo };
-        abaHome.Controls.Add(home);
-        _abas.TabPages.Add(abaHome);
+        // Licença expirada, vencida ou adulterada: a janela abre só a tela de licença.
+        if (_licenca.Bloqueia) Abrir("cfg.assinatura", "Assinatura / Ativação");
+        else AbrirInicio();
 
         MontarMenu();
         Controls.Add(_abas);
         Controls.Add(_menu);
         Controls.Add(new Panel { Dock = DockStyle.Left, Width = 1, BackColor = UiTheme.Borda });
+        Shown += (_, _) => AlertaFinanceiro();
+        Shown += (_, _) => AposLogin();
+    }
+
+    private Licenca.SituacaoLicenca _licenca;
+
+    private static Licenca.SituacaoLicenca LerLicenca()
+    {
+        try { return Licenca.LicencaServico.Atual(); }
+        catch { return new(Licenca.EstadoLicenca.Adulterado, 0, null, ""); }
+    }
+
+    private void AbrirInicio()
+    {
+        var home = new HomeView { Dock = DockStyle.Fill };
+        home.AbrirModulo += (chave, titulo) => Abrir(chave, titulo);
+        var abaHome = new TabPage("Início") { Name = "home", BackColor = UiTheme.Fundo };
+        abaHome.Controls.Add(home);
+        _abas.TabPages.Insert(0, abaHome);
+        _abas.SelectedTab = abaHome;
+    }
+
+    /// <summary>Depois do login (janela já visível): backup do dia, aviso do certificado e o ciclo da Loja Virtual.</summary>
+    private void AposLogin()
+    {
+        if (_licenca.Bloqueia) return;
+        Infra.BackupService.RodarSeNecessario();
+        Infra.CertificadoAviso.VerificarEAvisar(this);
+        Infra.LojaSincronizacao.Iniciar();
+    }
+
+    /// <summary>A licença mudou (ativação): recalcula título e menu e libera o Início.</summary>
+    private void LicencaAlterada()
+    {
+        var antes = _licenca.Bloqueia;
+        _licenca = LerLicenca();
+        AtualizarTitulo();
+        MontarMenu();
+        if (antes && !_licenca.Bloqueia) { AbrirInicio(); AposLogin(); }
+    }
+
+    /// <summary>Depois do login: o resumo do dia (contas vencidas/de hoje) e, se o usuário quiser, a tela delas.</summary>
+    private void AlertaFinanceiro()
+    {
+        var acao = Telas.Financeiro.AlertaFinanceiroDialog.MostrarSePreciso(this, PodeAbrir("fin.pagar"), PodeAbrir("fin.receber"));
+        if (acao == Telas.Financeiro.AlertaAcao.Pagar) Abrir("fin.pagar", "Contas a Pagar");
+        else if (acao == Telas.Financeiro.AlertaAcao.Receber) Abrir("fin.receber", "Contas a Receber");
     }
 
     private void AtualizarTitulo()
     {
         string empresa = "";
         try { empresa = EmpresaRepositorio.Atual()?.NomeFantasia ?? ""; } catch { }
-        Text = $"QuaviVex - {(string.IsNullOrWhiteSpace(empresa) ? "" : empresa + " - ")}{Sessao.Usuario}";
+        Text = $"QuaviVex - {(string.IsNullOrWhiteSpace(empresa) ? "" : empresa + " - ")}{Sessao.Usuario} - {_licenca.Titulo}";
     }
 
     private void MontarMenu()
     {
         _menu.SuspendLayout();
         _menu.Controls.Clear();
+        Infra.LogoEmpresa.Recarregar();
+        if (Infra.LogoEmpresa.Obter() is { } logo) // logo da empresa (Empresa / Filial) no topo do menu
+            _menu.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(226, 56) });
+        bool locacao = true;
+        try { locacao = ModulosConfig.LocacaoAtivo; } catch { }
         foreach (var topo in MenuDefinicao.Menus)
         {
-            var itens = topo.Itens.Where(i => PodeAbrir(i.Chave)).ToList();
+            if (topo.Slug == "locacao" && !locacao) continue; // módulo opcional (Empresa → Outros)
+            var itens = topo.Itens.Where(i => PodeAbrir(i.Chave) && (!_licenca.Bloqueia || i.Chave == "cfg.assinatura")).ToList();
             if (itens.Count == 0) continue;
             var cab = BotaoMenu(topo.Titulo, topo.Slug, topo.Emoji, true);
             _menu.Controls.Add(cab);
@@ -127,10 +263,23 @@ public sealed class MainForm : Form
             MessageBox.Show(this, "Seu usuário não tem permissão para abrir esta tela.", titulo, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
+        if (_licenca.Bloqueia && chave != "cfg.assinatura")
+        {
+            AvisoDialog.Bloqueio(this, "Licença", _licenca.Titulo + ".\n\nAtive a assinatura em Configurações → Assinatura / Ativação.");
+            return;
+        }
+        switch (chave) // ações diretas do menu (sem aba)
+        {
+            case "cfg.ajuda": Ajuda.AjudaCentralForm.Abrir(this, "inicio-visao-geral"); return;
+            case "loc.ajuda": Ajuda.AjudaCentralForm.Abrir(this, "loc-visao-geral"); return;
+            case "cfg.atualizacao": Infra.VerificacaoAtualizacao.Executar(this); return;
+        }
         foreach (TabPage p in _abas.TabPages)
             if (p.Name == chave) { _abas.SelectedTab = p; return; }
 
         var tela = CriarTela(chave);
+        if (tela is Telas.Configuracoes.AssinaturaView assinatura) assinatura.LicencaAlterada += LicencaAlterada;
+        if (tela is Telas.Configuracoes.EmpresaView empresa) empresa.EmpresaSalva += () => { AtualizarTitulo(); MontarMenu(); }; // título, logo e Locação
         if (tela is Form janela)
         {
             janela.StartPosition = FormStartPosition.CenterScreen;
@@ -153,7 +302,12 @@ public sealed class MainForm : Form
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         if (keyData == Keys.F5) { Abrir("pdv.abrir", "Abrir PDV"); return true; }
-        if (keyData == Keys.Escape && _abas.SelectedIndex > 0)
+        if (keyData == Keys.F1) // ajuda do assunto da aba atual
+        {
+            Ajuda.AjudaCentralForm.Abrir(this, Ajuda.AjudaConteudo.TelaParaArtigo.TryGetValue(_abas.SelectedTab?.Name ?? "home", out var artigo) ? artigo : "inicio-visao-geral");
+            return true;
+        }
+        if (keyData == Keys.Escape && _abas.SelectedIndex > 0 && !EditandoGrade(this))
         {
             FecharAba(_abas.SelectedTab!);
             return true;
@@ -172,8 +326,18 @@ public sealed class MainForm : Form
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
+    /// <summary>Esc numa célula em edição cancela a edição, não fecha a aba.</summary>
+    private static bool EditandoGrade(Control c)
+    {
+        while (c is ContainerControl { ActiveControl: { } a }) c = a;
+        for (Control? p = c; p != null; p = p.Parent)
+            if (p is DataGridView { IsCurrentCellInEditMode: true }) return true;
+        return false;
+    }
+
     private void FecharAba(TabPage aba)
     {
+        _abas.SelectedIndex = _abas.TabPages.IndexOf(aba) - 1;
         _abas.TabPages.Remove(aba);
         aba.Dispose();
     }

@@ -37,6 +37,8 @@ internal static class Program
 
         using (var login = new LoginForm())
             if (login.ShowDialog() != DialogResult.OK) return;
+        // Contas recorrentes: gera os títulos do mês ao abrir o sistema (idempotente).
+        try { ContaRecorrenteRepositorio.Gerar(); } catch (Exception ex) { LogErros.Registrar(ex, "ContaRecorrenteRepositorio.Gerar"); }
 
         Application.Run(new MainForm());
     }

@@ -37,6 +37,7 @@ public class AutorizacaoSinc : ServicoBase
     protected override void TratarRetorno()
     {
         Result = XMLUtility.Deserializar<RetMDFe>(RetornoWSString);
+        MDFeProcResults.Clear();
         var prot = Elemento(Carregar(RetornoWSString), "protMDFe");
         if (prot is not null && Texto(prot, "cStat") == "100")
             MDFeProcResults[Texto(prot, "chMDFe")] = new MdfeProc { Conteudo = new[] { Copia(ConteudoXMLAssinado!.DocumentElement!), Copia(prot) } };

@@ -60,6 +60,7 @@ public class Autorizacao : ServicoBase
     protected override void TratarRetorno()
     {
         Result = XMLUtility.Deserializar<RetEnviNFe>(RetornoWSString);
+        NfeProcResults.Clear();
         var ret = Carregar(RetornoWSString);
         foreach (var prot in ret.GetElementsByTagName("protNFe").OfType<XmlElement>())
         {
@@ -112,6 +113,7 @@ public class RecepcaoEvento : ServicoBase
     protected override void TratarRetorno()
     {
         Result = XMLUtility.Deserializar<RetEnvEvento>(RetornoWSString);
+        ProcEventoNFeResult.Clear();
         var eventos = ConteudoXMLAssinado!.GetElementsByTagName("evento").OfType<XmlElement>().ToList();
         foreach (var ret in Carregar(RetornoWSString).GetElementsByTagName("retEvento").OfType<XmlElement>())
         {

@@ -25,7 +25,7 @@ public static class XMLUtility
     }
 
     /// <summary>Lê um XML para o modelo indicado (mesmo namespace usado na serialização).</summary>
-    public static T Deserializar<T>(string xml)
+    internal static T Deserializar<T>(string xml)
     {
         using var r = new StringReader(xml);
         return (T)Xml.Leiaute.Serializador(typeof(T)).Deserialize(r)!;

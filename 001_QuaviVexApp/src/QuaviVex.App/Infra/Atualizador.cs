@@ -28,14 +28,15 @@ public static class Atualizador
         using (var resp = await http.GetAsync(url))
         {
             resp.EnsureSuccessStatusCode();
-            await using var fs = File.Create(zip);
+            using var fs = File.Create(zip);
             await resp.Content.CopyToAsync(fs);
         }
 
         var extract = Path.Combine(baseTmp, "conteudo");
-        ZipFile.ExtractToDirectory(zip, extract, true);
+        ZipFile.ExtractToDirectory(zip, extract); // pasta recém-criada: nada a sobrescrever
 
-        var appDll = Directory.GetFiles(extract, "QuaviVex.dll", SearchOption.AllDirectories).FirstOrDefault();
+        var appDll = Directory.GetFiles(extract, "QuaviVex.dll", SearchOption.AllDirectories).FirstOrDefault()
+            ?? Directory.GetFiles(extract, "QuaviVex.exe", SearchOption.AllDirectories).FirstOrDefault(); // build net48: o app é o .exe
         var coreDll = Directory.GetFiles(extract, "QuaviVex.Core.dll", SearchOption.AllDirectories).FirstOrDefault();
         if (appDll == null || coreDll == null)
             throw new InvalidOperationException("Pacote de atualização inválido (não achei as DLLs).");
@@ -52,10 +53,13 @@ public static class Atualizador
                      ":wait\n" +
                      "tasklist /fi \"imagename eq QuaviVex.exe\" | find /i \"QuaviVex.exe\" >nul\n" +
                      "if not errorlevel 1 ( timeout /t 1 /nobreak >nul & goto wait )\n" +
-                     $"copy /y \"{appDll}\" \"{Path.Combine(dir, "QuaviVex.dll")}\" >nul\n" +
+                     $"copy /y \"{appDll}\" \"{Path.Combine(dir, Path.GetFileName(appDll))}\" >nul\n" +
                      $"copy /y \"{coreDll}\" \"{Path.Combine(dir, "QuaviVex.Core.dll")}\" >nul\n" +
                      $"start \"\" \"{exe}\"\n";
         File.WriteAllText(bat, script, Encoding.GetEncoding(850));
+        // A troca dos arquivos com o programa fechado é feita pelo .bat (cmd do Windows): fora dele, para aqui.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            throw new PlatformNotSupportedException($"Pacote baixado e conferido em {extract}; a instalação ({bat}) só roda no Windows.");
 
         Process.Start(new ProcessStartInfo
         {

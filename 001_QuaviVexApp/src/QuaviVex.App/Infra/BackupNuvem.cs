@@ -40,7 +40,8 @@ public static class BackupNuvem
             fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             form.Add(fileContent, "arquivo", Path.GetFileName(arquivo));
 
-            using var resp = Http.PostAsync("https://backup.example/api/backup.php", form)
+            var url = Environment.GetEnvironmentVariable("QUAVIVEX_BACKUP_NUVEM_URL"); // outro servidor (ex.: o substituto local)
+            using var resp = Http.PostAsync(string.IsNullOrWhiteSpace(url) ? "https://backup.example/api/backup.php" : url, form)
                                  .GetAwaiter().GetResult();
             var corpo = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             try

@@ -110,7 +110,7 @@ public static class BackupService
                 RedirectStandardOutput = true,
                 CreateNoWindow = true
             };
-            foreach (var a in args) psi.ArgumentList.Add(a);
+            psi.Arguments = string.Join(" ", args.Select(a => "\"" + a + "\""));
             psi.EnvironmentVariables["PGPASSWORD"] = c.Senha;
 
             using var p = Process.Start(psi)!;
@@ -223,6 +223,7 @@ public static class BackupService
         {
             var candidato = $@"C:\Program Files\PostgreSQL\{v}\bin\pg_dump.exe";
             if (File.Exists(candidato)) return candidato;
+            if (File.Exists(candidato = $"/usr/lib/postgresql/{v}/bin/pg_dump")) return candidato; // Linux (Debian)
         }
         return null;
     }

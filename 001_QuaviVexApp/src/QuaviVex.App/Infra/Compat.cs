@@ -23,6 +23,9 @@ internal static class Compat
 
         public string[] Split(string separador, StringSplitOptions opcoes = StringSplitOptions.None) =>
             Dividir(s.Split(new[] { separador }, opcoes & ~Aparar), opcoes);
+
+        /// <summary>Maiúsculas sem depender da cultura (UF, siglas).</summary>
+        public string ToUpperSafe() => (s ?? "").ToUpperInvariant();
     }
 
     private static string[] Dividir(string[] partes, StringSplitOptions opcoes)
@@ -59,6 +62,17 @@ internal static class Compat
     {
         chave = par.Key;
         valor = par.Value;
+    }
+
+    /// <summary>Graphics de medida da impressora (unidade 1/100 pol.); no Mono, que não implementa
+    /// CreateMeasurementGraphics, um de 100 dpi, na mesma unidade.</summary>
+    extension(System.Drawing.Printing.PrinterSettings ps)
+    {
+        public Graphics GraficosDeMedida()
+        {
+            try { return ps.CreateMeasurementGraphics(); }
+            catch (NotImplementedException) { var b = new Bitmap(1, 1); b.SetResolution(100, 100); return Graphics.FromImage(b); }
+        }
     }
 
     /// <summary>Texto de dica (cue banner) do TextBox, como o PlaceholderText do WinForms novo:

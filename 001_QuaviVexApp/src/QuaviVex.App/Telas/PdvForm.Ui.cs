@@ -27,7 +27,7 @@ public sealed partial class PdvForm
         // Reflexo teal sutil na borda inferior
         _header.Paint += (_, e) =>
         {
-            using var refl = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, _header.Width), 2), Color.FromArgb(0, Teal), Teal, 0);
+            using var refl = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, _header.Width), 2), Color.FromArgb(0, Teal), Teal, 0f);
             refl.InterpolationColors = new ColorBlend
             {
                 Colors = new[] { Color.FromArgb(0, Teal), Color.FromArgb(160, Teal), Color.FromArgb(0, Teal) },

@@ -46,24 +46,25 @@ public static class Code128
         simbolos.Add(soma % 103);
         simbolos.Add(Parada);
 
-        int modulos = 2 * Silencio + simbolos.Sum(s => Padroes[s].Sum(c => c - '0'));
-        using var bmp = new Bitmap(modulos * modulo, altura, PixelFormat.Format24bppRgb);
-        using (var g = Graphics.FromImage(bmp))
+        // Uma linha de pixels (1 = branco), repetida em toda a altura: PNG de 1 bit, que o PDF amplia sem borrar.
+        int largura = (2 * Silencio + simbolos.Sum(s => Padroes[s].Sum(c => c - '0'))) * modulo;
+        using var bmp = new Bitmap(largura, altura, PixelFormat.Format1bppIndexed);
+        var dados = bmp.LockBits(new Rectangle(0, 0, largura, altura), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+        var linha = Enumerable.Repeat((byte)0xFF, dados.Stride).ToArray();
+        int x = Silencio * modulo;
+        foreach (var s in simbolos)
         {
-            g.Clear(Color.White);
-            int x = Silencio * modulo;
-            foreach (var s in simbolos)
+            bool barra = true;
+            foreach (var c in Padroes[s])
             {
-                bool barra = true;
-                foreach (var c in Padroes[s])
-                {
-                    int w = (c - '0') * modulo;
-                    if (barra) g.FillRectangle(Brushes.Black, x, 0, w, altura);
-                    x += w;
-                    barra = !barra;
-                }
+                for (int i = 0; i < (c - '0') * modulo; i++, x++)
+                    if (barra) linha[x / 8] &= (byte)~(0x80 >> (x % 8));
+                barra = !barra;
             }
         }
+        for (int y = 0; y < altura; y++)
+            System.Runtime.InteropServices.Marshal.Copy(linha, 0, dados.Scan0 + y * dados.Stride, dados.Stride);
+        bmp.UnlockBits(dados);
         using var ms = new MemoryStream();
         bmp.Save(ms, ImageFormat.Png);
         return ms.ToArray();

@@ -26,6 +26,7 @@ public static class CupomNfcePrinter
         public bool medir;
         public int x;
         public float y;
+        public float esc;   // escala do texto (≠ 1 só na página impressa pelo Mono, ver EscalaTexto)
     }
     /// <summary>Largura média de um caractere na fonte.</summary>
     private static float ColW(Font f, ref Ctx a)
@@ -47,9 +48,13 @@ public static class CupomNfcePrinter
     {
         if (!a.medir)
         {
-            using var fmt = new StringFormat(a.fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap,
+            // NoClip: no Mono (libgdiplus) o recorte do retângulo fica preso na página impressa e some com as linhas seguintes.
+            using var fmt = new StringFormat(a.fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip,
                                                       Trimming = StringTrimming.EllipsisCharacter };
+            var st = a.g.Save();
+            if (a.esc > 0) a.g.ScaleTransform(a.esc, a.esc);
             a.g.DrawString(txt, f, Brushes.Black, new RectangleF(a.x, a.y, a.w, LnH(f, ref a)), fmt);
+            a.g.Restore(st);
         }
         a.y += LnH(f, ref a);
     }
@@ -138,7 +143,7 @@ public static class CupomNfcePrinter
         if (!string.IsNullOrWhiteSpace(cfg.CupomImpressora))
             doc.PrinterSettings.PrinterName = cfg.CupomImpressora;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-        float alturaCent = Render(doc.PrinterSettings.CreateMeasurementGraphics(),
+        float alturaCent = Render(doc.PrinterSettings.GraficosDeMedida(),
                                   larguraCentesimos, emit, venda, nota, cfg, itens,
                                   pagamentos, troco, chave, qr, fiscal, numero, serie,
                                   medir: true, orcamento: orcamento);
@@ -158,7 +163,7 @@ public static class CupomNfcePrinter
                 e.Graphics.TranslateTransform(60, 40);
             }
             Render(e.Graphics, larguraCentesimos, emit, venda, nota, cfg, itens,
-                   pagamentos, troco, chave, qr, fiscal, numero, serie, medir: false, orcamento: orcamento);
+                   pagamentos, troco, chave, qr, fiscal, numero, serie, medir: false, orcamento: orcamento, escTexto: EscalaTexto(doc));
         };
         if (doc.PrinterSettings.IsValid && (forcarImpressao || (cfg.CupomImprimirAuto && !forcarPreview)))
             doc.Print();
@@ -231,7 +236,7 @@ public static class CupomNfcePrinter
                                IReadOnlyList<VendaItem> itens,
                                IReadOnlyList<VendaPagamento> pagamentos, decimal troco,
                                string chave, Bitmap? qr, bool fiscal, int numero, int serie,
-                               bool medir, bool orcamento = false)
+                               bool medir, bool orcamento = false, float escTexto = 1f)
     {
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         string M(decimal kv) => kv.ToString("N2", PtBr);
@@ -241,7 +246,7 @@ public static class CupomNfcePrinter
         using var huge = new Font("Consolas", 12f, FontStyle.Bold);
         using var small = new Font("Consolas", 7f);
         // margem esquerda de 8 e direita de 8; topo em 10
-        var a = new Ctx { g = g, fnt = fnt, fmt = StringFormat.GenericTypographic,
+        var a = new Ctx { g = g, fnt = fnt, fmt = StringFormat.GenericTypographic, esc = escTexto,
                           w = largura - 16, medir = medir, x = 8, y = 10 };
 
         bool prod = !cfg.Producao;
@@ -416,7 +421,7 @@ public static class CupomNfcePrinter
                 Sep(ref a);
                 Txt("Consulte pela Chave de Acesso em", small, StringAlignment.Center, ref a);
                 Txt("www.nfce.fazenda.gov.br", small, StringAlignment.Center, ref a);
-                Txt(FormatarChave(chave), fnt, StringAlignment.Center, ref a);
+                foreach (var l in QuebrarTexto(FormatarChave(chave), Cols(fnt, ref a))) Txt(l, fnt, StringAlignment.Center, ref a);
             }
             if (qr != null)
             {
@@ -516,7 +521,7 @@ public static class CupomNfcePrinter
         if (!string.IsNullOrWhiteSpace(cfg.CupomImpressora))
             doc.PrinterSettings.PrinterName = cfg.CupomImpressora;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-        float alt = RenderFechamento(doc.PrinterSettings.CreateMeasurementGraphics(),
+        float alt = RenderFechamento(doc.PrinterSettings.GraficosDeMedida(),
                                      larguraCentesimos, emit, sessao, r, valorContado, ehZ, true, movimentos, cabecalho);
         if (cfg.CupomPapelA4)
         {
@@ -541,6 +546,12 @@ public static class CupomNfcePrinter
             PreviewImpressao.Mostrar(doc, "Horizon Gestão — " + (cabecalho ?? (ehZ ? "Fechamento de Caixa" : "Conferência de Caixa")));
     }
 
+    /// <summary>Fechamento/conferência pela tela de Caixa (parâmetros nomeados): com os movimentos (inclui os PIX do banco)
+    /// e o título dado. O cabeçalho da empresa sai sempre; este cupom não tem perguntas de modelo.</summary>
+    public static void ImprimirFechamento(CaixaSessao sessao, ResumoCaixa r, decimal valorContado, bool fechamento,
+        bool incluirCabecalhoNfce, bool exibirPerguntasModelo, string? tituloFallback, IReadOnlyList<MovimentoCaixa>? movimentosComPix)
+        => ImprimirFechamento(sessao, r, valorContado, fechamento, movimentos: movimentosComPix, cabecalho: tituloFallback);
+
     private static float RenderFechamento(Graphics g, int largura, Empresa emit, CaixaSessao sessao,
                                           ResumoCaixa r, decimal valorContado, bool ehZ, bool medir,
                                           IReadOnlyList<MovimentoCaixa>? movs = null,
@@ -559,7 +570,7 @@ public static class CupomNfcePrinter
         {
             if (!medir)
             {
-                using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter };
+                using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip, Trimming = StringTrimming.EllipsisCharacter };
                 g.DrawString(txt, f, Brushes.Black, new RectangleF(x, y, w, LnH(f)), sf);
             }
             y += LnH(f);
@@ -640,7 +651,7 @@ public static class CupomNfcePrinter
         if (!string.IsNullOrWhiteSpace(cfg.CupomImpressora))
             doc.PrinterSettings.PrinterName = cfg.CupomImpressora;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-        float alt = RenderVendasPeriodo(doc.PrinterSettings.CreateMeasurementGraphics(),
+        float alt = RenderVendasPeriodo(doc.PrinterSettings.GraficosDeMedida(),
                                          larguraCentesimos, emit, de, ate, vendas, medir: true);
         if (cfg.CupomPapelA4)
         {
@@ -678,7 +689,7 @@ public static class CupomNfcePrinter
         {
             if (!medir)
             {
-                using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter };
+                using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip, Trimming = StringTrimming.EllipsisCharacter };
                 g.DrawString(txt, f, Brushes.Black, new RectangleF(x, y, w, LnH(f)), sf);
             }
             y += LnH(f);
@@ -730,6 +741,12 @@ public static class CupomNfcePrinter
         var d = (v.Data ?? "").Trim();
         return d.Length >= 10 ? d[..10] : d;
     }
+
+    /// <summary>O Mono (libgdiplus) desenha o texto da página impressa (PostScript) em pontos no lugar de centésimos
+    /// de polegada: 100/72 maior e deslocado em relação às linhas e imagens. Na impressão real no Mono o texto
+    /// é reduzido por 72/100; na pré-visualização (bitmap) e no Windows fica como está.</summary>
+    private static float EscalaTexto(PrintDocument doc)
+        => Type.GetType("Mono.Runtime") != null && doc.PrintController is not PreviewPrintController ? 0.72f : 1f;
 
     private static string FormatarChave(string chave)
     {

@@ -37,9 +37,9 @@ public sealed class DanfeViewerDialog : Form
         Button pdf = UiTheme.BotaoSecundario("Salvar PDF  (Ctrl+S)");
         pdf.Width = 196;
         pdf.Click += (_, _) => SalvarPdf();
-        Button xml = UiTheme.BotaoSecundario("Salvar XML");
-        xml.Width = 150;
-        xml.Click += (_, _) => SalvarXml();
+        Button botaoXml = UiTheme.BotaoSecundario("Salvar XML");
+        botaoXml.Width = 150;
+        botaoXml.Click += (_, _) => SalvarXml();
         Button verXml = UiTheme.BotaoSecundario("Ver XML");
         verXml.Width = 128;
         verXml.Click += (_, _) => VerXml();
@@ -48,7 +48,7 @@ public sealed class DanfeViewerDialog : Form
         fechar.Click += (_, _) => Close();
         barra.Controls.Add(UiTheme.BarraDireita(string.IsNullOrWhiteSpace(_xml)
             ? new Control[] { imprimir, pdf, fechar }
-            : new Control[] { imprimir, pdf, xml, verXml, fechar }));
+            : new Control[] { imprimir, pdf, botaoXml, verXml, fechar }));
 
         Controls.Add(_paginas);
         Controls.Add(barra);

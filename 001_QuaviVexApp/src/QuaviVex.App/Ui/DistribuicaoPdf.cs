@@ -2,6 +2,7 @@ namespace QuaviVex.App.Ui;
 
 using System.Globalization;
 using QuaviVex.Core.Data;
+using QuaviVex.Core.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 

@@ -1,3 +1,7 @@
+using QuestPDF.Fluent;
+using QuestPDF.Helpers;
+using QuestPDF.Infrastructure;
+
 namespace QuaviVex.App.Ui;
 
 /// <summary>

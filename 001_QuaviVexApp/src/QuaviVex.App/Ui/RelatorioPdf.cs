@@ -42,6 +42,15 @@ public static class RelatorioPdf
         catch { }
     }
 
+    /// <summary>Mesmo que o de lista, com as colunas uma a uma (4 ou 7).</summary>
+    public static void GerarEAbrir(string titulo, string subtitulo, Col c1, Col c2, Col c3, Col c4,
+        IEnumerable<string[]> linhas, string? resumo = null)
+        => GerarEAbrir(titulo, subtitulo, new[] { c1, c2, c3, c4 }, linhas, resumo);
+
+    public static void GerarEAbrir(string titulo, string subtitulo, Col c1, Col c2, Col c3, Col c4, Col c5, Col c6, Col c7,
+        IEnumerable<string[]> linhas, string? resumo = null)
+        => GerarEAbrir(titulo, subtitulo, new[] { c1, c2, c3, c4, c5, c6, c7 }, linhas, resumo);
+
     /// <summary>PDF agrupado: grupos com subtotal (ex.: "Perdas por motivo · total").</summary>
     public static void GerarAgrupadoEAbrir(string titulo, string subtitulo,
         IReadOnlyList<Col> colunas, IReadOnlyList<Grupo> grupos, string? resumo = null)

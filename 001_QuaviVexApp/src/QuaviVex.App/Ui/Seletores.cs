@@ -75,7 +75,7 @@ public static class Seletores
             buscar: (termo, incluirInativos) => ProdutoRepositorio.Buscar(termo, incluirInativos ? "Todos" : "Ativos", 1, Limite)
                 .Itens.Where(pr => filtro == null || filtro(pr))
                 .Select(pr => (pr.Id, new[] { string.IsNullOrWhiteSpace(pr.Codigo) ? pr.Id.ToString() : pr.Codigo, pr.Nome, pr.UnidadeSaida, pr.PrecoVenda.ToString("N2", PtBr) })).ToList(),
-            rotuloToggleInativos: "Mostrar inativos");
+            filtroTexto: "Mostrar inativos");
         return dlg.ShowDialog(owner) == DialogResult.OK ? ProdutoRepositorio.Obter(dlg.SelectedId) : null;
     }
 

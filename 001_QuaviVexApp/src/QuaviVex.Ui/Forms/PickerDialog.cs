@@ -9,7 +9,7 @@ namespace QuaviVex.App.Ui;
 /// Diálogo de pesquisa e seleção: busca por termo (Enter ou botão "Buscar"), filtro opcional por caixa de seleção,
 /// grade com colunas configuráveis e confirmação por duplo clique ou Enter.
 /// </summary>
-public sealed class PickerDialog : CartaoForm
+public class PickerDialog : CartaoForm
 {
     public int SelectedId { get; private set; }
 

@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
 using QuaviVex.Core.Models;
-using QuaviVex.App.Servicos;
 using QuaviVex.App.Ui;
 
 namespace QuaviVex.App.Telas.Financeiro
@@ -51,7 +50,7 @@ namespace QuaviVex.App.Telas.Financeiro
             DoubleBuffered = true;
 
             var header = UiTheme.Cabecalho(Text, null);
-            var icoHdr = new Bitmap(Path.Combine(AppContext.BaseDirectory, "Recursos", "fechamento.png"));
+            var icoHdr = Icones.Obter("fechamento", "🧮", 30);
             header.Paint += (_, e) =>
             {
                 var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -107,6 +106,7 @@ namespace QuaviVex.App.Telas.Financeiro
             yR += 18;
 
             _txtContado = UiTheme.CampoArredondado("Conte a gaveta e digite o valor em dinheiro:", 760);
+            _txtContado.SetBounds(24, yR, 700, 40);
             corpo.Controls.Add(_txtContado);
             yR += 62;
 
@@ -115,6 +115,7 @@ namespace QuaviVex.App.Telas.Financeiro
             yR += 38;
 
             _txtObs = UiTheme.CampoArredondado("Observação (opcional — ex.: justificativa de diferença):", 640);
+            _txtObs.Location = new Point(24, yR);
             corpo.Controls.Add(_txtObs);
             yR += 58;
 

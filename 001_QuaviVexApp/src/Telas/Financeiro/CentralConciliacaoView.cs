@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using QuaviVex.App.Servicos;
 using QuaviVex.App.Ui;
 
 namespace QuaviVex.App.Telas.Financeiro

@@ -48,6 +48,9 @@ namespace QuaviVex.App.Telas.Relatorios
         public bool CasaGrupo(string grupo) => string.IsNullOrWhiteSpace(Grupo) || string.Equals((grupo ?? "").Trim(), Grupo.Trim(), StringComparison.OrdinalIgnoreCase);
         public bool CasaFormaPagamento(string f) => string.IsNullOrWhiteSpace(FormaPagamento) || string.Equals((f ?? "").Trim(), FormaPagamento.Trim(), StringComparison.OrdinalIgnoreCase);
         public bool CasaValor(decimal v) => (!ValorMin.HasValue || v >= ValorMin.Value) && (!ValorMax.HasValue || v <= ValorMax.Value);
+        /// <summary>Pessoa, data (quando há período) e valor de uma vez.</summary>
+        public bool CasaTodos(string pessoa, string data, decimal valor)
+            => CasaPessoa(pessoa) && (De == DateTime.MinValue && Ate == DateTime.MaxValue || NoPeriodo(data)) && CasaValor(valor);
         public bool TemSituacao => Situacao.Length > 0 && !Situacao.StartsWith("Tod", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Verifica se a data está dentro do período (datas em pt-BR).</summary>
@@ -61,7 +64,7 @@ namespace QuaviVex.App.Telas.Relatorios
         }
 
         /// <summary>Rótulo do período para exibição ("01/04/2025 a 30/04/2025").</summary>
-        public string PeriodoRotulo => $"Período: {De:dd/MM/yyyy} a {Ate:dd/MM/yyyy}";
+        public string PeriodoRotulo => De == DateTime.MinValue && Ate == DateTime.MaxValue ? "Todo o período" : $"Período: {De:dd/MM/yyyy} a {Ate:dd/MM/yyyy}";
 
         /// <summary>Descrição legível dos critérios ativos (para mostrar acima da lista).</summary>
         public string ResumoAtivos()

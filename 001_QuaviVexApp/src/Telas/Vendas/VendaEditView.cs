@@ -4,6 +4,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Vendas;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// Cadastro de Orçamento / Pedido de Venda no padrão visual do Horizon Gestão:

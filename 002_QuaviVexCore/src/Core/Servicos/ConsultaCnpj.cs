@@ -55,7 +55,7 @@ public static class ConsultaCnpj
 
     private static async Task<DadosCnpj> BrasilApi(string d)
     {
-        var resp = await Http.GetAsync($"https://brasilapi.com.br/api/cnpj/v1/{d}");
+        var resp = await Http.GetAsync(Url($"https://brasilapi.com.br/api/cnpj/v1/{d}"));
         if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) throw new CnpjNaoEncontradoException();
         GarantirOk(resp);
         var r = (await LerJson(resp)).RootElement;
@@ -71,7 +71,7 @@ public static class ConsultaCnpj
 
     private static async Task<DadosCnpj> ReceitaWs(string d)
     {
-        var resp = await Http.GetAsync($"https://receitaws.com.br/v1/cnpj/{d}");
+        var resp = await Http.GetAsync(Url($"https://receitaws.com.br/v1/cnpj/{d}"));
         GarantirOk(resp);
         var r = (await LerJson(resp)).RootElement;
         if (S(r, "status").Equals("ERROR", StringComparison.OrdinalIgnoreCase))
@@ -91,7 +91,7 @@ public static class ConsultaCnpj
 
     private static async Task<DadosCnpj> CnpjWs(string d)
     {
-        var resp = await Http.GetAsync($"https://publica.cnpj.ws/cnpj/{d}");
+        var resp = await Http.GetAsync(Url($"https://publica.cnpj.ws/cnpj/{d}"));
         if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) throw new CnpjNaoEncontradoException();
         GarantirOk(resp);
         var r = (await LerJson(resp)).RootElement;
@@ -111,6 +111,16 @@ public static class ConsultaCnpj
             Telefone = string.IsNullOrWhiteSpace(ddd) ? tel1 : $"({ddd}) {tel1}",
             Email = S(est, "email"), Situacao = S(est, "situacao_cadastral"),
         };
+    }
+
+    /// <summary>Endereço do serviço: com a variável QUAVIVEX_CNPJ_URL ou a chave "QuaviVex.CnpjUrl" do App.config
+    /// (o substituto local em stubs/CnpjStandIn), troca o servidor e mantém o caminho; sem nenhuma, o próprio endereço.</summary>
+    private static string Url(string padrao)
+    {
+        var url = Environment.GetEnvironmentVariable("QUAVIVEX_CNPJ_URL");
+        if (string.IsNullOrWhiteSpace(url))
+            try { url = System.Configuration.ConfigurationManager.AppSettings["QuaviVex.CnpjUrl"]; } catch { url = null; }
+        return string.IsNullOrWhiteSpace(url) ? padrao : url!.TrimEnd('/') + new Uri(padrao).AbsolutePath;
     }
 
     private static void GarantirOk(HttpResponseMessage resp)

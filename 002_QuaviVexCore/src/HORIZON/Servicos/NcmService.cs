@@ -13,7 +13,20 @@ namespace QuaviVex.Core.Servicos;
 /// </summary>
 public static class NcmService
 {
-    private const string Url = "https://portalunico.siscomex.gov.br/classif/api/publico/nomenclatura/download/json";
+    private const string UrlSiscomex = "https://portalunico.siscomex.gov.br/classif/api/publico/nomenclatura/download/json";
+
+    /// <summary>Endereço do download: variável QUAVIVEX_NCM_URL ou chave "QuaviVex.NcmUrl" do App.config
+    /// (o substituto local em stubs/NcmStandIn); sem nenhuma, o portal do Siscomex.</summary>
+    private static string Url
+    {
+        get
+        {
+            var url = Environment.GetEnvironmentVariable("QUAVIVEX_NCM_URL");
+            if (string.IsNullOrWhiteSpace(url))
+                try { url = System.Configuration.ConfigurationManager.AppSettings["QuaviVex.NcmUrl"]; } catch { url = null; }
+            return string.IsNullOrWhiteSpace(url) ? UrlSiscomex : url!;
+        }
+    }
 
     /// <summary>Resultado: (dataVersao, lista de códigos válidos)</summary>
     public static async Task<(string Versao, List<Ncm> Codigos)> BaixarAsync()

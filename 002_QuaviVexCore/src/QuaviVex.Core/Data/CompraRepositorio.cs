@@ -140,6 +140,7 @@ namespace QuaviVex.Core.Data
             }
             else
             {
+                if (c.Numero == 0) c.Numero = cn.ExecuteScalar<int>("SELECT Numero FROM Compras WHERE Id=@Id", c, tx); // a tela não reenvia o número
                 if (notaEntrada)
                 {
                     var antigos = cn.Query<CompraItem>("SELECT RefId, Quantidade, VariacaoId, LoteId FROM CompraItens WHERE CompraId=@Id", c, tx);

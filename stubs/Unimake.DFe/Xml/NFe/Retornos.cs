@@ -91,9 +91,6 @@ public class InfEventoRet
 {
     [XmlElement("cStat")] public int CStat { get; set; }
     [XmlElement("xMotivo")] public string? XMotivo { get; set; }
-    [XmlElement("chNFe")] public string? ChNFe { get; set; }
-    [XmlElement("tpEvento")] public string? TpEvento { get; set; }
-    [XmlElement("nSeqEvento")] public int NSeqEvento { get; set; }
     [XmlIgnore] public DateTimeOffset DhRegEvento { get; set; }
     [XmlElement("dhRegEvento")] public string DhRegEventoField { get => DataHora(DhRegEvento); set => DhRegEvento = DataHora(value); }
     [XmlElement("nProt")] public string? NProt { get; set; }

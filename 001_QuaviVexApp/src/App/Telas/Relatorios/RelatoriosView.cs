@@ -23,7 +23,7 @@ public sealed partial class RelatoriosView : UserControl
                 produtos.TryGetValue(it.RefId, out var pr);
                 var nome = !string.IsNullOrWhiteSpace(pr.Nome) ? pr.Nome : it.Descricao;
                 if (!f.CasaTexto(nome)) continue;
-                var a = acum.TryGetValue(it.RefId, out var x) ? x : (nome, 0m, 0m, 0m);
+                var a = acum.TryGetValue(it.RefId, out var x) ? x : (Nome: nome, Qtd: 0m, Receita: 0m, Custo: 0m);
                 a.Qtd += it.Quantidade; a.Receita += it.ValorTotal; a.Custo += it.Quantidade * pr.Custo;
                 acum[it.RefId] = a;
             }
@@ -131,7 +131,7 @@ public sealed partial class RelatoriosView : UserControl
                     produtos.TryGetValue(mi.ProdutoId, out var pr);
                     var nome = !string.IsNullOrWhiteSpace(pr.Nome) ? pr.Nome : mi.Descricao;
                     var q = it.Quantidade * mi.QuantidadeUn;
-                    var a = acum.TryGetValue(mi.ProdutoId, out var x) ? x : (nome, pr.UnidadeSaida ?? "", 0m, 0m);
+                    var a = acum.TryGetValue(mi.ProdutoId, out var x) ? x : (Nome: nome, Un: pr.UnidadeSaida ?? "", Qtd: 0m, Custo: 0m);
                     a.Qtd += q; a.Custo += q * pr.Custo;
                     acum[mi.ProdutoId] = a;
                 }
@@ -155,7 +155,7 @@ public sealed partial class RelatoriosView : UserControl
             {
                 produtos.TryGetValue(it.RefId, out var pr);
                 var nome = !string.IsNullOrWhiteSpace(pr.Nome) ? pr.Nome : it.Descricao;
-                var a = agg.TryGetValue(it.RefId, out var x) ? x : (nome, 0m, 0m);
+                var a = agg.TryGetValue(it.RefId, out var x) ? x : (Nome: nome, Receita: 0m, CustoTot: 0m);
                 a.Receita += it.ValorTotal;
                 a.CustoTot += it.Quantidade * pr.Custo;
                 agg[it.RefId] = a;

@@ -5,6 +5,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>PDV — tela de venda no balcão.</summary>
 public sealed partial class PdvForm : Form

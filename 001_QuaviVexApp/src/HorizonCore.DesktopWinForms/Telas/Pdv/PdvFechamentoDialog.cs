@@ -9,6 +9,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Diálogo de fechamento do caixa: totais recebidos + contagem da gaveta → diferença esperado x contado.</summary>
 public sealed class PdvFechamentoDialog : Form

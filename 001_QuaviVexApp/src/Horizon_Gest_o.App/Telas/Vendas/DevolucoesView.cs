@@ -313,7 +313,7 @@ public sealed class DevolucoesView : UserControl
     }
 
     // ===================== AUXILIARES =====================
-    private Venda? EscolherVenda() => SeletorVenda.Escolher(this, "FATURAMENTO", devolucao: true);
+    private Venda? EscolherVenda() => SeletorVenda.Escolher(this, "FATURAMENTO", apenasComSaldoDevolucao: true);
 
     private static readonly CultureInfo Br = CultureInfo.GetCultureInfo("pt-BR");
     private static int Int(DataGridViewRow r, string col) => int.TryParse(r.Cells[col].Value?.ToString(), out var i) ? i : 0;

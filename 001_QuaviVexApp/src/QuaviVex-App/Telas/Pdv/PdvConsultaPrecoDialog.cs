@@ -4,6 +4,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Consulta de preço do PDV: bipa/digita o produto e vê o preço sem tirar do cupom. Nada é lançado em lugar nenhum.</summary>
 public sealed class PdvConsultaPrecoDialog : Form

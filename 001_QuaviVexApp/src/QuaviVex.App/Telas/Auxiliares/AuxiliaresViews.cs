@@ -102,7 +102,7 @@ public sealed class FormaPagamentoEditDialog : Form
         var body = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(24, 18, 24, 8) };
         Campo(body, "Nome", _txtNome, 0, 6, 400);
         _txtNome.Text = f.Nome;
-        _cboMeio.Items.AddRange(MeiosNfe.Todos.Select(m => (object)m.Nome).ToArray());
+        _cboMeio.Items.AddRange(MeiosNfe.Todos.Select(m => (object)m.Descricao).ToArray());
         Campo(body, "Meio de pagamento (NF-e)", _cboMeio, 0, 66, 400);
         var i = Array.FindIndex(MeiosNfe.Todos, m => m.Codigo == f.CodigoNfe);
         _cboMeio.SelectedIndex = i >= 0 ? i : 0;

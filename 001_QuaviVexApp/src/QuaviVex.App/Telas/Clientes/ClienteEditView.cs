@@ -11,6 +11,7 @@ using QuaviVex.Core.Models;
 using QuaviVex.Core.Servicos;
 
 namespace QuaviVex.App.Telas.Clientes;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 public sealed class ClienteEditView : UserControl
 {

@@ -10,6 +10,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Clientes;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Janela de informações do cliente: cadastro, contas a receber e histórico de vendas.</summary>
 public sealed class ClientePainelDialog : Form

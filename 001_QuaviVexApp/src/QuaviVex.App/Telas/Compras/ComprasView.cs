@@ -23,7 +23,15 @@ public sealed class ComprasView : UserControl
 
     private string ModuloPerm() => _tipo == "NOTA_ENTRADA" ? "Notas de Entrada" : "Pedidos de Compra";
 
-    private void AbrirEdicao(int? id, int? clonarDeId = null)
+    /// <summary>Abre uma Nota de Entrada nova já preenchida pelo XML da NF-e (importação do MD-e).</summary>
+    public CompraEditView NovaDeXml(string xml)
+    {
+        var edit = AbrirEdicao(null);
+        edit.ImportarDeXml(xml);
+        return edit;
+    }
+
+    private CompraEditView AbrirEdicao(int? id, int? clonarDeId = null)
     {
         var edit = new CompraEditView(_tipo, id, clonarDeId) { Dock = DockStyle.Fill };
         edit.Cancelado += () => VoltarParaLista(edit);
@@ -31,6 +39,7 @@ public sealed class ComprasView : UserControl
         Controls.Add(edit);
         edit.BringToFront();
         _lista.Visible = false;
+        return edit;
     }
 
     private void VoltarParaLista(Control edit)

@@ -32,6 +32,57 @@ public sealed class PrecificacaoDialog : Form
 
     public IReadOnlyList<Resultado> Resultados { get; private set; } = [];
 
+    public PrecificacaoDialog(IReadOnlyList<Item> itens)
+    {
+        _itens = itens.ToList();
+        _temImpostos = _itens.Any(i => i.ImpostoEntrada > 0);
+        Text = "Precificação da entrada"; StartPosition = FormStartPosition.CenterParent; MinimizeBox = false;
+        ShowInTaskbar = false; BackColor = UiTheme.Fundo; Font = UiTheme.Base;
+        UiTheme.TornarResponsivo(this, 980, 560, 720, 420);
+
+        var topo = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = UiTheme.Fundo, Padding = new Padding(24, 12, 24, 0) };
+        topo.Controls.Add(UiTheme.CabecalhoTitulo("precos", "💲", "Precificação — preço de venda dos produtos da nota"));
+        var barra = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = UiTheme.Fundo };
+        var lbl = UiTheme.RotuloCampo("Margem (%) para todos:"); lbl.SetBounds(24, 12, 150, 20);
+        _txtMargemGlobal = new TextBox { Text = MargemPadrao.ToString("N2", PtBr), TextAlign = HorizontalAlignment.Right };
+        _txtMargemGlobal.SetBounds(176, 9, 70, 24);
+        var btnTodos = UiTheme.BotaoSecundario("Aplicar a todos"); btnTodos.MinimumSize = new Size(0, 0); btnTodos.SetBounds(254, 4, 150, 34);
+        btnTodos.Click += (_, _) => AplicarATodos();
+        _chImpostos = UiTheme.Checkbox("Preço final com os impostos da entrada (IPI/ST)");
+        _chImpostos.SetBounds(420, 10, 380, 24); _chImpostos.Checked = _temImpostos; _chImpostos.Enabled = _temImpostos;
+        _chImpostos.CheckedChanged += (_, _) => AtualizarDestaqueImpostos();
+        barra.Controls.AddRange(new Control[] { lbl, _txtMargemGlobal, btnTodos, _chImpostos });
+
+        _grid = new DataGridView { Dock = DockStyle.Fill };
+        UiTheme.EstilizarGrade(_grid);
+        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+        _grid.AllowUserToAddRows = false; _grid.ReadOnly = false;
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "ProdutoId", Visible = false });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "ImpEnt", Visible = false });
+        _grid.Columns.Add(Col("Descricao", "Produto", 34, true));
+        _grid.Columns.Add(ColNum("CustoAnt", "Custo ant. (R$)", 11, true));
+        _grid.Columns.Add(ColNum("Custo", "Custo (R$)", 11, true));
+        _grid.Columns.Add(ColNum("Delta", "Variação", 9, true));
+        _grid.Columns.Add(ColNum("Imposto", "Imp. entrada (R$)", 11, true));
+        _grid.Columns.Add(ColNum("Margem", "Margem (%)", 10, false));
+        _grid.Columns.Add(ColNum("Preco", "Preço (R$)", 11, false));
+        _grid.Columns.Add(ColNum("PrecoImp", "Com Imp. (R$)", 11, true));
+        _grid.CellEndEdit += OnCellEndEdit;
+        var corpo = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(24, 4, 24, 8) };
+        corpo.Controls.Add(_grid);
+
+        var rodape = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White };
+        rodape.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
+        var ok = UiTheme.BotaoPrimario("Confirmar preços", UiTheme.Acento); var cancelar = UiTheme.BotaoSecundario("Cancelar");
+        ok.Click += (_, _) => Confirmar();
+        cancelar.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        rodape.Controls.Add(UiTheme.BarraDireita(ok, cancelar));
+        Controls.Add(corpo); Controls.Add(barra); Controls.Add(topo); Controls.Add(rodape);
+        CancelButton = cancelar;
+        Preencher();
+        AtualizarDestaqueImpostos();
+    }
+
     private void Preencher()
     {
         _recalc = true;

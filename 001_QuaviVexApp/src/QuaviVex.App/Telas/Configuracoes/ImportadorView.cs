@@ -126,7 +126,8 @@ public sealed class ImportadorView : UserControl
         barra.Controls.Add(rotTipo); barra.Controls.Add(_cboTipo); barra.Controls.Add(btnModelo);
         barra.Controls.Add(btnArq); barra.Controls.Add(_lblArquivo); barra.Controls.Add(_chkPular);
         barra.Controls.Add(btnExterno);
-        barra.Controls.Add(UiTheme.BarraDireita(btnImp));
+        var direita = UiTheme.BarraDireita(btnImp); direita.Dock = DockStyle.Right; direita.Width = 210; // só a faixa do botão
+        barra.Controls.Add(direita);
         // Margem esquerda da barra.
         foreach (Control c in barra.Controls) if (c.Dock == DockStyle.None) c.Left += 28;
         barra.Resize += (_, _) => AjustarBarra();

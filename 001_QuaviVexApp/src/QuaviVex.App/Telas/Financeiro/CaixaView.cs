@@ -5,6 +5,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Financeiro;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Fluxo de Caixa: barra da sessão (aberta, histórico ou avulsos), cards de resumo
 /// e a grade de lançamentos da sessão escolhida.</summary>
@@ -458,7 +459,7 @@ public sealed class CaixaView : UserControl
         if (s is null || !s.Aberta) return;
         if (!App.Ui.PermUi.PodeEditar(this, Modulo)) return;
         var resumo = CaixaSessaoRepositorio.Resumo(s.Id);
-        using var dlg = new FechamentoCaixaDialog(s, resumo);
+        using var dlg = new FechamentoCaixaDialog(resumo, s);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
 
         if (dlg.Acao == FechamentoCaixaDialog.Resultado.FechamentoZ)
@@ -559,7 +560,7 @@ public sealed class CaixaView : UserControl
 
     private ToolStripMenuItem Item(ContextMenuStrip menu, string texto, string slug, string emoji, EventHandler onClick)
     {
-        var item = new ToolStripMenuItem(texto) { Image = Icones.Obter(slug, emoji) };
+        var item = new ToolStripMenuItem(texto) { Image = Icones.Obter(slug, emoji, 16) };
         item.Click += onClick;
         menu.Items.Add(item);
         return item;

@@ -167,7 +167,7 @@ public sealed class FolhaPagamentoView : UserControl
         if (ate < de) { Aviso("A data final não pode ser antes da inicial."); return; }
 
         _dadosProd = ProducaoColaboradorRepositorio.ResumoNaoApurado(de.ToString("dd/MM/yyyy"), ate.ToString("dd/MM/yyyy"))
-            .Select(x => (x.ColabId, x.Nome, x.Qtd, x.Total)).ToList();
+            .Select(x => (x.ColaboradorId, x.Nome, x.Quantidade, x.Total)).ToList();
         _gridProd.Rows.Clear();
         foreach (var x in _dadosProd)
             _gridProd.Rows.Add(x.Id, x.Nome, x.Qtd.ToString("N0", PtBr), "R$ " + x.Total.ToString("N2", PtBr));

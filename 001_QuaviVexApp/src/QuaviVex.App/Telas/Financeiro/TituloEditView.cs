@@ -7,6 +7,7 @@ using QuaviVex.Core.Models;
 using QuaviVex.Core.Data;
 
 namespace QuaviVex.App.Telas.Financeiro;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Lançamento de título a pagar/receber direto na rail da janela Financeiro.</summary>
 public sealed class TituloEditView : UserControl

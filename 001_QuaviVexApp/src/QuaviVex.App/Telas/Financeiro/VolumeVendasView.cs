@@ -1,5 +1,7 @@
 using QuaviVex.App.Ui;
 using QuaviVex.Core.Data;
+using QuaviVex.Core.Models;
+using QuaviVex.Core.Services;
 
 namespace QuaviVex.App.Telas.Financeiro;
 

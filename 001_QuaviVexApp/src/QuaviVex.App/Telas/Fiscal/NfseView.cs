@@ -142,7 +142,7 @@ public sealed class NfseView : UserControl
         {
             var doc = DanfsePdf.Montar(n, EmpresaRepositorio.Atual());
             var nome = "NFSe-" + (string.IsNullOrWhiteSpace(n.NumeroNfse) ? n.NumeroDps.ToString() : n.NumeroNfse);
-            using var visor = new DanfeViewerDialog(doc, n.XmlNfse, nome, n.ChaveAcesso, titulo: "DANFSE");
+            using var visor = new DanfeViewerDialog(doc, n.XmlNfse, nome, n.ChaveAcesso, rotuloDoc: "DANFSE");
             visor.ShowDialog(FindForm());
         }
         catch (Exception ex)
@@ -168,8 +168,8 @@ public sealed class NfseView : UserControl
             Cursor = Cursors.WaitCursor;
             var empresa = EmpresaRepositorio.Atual();
             var config = ConfiguracaoFiscalRepositorio.Atual();
-            var r = new NfseCancelamentoService(empresa, config.ParaMotor(empresa.Uf, homologacao: false))
-                .Cancelar(n.ChaveAcesso!, tipoAmbiente: 1, motivo: motivo.Trim());
+            var r = new NfseCancelamentoService(empresa, config.ParaMotor(empresa.Uf, forcarProducao: false))
+                .Cancelar(n.ChaveAcesso!, codigoMotivo: 1, justificativa: motivo.Trim());
             Cursor = Cursors.Default;
             if (r.Ok)
             {

@@ -10,6 +10,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Fornecedores;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Painel completo do fornecedor: tudo dele num lugar só.</summary>
 public sealed class FornecedorPainelDialog : PainelBaseDialog
@@ -181,7 +182,7 @@ public sealed class FornecedorPainelDialog : PainelBaseDialog
         var t = Selecionado();
         if (t is null) { MessageBox.Show(this, "Selecione uma conta.", "Pagar", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
         if (t.Saldo <= 0m) { MessageBox.Show(this, "Esta conta já está quitada.", "Pagar", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-        using var d = new BaixaDialog(recebimento: false, saldoSugerido: t.Saldo, vencimento: t.Vencimento);
+        using var d = new BaixaDialog(receber: false, saldo: t.Saldo, vencimento: t.Vencimento);
         if (d.ShowDialog(this) != DialogResult.OK) return;
         try { TituloRepositorio.Baixar(t.Id, d.Valor, d.Desconto, d.Acrescimo, d.Data, d.Especie, d.ContaBancariaId, d.Taxa, d.Operadora); CarregarPagar(); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Pagar", MessageBoxButtons.OK, MessageBoxIcon.Warning); }

@@ -7,7 +7,10 @@ namespace QuaviVex.App.Telas.Pdv;
 public sealed class PdvAtalhosPainel : Control
 {
     public sealed record Secao(string Titulo, Color Cor,
-        IReadOnlyList<(string Tecla, string Descricao)> Itens);
+        IReadOnlyList<(string Tecla, string Descricao)> Itens)
+    {
+        public Secao(string titulo, Color cor, params (string, string)[] itens) : this(titulo, cor, (IReadOnlyList<(string, string)>)itens) { }
+    }
 
     private readonly IReadOnlyList<Secao> _secoes;
     private const int Gap = 16, HTitulo = 44, HItem = 35, PadCard = 14;
@@ -17,7 +20,7 @@ public sealed class PdvAtalhosPainel : Control
 
     private static int AlturaCard(Secao s) => HTitulo + s.Itens.Count * HItem + PadCard;
 
-    public PdvAtalhosPainel(IReadOnlyList<Secao> secoes)
+    public PdvAtalhosPainel(params Secao[] secoes)
     {
         _secoes = secoes;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer

@@ -12,6 +12,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>PDV — caixa: topo com data/número, cupom em centro e indicadores do cupom.</summary>
 public sealed partial class PdvForm : Form

@@ -9,6 +9,7 @@ using QuaviVex.Core.Servicos;
 using QuaviVex.Core.Tef;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// PDV — Ponto de Venda do Horizon Gestão.

@@ -15,7 +15,7 @@ namespace QuaviVex.App.Telas.Pdv;
 /// </summary>
 public sealed partial class PdvForm : Form
 {
-    private enum Estado { SemCaixa, Livre, Cupom }
+    private enum Estado { SemCaixa, Livre, Cupom, Aguardando = SemCaixa }
 
 /// <summary>Um item de uma sugestão: o produto + a variação (id, descrição e preço)
 /// que vai para o cupom.</summary>

@@ -4,6 +4,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// Frente de Caixa — tela operacional: estado do cupom, cabeçalho (empresa, ambiente, caixa, relógio),

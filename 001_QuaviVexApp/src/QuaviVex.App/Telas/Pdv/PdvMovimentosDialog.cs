@@ -6,6 +6,7 @@ using QuaviVex.Core.Models;
 using QuaviVex.Core.Pdv;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Sangrias e suprimentos da sessão do caixa.</summary>
 public sealed class PdvMovimentosDialog : Form

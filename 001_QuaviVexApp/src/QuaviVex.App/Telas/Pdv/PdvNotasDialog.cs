@@ -9,6 +9,7 @@ using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Pdv
 {
+using Permissoes = QuaviVex.Core.Permissoes;
     /// <summary>NFC-e já emitidas no PDV — Reimprimir ou Cancelar (SEFAZ).</summary>
     public sealed class PdvNotasDialog : Form
     {

@@ -152,7 +152,7 @@ public sealed class GrupoEditView : UserControl
 
     private void Guardar()
     {
-        if (!PermUi.PodeSalvar(this, "Grupos", estaInserindo: _id == 0)) return;
+        if (!PermUi.PodeSalvar(this, "Grupos", novo: _id == 0)) return;
         if (string.IsNullOrWhiteSpace(_txtDescricao.Text))
         {
             MessageBox.Show(this, "Informe a descrição do grupo.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Warning);

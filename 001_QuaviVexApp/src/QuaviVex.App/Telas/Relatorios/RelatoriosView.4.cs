@@ -92,8 +92,8 @@ public sealed partial class RelatoriosView : UserControl
         decimal totalEnt = 0, totalSai = 0;
         foreach (var b in buckets)
         {
-            int.TryParse(b.Key.AsSpan(5, 2), out int mes);
-            int.TryParse(b.Key.AsSpan(0, 4), out int ano);
+            int.TryParse(b.Key.Substring(5, 2), out int mes);
+            int.TryParse(b.Key.Substring(0, 4), out int ano);
             if (mes < 1 || mes > 12) mes = 1;
             decimal saldo = b.Value.Ent - b.Value.Sai;
             totalEnt += b.Value.Ent; totalSai += b.Value.Sai;

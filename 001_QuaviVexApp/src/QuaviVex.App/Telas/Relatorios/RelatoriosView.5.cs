@@ -49,8 +49,6 @@ public sealed partial class RelatoriosView : UserControl
         }
     }
 
-    private static string Moeda(decimal v) => "R$ " + v.ToString("N2", PtBr);
-
     // Visão consolidada: saldo das contas + o que há a receber e a pagar. PDF agrupado/colorido.
     private void RelPosicaoFinanceira()
     {

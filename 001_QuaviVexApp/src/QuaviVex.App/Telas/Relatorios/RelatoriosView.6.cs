@@ -185,6 +185,7 @@ public sealed partial class RelatoriosView : UserControl
             Image = Icones.Obter(slug, emoji, 34),
             SizeMode = PictureBoxSizeMode.Zoom,
             Location = new Point(20, 20),
+            Size = new Size(34, 34),
             BackColor = Color.Transparent,
             Cursor = Cursors.Hand
         };

@@ -1,7 +1,8 @@
 using System.Globalization;
 using System.Windows.Forms;
 using QuaviVex.App.Ui;
-using QuaviVex.App.Ui.RelatorioPdf;
+using static QuaviVex.App.Ui.RelatorioPdf;
+using Grupo = QuaviVex.App.Ui.RelatorioPdf.Grupo;
 using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
@@ -16,7 +17,7 @@ public sealed partial class RelatoriosView : UserControl
     private static List<(string Forma, decimal Valor)> FormasDaVenda(Dictionary<int, List<VendaPagamento>> pags, Venda v)
     {
         var formas = pags.TryGetValue(v.Id, out var lista)
-            ? lista.GroupBy(p => NomeForma(p.Meio)).Select(g => (g.Key, g.Sum(p => p.Valor))).ToList()
+            ? lista.GroupBy(p => NomeForma(p.Meio)).Select(g => (Forma: g.Key, Valor: g.Sum(p => p.Valor))).ToList()
             : new List<(string Forma, decimal Valor)>();
         decimal semForma = v.ValorTotal - formas.Sum(x => x.Valor);
         if (semForma > 0.004m)

@@ -83,7 +83,7 @@ public sealed partial class RelatoriosView
         {
             var itens = VendaRepositorio.VendasPorFormaPagamento(
                     f.De.ToString("yyyy-MM-dd"), f.Ate.ToString("yyyy-MM-dd"))
-                .Where(i => f.CasaFormaPagamento(i.Forma)).ToList();
+                .Select(i => (Forma: i.Meio, i.Qtd, Total: i.Valor)).Where(i => f.CasaFormaPagamento(i.Forma)).ToList();
             decimal total = itens.Sum(i => i.Total);
 
             RelatorioPdf.GerarEAbrir(
@@ -102,7 +102,7 @@ public sealed partial class RelatoriosView
 
         var vendas = VendaRepositorio.PagamentosDetalhados(
                 f.De.ToString("yyyy-MM-dd"), f.Ate.ToString("yyyy-MM-dd"))
-            .Where(p => f.CasaFormaPagamento(p.Forma)).ToList();
+            .Select(p => (Forma: p.Meio, Venda: p.Numero, p.Data, p.Valor, Cliente: p.ClienteNome)).Where(p => f.CasaFormaPagamento(p.Forma)).ToList();
         var grupos = vendas
             .GroupBy(p => string.IsNullOrWhiteSpace(p.Forma) ? "(não informado)" : p.Forma)
             .Select(g => (Forma: g.Key, Total: g.Sum(p => p.Valor),
@@ -152,7 +152,7 @@ public sealed partial class RelatoriosView
     {
         var itens = VendaRepositorio.MaisVendidos(
                 f.De.ToString("yyyy-MM-dd"), f.Ate.ToString("yyyy-MM-dd"), Tudo)
-            .Where(i => f.CasaTexto(i.Produto)).ToList();
+            .Select(i => (Produto: i.Descricao, i.Qtd, i.Valor)).Where(i => f.CasaTexto(i.Produto)).ToList();
         decimal total = itens.Sum(i => i.Valor);
 
         decimal acum = 0;

@@ -12,6 +12,7 @@ using QuaviVex.Core.Fiscal;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Vendas;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// Forms de emissão do MDF-e (Manifesto de Documentos Fiscais). O condutor e a

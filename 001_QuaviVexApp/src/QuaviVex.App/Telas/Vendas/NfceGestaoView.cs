@@ -393,10 +393,10 @@ public sealed class NfceGestaoView : UserControl
                 if (formatoReimp == NfceImpressaoUi.Formato.A4)
                     NfceImpressaoUi.AbrirA4(this, nota);
                 else
-                    CupomNfcePrinter.Imprimir(nota, venda, pags, 0m, copia: true);
+                    CupomNfcePrinter.Imprimir(nota, venda, pags, 0m);
             }
             else
-                CupomNfcePrinter.ImprimirDnf(venda, pags, 0m, venda.Numero, copia: true);
+                CupomNfcePrinter.ImprimirDnf(venda, pags, 0m, venda.Numero);
         }
         catch (Exception ex)
         {

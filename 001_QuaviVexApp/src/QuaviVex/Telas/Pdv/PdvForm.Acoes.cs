@@ -11,6 +11,7 @@ using QuaviVex.App.Ui;
 
 namespace QuaviVex.App.Telas.Pdv
 {
+    using Permissoes = QuaviVex.Core.Permissoes;
     public sealed partial class PdvForm : Form
     {
         private static readonly CultureInfo PtBr = CultureInfo.GetCultureInfo("pt-BR");
@@ -60,7 +61,7 @@ namespace QuaviVex.App.Telas.Pdv
             _itens.Clear(); _observacao = ""; _qtdPendente = 1; _descontoCupom = 0;
             AtualizarHintQtd(); _estado = Estado.Livre; AtualizarEstado(); _txtProduto.Clear();
             _lblStatus.Text = $"ORÇAMENTO Nº {venda.Numero} SALVO";
-            try { CupomNfcePrinter.ImprimirOrcamento(venda, venda.Numero, mostrarAviso: false); } catch (Exception ex) { AvisoDialog.Atencao(this, "Orçamento", "Orçamento salvo, mas houve erro ao imprimir:\n\n" + ex.Message); }
+            try { CupomNfcePrinter.ImprimirOrcamento(venda, venda.Numero); } catch (Exception ex) { AvisoDialog.Atencao(this, "Orçamento", "Orçamento salvo, mas houve erro ao imprimir:\n\n" + ex.Message); }
         }
 
         // Romaneio de entrega: lista as vendas com entrega pendente pra imprimir a rota do dia (sem abrir outra tela).
@@ -147,7 +148,7 @@ namespace QuaviVex.App.Telas.Pdv
             if (dlg.Acao == PdvFechamentoDialog.Resultado.LeituraX)
             {
                 if (Permissoes.Pdv("Imprimir Fechamento Caixa"))
-                    try { CupomNfcePrinter.ImprimirFechamento(_sessao, resumo, dlg.ValorContado); } catch { }
+                    try { CupomNfcePrinter.ImprimirFechamento(_sessao, resumo, dlg.ValorContado, false); } catch { }
                 _lblStatus.Text = "CONFERÊNCIA EMITIDA";
             }
             else

@@ -90,8 +90,8 @@ public sealed class PdvVendaDetalheDialog : Form
         {
             try
             {
-                if (nota != null) CupomNfcePrinter.Imprimir(nota, venda, pagamentos, 0m, imprimir: true, salvarPdf: false);
-                else CupomNfcePrinter.ImprimirDnf(venda, pagamentos, 0m, venda.Numero, imprimir: true, salvarPdf: false);
+                if (nota != null) CupomNfcePrinter.Imprimir(nota, venda, pagamentos, 0m, forcarPreview: true);
+                else CupomNfcePrinter.ImprimirDnf(venda, pagamentos, 0m, venda.Numero, forcarPreview: true);
             }
             catch (Exception ex) { MessageBox.Show(this, "Erro ao gerar o cupom:\n" + ex.Message, "PDV", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         };

@@ -24,7 +24,7 @@ public sealed class BancoDoBrasilPix : BancoPixBase
         using var http2 = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         var basic = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{C.ApiClientId}:{C.ApiClientSecret}"));
         var form = new Dictionary<string, string> { ["grant_type"] = "client_credentials" };
-        var r = PostForm(http2, TokenUrl, form, ("Authorization", "Basic " + basic));
+        var r = PostForm(http2, Redirecionar(TokenUrl), form, ("Authorization", "Basic " + basic));
         var token = Str(r, "access_token");
         if (token.Length == 0) throw new InvalidOperationException("BB: token não retornado.");
         int exp = r.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var v) ? v : 900;

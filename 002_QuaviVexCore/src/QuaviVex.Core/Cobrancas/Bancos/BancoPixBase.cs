@@ -30,8 +30,18 @@ public abstract class BancoPixBase : IBancoPix
         get
         {
             var custom = C.ApiBaseUrl;
-            return !string.IsNullOrWhiteSpace(custom) ? custom.TrimEnd('/') : BaseUrlPadrao;
+            return !string.IsNullOrWhiteSpace(custom) ? custom.TrimEnd('/') : Redirecionar(BaseUrlPadrao);
         }
+    }
+
+    /// <summary>Endereço fixo do banco; nesta máquina, se QUAVIVEX_BANCOS_PIX_URL estiver definida, o do substituto
+    /// local das APIs Pix: <c>{substituto}/{host do banco}{caminho}</c>.</summary>
+    public static string Redirecionar(string urlFixa)
+    {
+        var local = Environment.GetEnvironmentVariable("QUAVIVEX_BANCOS_PIX_URL");
+        if (string.IsNullOrWhiteSpace(local)) return urlFixa;
+        var u = new Uri(urlFixa);
+        return local.TrimEnd('/') + "/" + u.Host + u.PathAndQuery.TrimEnd('/');
     }
     protected abstract string BaseUrlPadrao { get; }
 

@@ -28,7 +28,7 @@ public sealed class BradescoPix : BancoPixBase
     {
         var basic = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{C.ApiClientId}:{C.ApiClientSecret}"));
         var form = new Dictionary<string, string> { ["grant_type"] = "client_credentials", ["scope"] = "" };
-        var r = PostForm(http, TokenUrl, form, ("Authorization", "Basic " + basic));
+        var r = PostForm(http, Redirecionar(TokenUrl), form, ("Authorization", "Basic " + basic));
         var token = Str(r, "access_token");
         if (token.Length == 0) throw new InvalidOperationException("Bradesco: token não retornado.");
         int exp = r.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var v) ? v : 3600;

@@ -64,7 +64,7 @@ public sealed partial class RelatoriosView : UserControl
     private void RelMaisVendidos(RelatorioFiltro f)
     {
         var de = f.De.ToString("yyyy-MM-dd"); var ate = f.Ate.ToString("yyyy-MM-dd");
-        var itens = VendaRepositorio.MaisVendidos(de, ate, Tudo).Where(i => f.CasaTexto(i.Descricao) && f.CasaValor(i.Total)).ToList();
+        var itens = VendaRepositorio.MaisVendidos(de, ate, Tudo).Select(i => (i.Descricao, i.Qtd, Total: i.Valor)).Where(i => f.CasaTexto(i.Descricao) && f.CasaValor(i.Total)).ToList();
         // "Maior valor / Quantidade" fazem sentido ranqueado (do mais vendido pro menos); pra "produto", A-Z.
         var ordenados = f.Ordenar switch
         {

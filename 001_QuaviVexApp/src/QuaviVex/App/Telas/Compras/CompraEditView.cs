@@ -136,9 +136,7 @@ public sealed class CompraEditView : UserControl
             var menu = new ContextMenuStrip { Font = UiTheme.Base };
             menu.Items.Add("Pedido de Compra", null, (_, _) => ImportarDePedido());
             menu.Items.Add("Arquivo XML", null, (_, _) => ImportarXml());
-            menu.Items.Add("MD-e", null, (_, _) => MessageBox.Show(this,
-                "A importação via MD-e depende da consulta à SEFAZ (certificado + webservice), prevista para a fase Fiscal.",
-                "Importar MD-e — Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Information));
+            menu.Items.Add("MD-e", null, (_, _) => ImportarDeMde());
             btnImportar.Click += (_, _) => menu.Show(btnImportar, new Point(0, -menu.Height));
             barraDir = UiTheme.BarraDireita(btnSalvar, btnImportar, btnExcluir, btnNovo, btnLista);
         }
@@ -1031,6 +1029,20 @@ public sealed class CompraEditView : UserControl
             "Importar XML — Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
+    /// <summary>Importa uma NF-e já baixada com o XML completo em Entradas → MD-e.</summary>
+    private void ImportarDeMde()
+    {
+        var docs = new List<MDeDocumento>();
+        IReadOnlyList<(int id, string[] v)> listar(string termo)
+        {
+            docs = MDeRepositorio.Buscar(termo, 1, 100).Itens.Where(d => d.TemXml).ToList();
+            return docs.Select((d, i) => (i + 1, new[] { d.Numero, d.Emissao, d.NomeEmit, "R$ " + d.Valor.ToString("N2", PtBr) })).ToList();
+        }
+        using var seletor = new PickerDialog("Importar NF-e do MD-e (consulte a SEFAZ em Entradas → MD-e)",
+            new[] { ("Número", 14), ("Emissão", 18), ("Emitente", 48), ("Valor", 20) }, listar);
+        if (seletor.ShowDialog(this) == DialogResult.OK && seletor.SelectedId > 0) ImportarDeXml(docs[seletor.SelectedId - 1].Xml);
+    }
+
     private void ImportarDePedido()
     {
         var colunas = new[] { ("Número", 14), ("Emissão", 24), ("Fornecedor", 42), ("Total", 20) };
@@ -1449,11 +1461,12 @@ public sealed class CompraEditView : UserControl
         // Converter = INSERIR uma Nota a partir do pedido (não é alterar uma nota — é criar uma nova)
         if (!PermUi.PodeInserir(this, "Notas de Entrada")) return;
         if (MessageBox.Show(this, "Gerar Nota de Entrada a partir deste pedido?", "Horizon Gestão", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        var dono = FindForm(); // Guardar() avisa "Salvo" e a tela volta à listagem (esta view é descartada)
         if (!Guardar()) return;
         var nota = CompraRepositorio.Converter(_id);
-        if (nota == 0) { MessageBox.Show(this, "Não foi possível converter.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+        if (nota == 0) { MessageBox.Show(dono, "Não foi possível converter.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
         var n = CompraRepositorio.Obter(nota);
-        MessageBox.Show(this, $"Nota de Entrada nº {n?.Numero} gerada com sucesso.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        MessageBox.Show(dono, $"Nota de Entrada nº {n?.Numero} gerada com sucesso.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Information);
         Cancelado?.Invoke(); // volta para a listagem, que atualiza
     }
 

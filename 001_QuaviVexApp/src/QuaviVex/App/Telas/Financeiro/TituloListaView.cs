@@ -4,6 +4,7 @@ using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Financeiro;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>Listagem de Contas a Pagar / a Receber (grade + busca + filtro + baixa + opções).</summary>
 public sealed class TituloListaView : UserControl

@@ -15,6 +15,9 @@ public sealed class NcmBuscaDialog : Form
     /// <summary>Código (8 dígitos) selecionado pelo usuário, no formato salvo no banco.</summary>
     public string? CodigoSelecionado { get; private set; }
 
+    /// <summary>Abre já buscando pelo código informado (ex.: o NCM do produto).</summary>
+    public NcmBuscaDialog(string codigoInicial) : this() { _txt.Text = codigoInicial ?? ""; Recarregar(); }
+
     public NcmBuscaDialog()
     {
         Text = "Pesquisar NCM — Tabela da Receita Federal";

@@ -6,6 +6,7 @@ using QuaviVex.Core.Fiscal;
 using QuaviVex.Core.Models;
 
 namespace QuaviVex.App.Telas.Vendas;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// Lista de documentos comerciais (orçamento, pré-venda, pedido, faturamento

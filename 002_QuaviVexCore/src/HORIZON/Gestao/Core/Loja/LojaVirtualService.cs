@@ -38,7 +38,9 @@ public static class LojaVirtualService
 
         // O endpoint de ativação é fixo
         // (sem depender de a Url da loja estar salva antes).
-        var url = new Uri(new Uri("https://minhaloja.example/"), "api/ativar");
+        // (QUAVIVEX_LOJA_URL aponta para outro servidor da plataforma, ex.: o substituto local.)
+        var plataforma = Environment.GetEnvironmentVariable("QUAVIVEX_LOJA_URL");
+        var url = new Uri(new Uri(string.IsNullOrWhiteSpace(plataforma) ? "https://minhaloja.example/" : plataforma!.TrimEnd('/') + "/"), "api/ativar");
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, url)

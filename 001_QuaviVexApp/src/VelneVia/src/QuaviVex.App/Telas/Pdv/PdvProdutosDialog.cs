@@ -5,6 +5,7 @@ using QuaviVex.Core.Models;
 using QuaviVex.App.Ui;
 
 namespace QuaviVex.App.Telas.Pdv;
+using Permissoes = QuaviVex.Core.Permissoes;
 
 /// <summary>
 /// Busca de produtos para lançar no cupom: busca ao vivo, Enter adiciona e mantém a busca, Esc fecha,
