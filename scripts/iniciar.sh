@@ -1,24 +1,24 @@
 #!/usr/bin/env bash
-# Compila e abre o QuaviVex com o PostgreSQL pronto (sob Xvfb quando não há tela).
+# Compila e abre o QuaviVex com o PostgreSQL pronto (sob Xvfb quando não há tela), depois de subir em 127.0.0.1
+# os substitutos (stubs/) dos servidores que não se alcançam daqui. Cada um guarda o estado na pasta de dados.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/preparar.sh
-dotnet build 001_QuaviVexApp/QuaviVex.App.csproj -v q -nologo
-# Substituto da SEFAZ / NFS-e (stubs/SefazStandIn) em QUAVIVEX_SEFAZ_URL (padrão http://127.0.0.1:7645), com o estado
-# na pasta de dados; se já houver um rodando nessa porta, o novo sai sozinho.
-dotnet build stubs/SefazStandIn/SefazStandIn.csproj -v q -nologo
-mkdir -p 'C:\QuaviVex'
-QUAVIVEX_SEFAZ_DADOS="${QUAVIVEX_SEFAZ_DADOS:-$PWD/C:\\QuaviVex/sefaz-standin.xml}" \
-  nohup mono stubs/SefazStandIn/bin/Debug/net48/SefazStandIn.exe >>'C:\QuaviVex/sefaz-standin.log' 2>&1 &
-# Substituto do download da tabela NCM do Siscomex (stubs/NcmStandIn) em http://127.0.0.1:7646, para onde aponta
-# a chave "QuaviVex.NcmUrl" do App.config (Auxiliares › Relação NCM › Atualizar da Receita).
-dotnet build stubs/NcmStandIn/NcmStandIn.csproj -v q -nologo
-nohup mono stubs/NcmStandIn/bin/Debug/net48/NcmStandIn.exe >>'C:\QuaviVex/ncm-standin.log' 2>&1 &
-# Substituto da consulta de CNPJ (stubs/CnpjStandIn) em http://127.0.0.1:7654, para onde aponta a chave
-# "QuaviVex.CnpjUrl" do App.config; as empresas vêm de C:\QuaviVex/empresas-cnpj.txt (copiado do exemplo na 1ª vez).
-dotnet build stubs/CnpjStandIn/CnpjStandIn.csproj -v q -nologo
-[ -f 'C:\QuaviVex/empresas-cnpj.txt' ] || cp stubs/CnpjStandIn/empresas.txt 'C:\QuaviVex/empresas-cnpj.txt'
-nohup mono stubs/CnpjStandIn/bin/Debug/net48/CnpjStandIn.exe http://127.0.0.1:7654 "$PWD/C:\\QuaviVex/empresas-cnpj.txt" \
-  >>'C:\QuaviVex/cnpj-standin.log' 2>&1 &
+dotnet build QuaviVex.sln -v q -nologo
+DADOS="$PWD/C:\\QuaviVex"
+mkdir -p "$DADOS"
+# SEFAZ: o substituto do Unimake.DFe já usa 127.0.0.1:7645; NCM e CNPJ: chaves QuaviVex.NcmUrl e CnpjUrl do App.config.
+export QUAVIVEX_LOJA_URL=http://127.0.0.1:7650 QUAVIVEX_ATUALIZACAO_URL=http://127.0.0.1:7651/app/versao.json \
+  QUAVIVEX_BACKUP_NUVEM_URL=http://127.0.0.1:7652/api/backup.php QUAVIVEX_BANCOS_PIX_URL=http://127.0.0.1:7653
+# Um substituto por vez; se já houver um rodando na porta, o novo sai sozinho.
+subir() { local nome=$1; shift; nohup mono "stubs/$nome/bin/Debug/net48/$nome.exe" "$@" >>"$DADOS/$nome.log" 2>&1 & }
+[ -f "$DADOS/empresas-cnpj.txt" ] || cp stubs/CnpjStandIn/empresas.txt "$DADOS/empresas-cnpj.txt"
+subir SefazStandIn http://127.0.0.1:7645 "$DADOS/sefaz-standin.xml"
+subir NcmStandIn http://127.0.0.1:7646 stubs/NcmStandIn/ncm.txt
+subir CnpjStandIn http://127.0.0.1:7654 "$DADOS/empresas-cnpj.txt"
+subir LojaVirtualStandIn "$QUAVIVEX_LOJA_URL" "$DADOS/loja-standin.json"
+subir BancoPixStandIn "$QUAVIVEX_BANCOS_PIX_URL" "$DADOS/bancopix-standin.json"
+subir BackupNuvemStandIn "$QUAVIVEX_BACKUP_NUVEM_URL" "$DADOS/backups-nuvem"
+subir AtualizacaoStandIn 9.0.0 001_QuaviVexApp/bin/Debug/net48 "$QUAVIVEX_ATUALIZACAO_URL"
 EXE=001_QuaviVexApp/bin/Debug/net48/QuaviVex.exe
 if [ -n "${DISPLAY:-}" ]; then exec mono "$EXE"; else exec xvfb-run -a -s "-screen 0 1366x768x24" mono "$EXE"; fi

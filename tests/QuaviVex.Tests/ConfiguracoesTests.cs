@@ -94,7 +94,7 @@ public class ConfiguracoesTests
     public void Importador_CsvDeClientes()
     {
         var csv = Path.GetTempFileName();
-        File.WriteAllText(csv, "CPF/CNPJ;Nome;Cidade;UF\n529.982.247-25;Joana Importada;Marabá;pa\n");
+        File.WriteAllText(csv, "CPF/CNPJ;Nome;Cidade;UF\n390.533.447-05;Joana Importada;Marabá;pa\n");
         using var tela = new ImportadorView();
         var t = typeof(ImportadorView);
         const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -104,7 +104,7 @@ public class ConfiguracoesTests
         t.GetMethod("MontarMapa", F)!.Invoke(tela, null);
         foreach (string[] l in (List<string[]>)lido.Item2)
             Assert.Equal("Ok", t.GetMethod("ImportarPessoa", F)!.Invoke(tela, new object[] { l, true, true })!.ToString());
-        var c = ClienteRepositorio.ObterPorDocumento("52998224725");
+        var c = ClienteRepositorio.ObterPorDocumento("39053344705");
         Assert.True(c is { RazaoSocial: "Joana Importada", Municipio: "Marabá", Uf: "PA" });
     }
 

@@ -57,7 +57,7 @@ public class EntradasTests
     [Fact]
     public void XmlDeNfe_ImportadoNaNota_MapeiaItensPeloVinculoEPeloCodigoDeBarras()
     {
-        int mapeado = Produto("ENT-XML-MAP"), porBarras = Produto("ENT-XML-EAN", barras: "7890000000017");
+        int mapeado = Produto("ENT-XML-MAP"), porBarras = Produto("ENT-XML-EAN", barras: "7895550001231");
         FornecedorProdutoMapaRepositorio.Salvar("22.333.444/0001-81", "F-100", "", mapeado, "Parafuso do fornecedor");
         XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
         XElement Det(int n, string cod, string ean, string desc, decimal q, decimal v) => new(ns + "det", new XAttribute("nItem", n),
@@ -68,7 +68,7 @@ public class EntradasTests
             new XAttribute("Id", "NFe35250322333444000181550010000001231000001234"),
             new XElement(ns + "ide", new XElement(ns + "nNF", "123"), new XElement(ns + "serie", "1"), new XElement(ns + "mod", "55")),
             new XElement(ns + "emit", new XElement(ns + "CNPJ", "22333444000181"), new XElement(ns + "xNome", "Distribuidora XML")),
-            Det(1, "F-100", "SEM GTIN", "Parafuso do fornecedor", 10, 0.5m), Det(2, "F-200", "7890000000017", "Porca", 4, 1.25m)))));
+            Det(1, "F-100", "SEM GTIN", "Parafuso do fornecedor", 10, 0.5m), Det(2, "F-200", "7895550001231", "Porca", 4, 1.25m)))));
 
         var nfe = ImportadorNfe.Ler(XDocument.Parse(xml.ToString()));
         // a mesma resolução da tela (CompraEditView.PreencherComNfe): vínculo salvo, depois a referência no cadastro

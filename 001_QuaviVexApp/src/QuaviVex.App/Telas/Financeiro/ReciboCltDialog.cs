@@ -39,15 +39,20 @@ public sealed class ReciboCltDialog : Form
     private static decimal Valor(DataGridViewRow r, string col) => DialogoFin.Dec(r.Cells[col].Value?.ToString());
     private IEnumerable<DataGridViewRow> Linhas => _grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow);
 
-    /// <summary>INSS e IRRF sobre os vencimentos (FolhaClt), trocando as linhas de imposto.</summary>
-    private FolhaClt.Resultado Recalcular()
+    /// <summary>INSS e IRRF sobre os vencimentos (FolhaClt), nas linhas de imposto (sem remover linhas da grade).</summary>
+    private void Recalcular()
     {
-        foreach (var r in Linhas.Where(EhImposto).ToList()) _grid.Rows.Remove(r);
-        var res = FolhaClt.Calcular(Linhas.Sum(r => Valor(r, "Vencimento")), _c.Dependentes);
-        _grid.Rows.Add(CodInss, "INSS", res.AliqInssPct.ToString("N2", DialogoFin.PtBr) + "%", "", res.Inss.ToString("N2", DialogoFin.PtBr));
-        if (res.Irrf > 0) _grid.Rows.Add(CodIrrf, "IRRF", res.AliqIrrfPct.ToString("N2", DialogoFin.PtBr) + "%", "", res.Irrf.ToString("N2", DialogoFin.PtBr));
+        var res = FolhaClt.Calcular(Linhas.Where(r => !EhImposto(r)).Sum(r => Valor(r, "Vencimento")), _c.Dependentes);
+        Imposto(CodInss, "INSS", res.AliqInssPct, res.Inss);
+        Imposto(CodIrrf, "IRRF", res.AliqIrrfPct, res.Irrf);
         Totais();
-        return res;
+    }
+
+    private void Imposto(string cod, string descricao, decimal pct, decimal valor)
+    {
+        var r = Linhas.FirstOrDefault(x => x.Cells["Codigo"].Value?.ToString() == cod) ?? _grid.Rows[_grid.Rows.Add(cod, descricao)];
+        r.Cells["Referencia"].Value = pct.ToString("N2", DialogoFin.PtBr) + "%";
+        r.Cells["Desconto"].Value = valor.ToString("N2", DialogoFin.PtBr);
     }
 
     private void Totais()
@@ -59,7 +64,7 @@ public sealed class ReciboCltDialog : Form
     private bool Confirmar()
     {
         _grid.EndEdit();
-        var eventos = Linhas.Where(r => !string.IsNullOrWhiteSpace(r.Cells["Descricao"].Value?.ToString()))
+        var eventos = Linhas.Where(r => !string.IsNullOrWhiteSpace(r.Cells["Descricao"].Value?.ToString()) && (Valor(r, "Vencimento") != 0 || Valor(r, "Desconto") != 0))
             .Select(r => new ReciboCltImpressao.Evento
             {
                 Codigo = r.Cells["Codigo"].Value?.ToString() ?? "", Descricao = r.Cells["Descricao"].Value?.ToString() ?? "",

@@ -149,6 +149,8 @@ public sealed class ContratoEditView : UserControl
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         _grid.AllowUserToAddRows = false;
         _grid.EditMode = DataGridViewEditMode.EditOnEnter;
+        // Mono: Rows.Add entra em edição antes de gravar os valores; sem isto a célula atual volta vazia.
+        _grid.CellValueChanged += (_, e) => { if (_grid.IsCurrentCellInEditMode && _grid.CurrentCell is { } c && c.RowIndex == e.RowIndex && c.ColumnIndex == e.ColumnIndex) _grid.RefreshEdit(); };
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "EquipamentoId", Visible = false });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Descricao", HeaderText = "Descrição", FillWeight = 44 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Unidade", HeaderText = "Unid.", FillWeight = 10 });
