@@ -10,37 +10,22 @@ namespace AtualizacaoStandIn;
 public sealed class ServidorAtualizacao : IDisposable
 {
     public const string UrlPadrao = "http://127.0.0.1:7651";
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string _versao, _pasta, _notas;
 
     public ServidorAtualizacao(string url, string versao, string pasta, string notas = "")
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "AtualizacaoStandIn", Atender);
         (_versao, _pasta, _notas) = (versao, pasta, notas);
-        _http.Prefixes.Add(Url + "/");
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public string UrlVersao => Url + "/app/versao.json";
     public string UrlPacote => $"{Url}/app/QuaviVex-{_versao}.zip";
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "AtualizacaoStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -61,9 +46,7 @@ public sealed class ServidorAtualizacao : IDisposable
             else { ctx.Response.StatusCode = 404; corpo = Encoding.UTF8.GetBytes("não encontrado"); }
         }
         catch (Exception ex) { ctx.Response.StatusCode = 500; corpo = Encoding.UTF8.GetBytes(ex.Message); }
-        ctx.Response.ContentLength64 = corpo.Length;
-        ctx.Response.OutputStream.Write(corpo, 0, corpo.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, ctx.Response.StatusCode, null, corpo);
     }
 
     /// <summary>Zip com todos os arquivos da pasta publicada (caminhos relativos a ela).</summary>

@@ -10,36 +10,20 @@ namespace BackupNuvemStandIn;
 public sealed class ServidorBackup : IDisposable
 {
     public const string UrlPadrao = "http://127.0.0.1:7652";
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string _pasta;
 
     public ServidorBackup(string url, string pasta)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "BackupNuvemStandIn", Atender);
         _pasta = pasta;
-        _http.Prefixes.Add(Url + "/");
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
-    public void Iniciar()
-    {
-        Directory.CreateDirectory(_pasta);
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "BackupNuvemStandIn" }.Start();
-    }
+    public void Iniciar() { Directory.CreateDirectory(_pasta); _http.Iniciar(); }
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -77,11 +61,7 @@ public sealed class ServidorBackup : IDisposable
             }
         }
         catch (Exception ex) { (status, json) = (400, Resposta(false, ex.Message)); }
-        var bytes = Encoding.UTF8.GetBytes(json);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, status, "application/json; charset=utf-8", json);
     }
 
     private static string Resposta(bool ok, string msg)

@@ -13,13 +13,6 @@ public static class Program
         if (string.IsNullOrWhiteSpace(url)) url = ServidorBancoPix.UrlPadrao;
         if (string.IsNullOrWhiteSpace(dados)) dados = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bancopix-standin.json");
         using var servidor = new ServidorBancoPix(url!, dados);
-        try { servidor.Iniciar(); }
-        catch (Exception ex) when (ex is System.Net.HttpListenerException or System.Net.Sockets.SocketException)
-        {
-            Console.WriteLine($"Não foi possível ouvir em {servidor.Url} ({ex.Message}); já há um substituto rodando?");
-            return;
-        }
-        Console.WriteLine($"APIs Pix dos bancos (substituto) ouvindo em {servidor.Url} — pague um Pix em {servidor.Url}/ — estado em {dados}");
-        new ManualResetEvent(false).WaitOne();
+        ServidorHttpLocal.Rodar(servidor.Iniciar, servidor.Url, $"APIs Pix dos bancos (substituto) ouvindo em {servidor.Url} — pague um Pix em {servidor.Url}/ — estado em {dados}");
     }
 }

@@ -33,7 +33,7 @@ public sealed class ServidorBancoPix : IDisposable
         public string Info { get; set; } = "";
     }
 
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string? _arquivo;
     private readonly object _trava = new();
     private readonly List<PixPago> _pix = new();
@@ -42,23 +42,18 @@ public sealed class ServidorBancoPix : IDisposable
 
     public ServidorBancoPix(string url, string? arquivoEstado = null)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "BancoPixStandIn", Atender);
         _arquivo = arquivoEstado;
-        _http.Prefixes.Add(Url + "/");
         if (_arquivo is not null && File.Exists(_arquivo))
             _pix = JsonSerializer.Deserialize<List<PixPago>>(File.ReadAllText(_arquivo)) ?? new List<PixPago>();
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
     public IReadOnlyList<PixPago> Pix { get { lock (_trava) return _pix.ToList(); } }
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "BancoPixStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
+    public void Dispose() => _http.Dispose();
 
     /// <summary>Código do banco pelo host (da API ou de autenticação) ou pelo nome/código informado.</summary>
     public static string CodigoBanco(string s)
@@ -92,16 +87,6 @@ public sealed class ServidorBancoPix : IDisposable
         }
     }
 
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
-
     private void Atender(HttpListenerContext ctx)
     {
         var req = ctx.Request;
@@ -123,12 +108,7 @@ public sealed class ServidorBancoPix : IDisposable
         }
         catch (Exception ex) when (ex is ArgumentException or FormatException)
         { (status, resposta) = (400, Erro(ex.Message)); }
-        var bytes = Encoding.UTF8.GetBytes(resposta);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = tipo;
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, status, tipo, resposta);
     }
 
     private static string Erro(string msg) => new JsonObject { ["error"] = "invalid_request", ["error_description"] = msg }.ToJsonString();

@@ -12,13 +12,6 @@ public static class Program
         url = string.IsNullOrWhiteSpace(url) ? ServidorCnpj.UrlPadrao : new Uri(url).GetLeftPart(UriPartial.Authority);
         if (string.IsNullOrWhiteSpace(dados)) dados = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "empresas.txt");
         using var servidor = new ServidorCnpj(url!, dados!);
-        try { servidor.Iniciar(); }
-        catch (Exception ex) when (ex is System.Net.HttpListenerException or System.Net.Sockets.SocketException)
-        {
-            Console.WriteLine($"Não foi possível ouvir em {servidor.Url} ({ex.Message}); já há um substituto rodando?");
-            return;
-        }
-        Console.WriteLine($"Consulta de CNPJ (substituto) ouvindo em {servidor.Url} — dados de {dados}");
-        new ManualResetEvent(false).WaitOne();
+        ServidorHttpLocal.Rodar(servidor.Iniciar, servidor.Url, $"Consulta de CNPJ (substituto) ouvindo em {servidor.Url} — dados de {dados}");
     }
 }

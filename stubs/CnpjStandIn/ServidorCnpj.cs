@@ -11,37 +11,22 @@ public sealed class ServidorCnpj : IDisposable
 {
     public const string UrlPadrao = "http://127.0.0.1:7654";
 
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string _arquivo;
 
     /// <param name="url">Endereço de escuta (ex.: http://127.0.0.1:7654).</param>
     /// <param name="arquivoDados">Arquivo das empresas (empresas.txt).</param>
     public ServidorCnpj(string url, string arquivoDados)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "CnpjStandIn", Atender);
         _arquivo = arquivoDados;
-        _http.Prefixes.Add(Url + "/");
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "CnpjStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -49,12 +34,7 @@ public sealed class ServidorCnpj : IDisposable
         string resposta;
         try { (status, resposta) = Responder(ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath); }
         catch (Exception ex) { status = 500; resposta = "{\"message\":" + Json(ex.Message) + "}"; }
-        var bytes = Encoding.UTF8.GetBytes(resposta);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, status, "application/json; charset=utf-8", resposta);
     }
 
     /// <summary>GET /api/cnpj/v1/{cnpj} (BrasilAPI), /v1/cnpj/{cnpj} (ReceitaWS) ou /cnpj/{cnpj} (CNPJ.ws).</summary>

@@ -17,22 +17,21 @@ public sealed class ServidorLoja : IDisposable
     public const string UrlPadrao = "http://127.0.0.1:7650";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string? _arquivo;
     private readonly object _trava = new();
     private readonly Estado _estado = new();
 
     public ServidorLoja(string url, string? arquivoEstado = null)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "LojaVirtualStandIn", Atender);
         _arquivo = arquivoEstado;
-        _http.Prefixes.Add(Url + "/");
         if (_arquivo is not null && File.Exists(_arquivo))
             _estado = JsonSerializer.Deserialize<Estado>(File.ReadAllText(_arquivo), Json) ?? new Estado();
         if (_estado.Codigo.Length == 0) NovoCodigo();
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
     /// <summary>Código de ativação que o "painel" mostra ao dono da loja.</summary>
     public string CodigoAtivacao { get { lock (_trava) return _estado.Codigo; } }
@@ -43,23 +42,9 @@ public sealed class ServidorLoja : IDisposable
     /// <summary>Pedidos recebidos (com a baixa que o sistema confirmou).</summary>
     public IReadOnlyList<Pedido> Pedidos { get { lock (_trava) return _estado.Pedidos.ToList(); } }
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "LojaVirtualStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -93,12 +78,7 @@ public sealed class ServidorLoja : IDisposable
             }
         }
         catch (Exception ex) { (status, tipo, resposta) = (400, "application/json; charset=utf-8", Erro(ex.Message)); }
-        var bytes = Encoding.UTF8.GetBytes(resposta);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = tipo;
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, status, tipo, resposta);
     }
 
     private (int, string) Api(string metodo, string rota, JsonNode? corpo)

@@ -12,40 +12,25 @@ public sealed class ServidorNcm : IDisposable
     public const string UrlPadrao = "http://127.0.0.1:7646";
     public const string Caminho = "/classif/api/publico/nomenclatura/download/json";
 
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string _arquivo;
 
     /// <param name="url">Endereço de escuta (ex.: http://127.0.0.1:7646).</param>
     /// <param name="arquivoDados">Tabela NCM em texto (código|descrição).</param>
     public ServidorNcm(string url, string arquivoDados)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "NcmStandIn", Atender);
         _arquivo = arquivoDados;
-        _http.Prefixes.Add(Url + "/");
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
     /// <summary>Endereço completo do download, para QUAVIVEX_NCM_URL / "QuaviVex.NcmUrl".</summary>
     public string UrlDownload => Url + Caminho;
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "NcmStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -58,12 +43,7 @@ public sealed class ServidorNcm : IDisposable
             else resposta = MontarJson(File.ReadAllLines(_arquivo, Encoding.UTF8));
         }
         catch (Exception ex) { status = 500; resposta = "{\"erro\":" + Json(ex.Message) + "}"; }
-        var bytes = Encoding.UTF8.GetBytes(resposta);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        ServidorHttpLocal.Responder(ctx, status, "application/json; charset=utf-8", resposta);
     }
 
     /// <summary>JSON no formato do portal a partir das linhas do arquivo de dados.</summary>

@@ -12,13 +12,6 @@ public static class Program
         if (string.IsNullOrWhiteSpace(url)) url = ServidorSefaz.UrlPadrao;
         if (string.IsNullOrWhiteSpace(dados)) dados = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sefaz-standin.xml");
         using var servidor = new ServidorSefaz(url!, dados);
-        try { servidor.Iniciar(); }
-        catch (Exception ex) when (ex is System.Net.HttpListenerException or System.Net.Sockets.SocketException)
-        {
-            Console.WriteLine($"Não foi possível ouvir em {servidor.Url} ({ex.Message}); já há um substituto rodando?");
-            return;
-        }
-        Console.WriteLine($"SEFAZ / NFS-e (substituto) ouvindo em {servidor.Url} — estado em {dados}");
-        new ManualResetEvent(false).WaitOne();
+        ServidorHttpLocal.Rodar(servidor.Iniciar, servidor.Url, $"SEFAZ / NFS-e (substituto) ouvindo em {servidor.Url} — estado em {dados}");
     }
 }

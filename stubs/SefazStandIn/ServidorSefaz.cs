@@ -20,7 +20,7 @@ public sealed partial class ServidorSefaz : IDisposable
     private static readonly XNamespace NsMDFe = "http://www.portalfiscal.inf.br/mdfe";
     private static readonly XNamespace NsNFSe = "http://www.sped.fazenda.gov.br/nfse";
 
-    private readonly HttpListener _http = new();
+    private readonly ServidorHttpLocal _http;
     private readonly string? _arquivo;
     private readonly object _trava = new();
     private Estado _estado = new();
@@ -29,32 +29,17 @@ public sealed partial class ServidorSefaz : IDisposable
     /// <param name="arquivoEstado">Arquivo onde o estado é guardado; nulo = só em memória.</param>
     public ServidorSefaz(string url, string? arquivoEstado = null)
     {
-        Url = url.TrimEnd('/');
+        _http = new(url, "SefazStandIn", Atender);
         _arquivo = arquivoEstado;
-        _http.Prefixes.Add(Url + "/");
         if (_arquivo is not null && File.Exists(_arquivo))
             using (var f = File.OpenRead(_arquivo)) _estado = (Estado)new XmlSerializer(typeof(Estado)).Deserialize(f)!;
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
-    public void Iniciar()
-    {
-        _http.Start();
-        new Thread(Ouvir) { IsBackground = true, Name = "SefazStandIn" }.Start();
-    }
+    public void Iniciar() => _http.Iniciar();
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch { } }
-
-    private void Ouvir()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = _http.GetContext(); } catch { return; }
-            ThreadPool.QueueUserWorkItem(_ => Atender(ctx));
-        }
-    }
+    public void Dispose() => _http.Dispose();
 
     private void Atender(HttpListenerContext ctx)
     {
@@ -98,16 +83,7 @@ public sealed partial class ServidorSefaz : IDisposable
         }
         catch (KeyNotFoundException ex) { status = 404; resposta = ex.Message; tipo = "text/plain; charset=utf-8"; }
         catch (Exception ex) { status = 400; resposta = "Pedido inválido: " + ex.Message; tipo = "text/plain; charset=utf-8"; }
-        try
-        {
-            var bytes = Encoding.UTF8.GetBytes(resposta);
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = tipo;
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
-        }
-        catch { }
+        ServidorHttpLocal.Responder(ctx, status, tipo, resposta);
     }
 
     /// <summary>GET: página de consulta do QR Code / URL de consulta (situação da chave) e "ping" na raiz.</summary>

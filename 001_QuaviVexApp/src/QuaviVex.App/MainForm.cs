@@ -221,7 +221,7 @@ public sealed class MainForm : Form
         _menu.Controls.Clear();
         Infra.LogoEmpresa.Recarregar();
         if (Infra.LogoEmpresa.Obter() is { } logo) // logo da empresa (Empresa / Filial) no topo do menu
-            _menu.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(226, 56) });
+            _menu.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(214, 56) });
         bool locacao = true;
         try { locacao = ModulosConfig.LocacaoAtivo; } catch { }
         foreach (var topo in MenuDefinicao.Menus)
@@ -250,7 +250,7 @@ public sealed class MainForm : Form
     {
         Text = "  " + texto, Image = Icones.Obter(slug, emoji, topo ? 22 : 18), ImageAlign = ContentAlignment.MiddleLeft,
         TextImageRelation = TextImageRelation.ImageBeforeText, TextAlign = ContentAlignment.MiddleLeft,
-        Size = new Size(226, topo ? 38 : 32), Margin = new Padding(topo ? 0 : 14, 1, 0, 1),
+        Size = new Size(topo ? 214 : 200, topo ? 38 : 32), Margin = new Padding(topo ? 0 : 14, 1, 0, 1),
         FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderSize = 0 }, Cursor = Cursors.Hand,
         Font = topo ? UiTheme.Negrito : UiTheme.Base, ForeColor = UiTheme.Texto, BackColor = Color.White,
     };

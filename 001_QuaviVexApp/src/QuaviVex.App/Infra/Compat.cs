@@ -8,19 +8,10 @@ namespace QuaviVex.App;
 /// </summary>
 internal static class Compat
 {
-    private const StringSplitOptions Aparar = (StringSplitOptions)2;   // valor do TrimEntries no .NET 5+
-
-    extension(StringSplitOptions)
-    {
-        /// <summary>Apara cada parte (com RemoveEmptyEntries, some a parte que ficar vazia).</summary>
-        public static StringSplitOptions TrimEntries => Aparar;
-    }
+    private const StringSplitOptions Aparar = (StringSplitOptions)2;   // TrimEntries (polyfill do núcleo, Compat/Net48.cs)
 
     extension(string s)
     {
-        public string[] Split(char separador, StringSplitOptions opcoes = StringSplitOptions.None) =>
-            Dividir(s.Split(new[] { separador }, opcoes & ~Aparar), opcoes);
-
         public string[] Split(string separador, StringSplitOptions opcoes = StringSplitOptions.None) =>
             Dividir(s.Split(new[] { separador }, opcoes & ~Aparar), opcoes);
 
@@ -33,35 +24,6 @@ internal static class Compat
         if ((opcoes & Aparar) == 0) return partes;
         var aparadas = partes.Select(p => p.Trim());
         return ((opcoes & StringSplitOptions.RemoveEmptyEntries) != 0 ? aparadas.Where(p => p.Length > 0) : aparadas).ToArray();
-    }
-
-    extension(string)
-    {
-        public static string Join(char separador, IEnumerable<string> valores) => string.Join(separador.ToString(), valores);
-    }
-
-    extension(Math)
-    {
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static long Clamp(long v, long min, long max) => v < min ? min : v > max ? max : v;
-        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
-        public static decimal Clamp(decimal v, decimal min, decimal max) => v < min ? min : v > max ? max : v;
-    }
-
-    extension(Encoding)
-    {
-        public static Encoding Latin1 => Encoding.GetEncoding(28591);
-    }
-
-    public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK chave, TV? padrao = default) =>
-        d.TryGetValue(chave, out var v) ? v : padrao;
-
-    /// <summary><c>foreach (var (k, v) in dicionario)</c>.</summary>
-    public static void Deconstruct<TK, TV>(this KeyValuePair<TK, TV> par, out TK chave, out TV valor)
-    {
-        chave = par.Key;
-        valor = par.Value;
     }
 
     /// <summary>Graphics de medida da impressora (unidade 1/100 pol.); no Mono, que não implementa

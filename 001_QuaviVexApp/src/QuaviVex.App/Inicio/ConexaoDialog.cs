@@ -20,7 +20,7 @@ public sealed class ConexaoDialog : Form
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = false;
-        Size = new Size(440, 470);
+        Size = new Size(440, 340);
         BackColor = UiTheme.Fundo;
         Font = UiTheme.Base;
 

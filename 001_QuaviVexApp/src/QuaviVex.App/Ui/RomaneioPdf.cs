@@ -121,7 +121,7 @@ public static class RomaneioPdf
             }
             return y;
         }
-        int altura = (int)Math.Ceiling(Desenhar(doc.PrinterSettings.CreateMeasurementGraphics(), true)) + 20;
+        int altura = (int)Math.Ceiling(Desenhar(doc.PrinterSettings.GraficosDeMedida(), true)) + 20;
         doc.DefaultPageSettings.PaperSize = new PaperSize("Bobina", largura, altura);
         doc.PrintPage += (_, e) => Desenhar(e.Graphics!, false);
         PreviewImpressao.Mostrar(doc, "Romaneio de entregas");

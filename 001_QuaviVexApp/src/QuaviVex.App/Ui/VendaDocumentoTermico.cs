@@ -31,7 +31,7 @@ public static class VendaDocumentoTermico
         doc.DocumentName = $"{TipoVenda.Singular(venda.Tipo)} {venda.Numero}";
         if (!string.IsNullOrWhiteSpace(cfg.CupomImpressora)) doc.PrinterSettings.PrinterName = cfg.CupomImpressora;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0); // sem margem do papel
-        var alturaCentesimos = (int)System.Math.Ceiling(Render(doc.PrinterSettings.CreateMeasurementGraphics(),
+        var alturaCentesimos = (int)System.Math.Ceiling(Render(doc.PrinterSettings.GraficosDeMedida(),
             larguraCentesimos, emit, venda, cli, itens, cfg, medir: true)) + 12;
         doc.DefaultPageSettings.PaperSize = new PaperSize("Bobina", larguraCentesimos, alturaCentesimos);
         doc.PrintPage += (_, e) => Render(e.Graphics, larguraCentesimos, emit, venda, cli, itens, cfg, medir: false);

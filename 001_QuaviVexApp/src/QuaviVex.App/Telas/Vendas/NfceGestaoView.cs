@@ -177,8 +177,9 @@ public sealed class NfceGestaoView : UserControl
         _btnCancelar.Click += (_, _) => Cancelar();
         _btnReabrir.Click += (_, _) => ReabrirDnf();
         _btnInut.Click += (_, _) => { using var d = new InutilizacaoDialog(); d.ShowDialog(FindForm()); };
-        var actions = UiTheme.BarraDireita(_btnCancelar, _btnReabrir, _btnXml, _btnReimp, _btnA4, _btnVer, _btnInut);
+        var actions = UiTheme.BarraDireita(_btnCancelar, _btnReabrir, _btnXml, _btnReimp, _btnA4, _btnVer);
         rodape.Controls.Add(actions);
+        _btnInut.Dock = DockStyle.Right; cc.Controls.Add(_btnInut);   // não depende da linha: fica no título (no rodapé não cabia)
 
         // ===== Grid =====
         var gridWrap = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(24, 4, 24, 4) };
