@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Instala o que falta numa máquina nova (Debian, como root) e deixa o PostgreSQL pronto em 127.0.0.1:5432.
 set -euo pipefail
-PACOTES="mono-complete libgdiplus xvfb xauth fonts-dejavu-core fonts-symbola postgresql poppler-utils openssl cups cups-client"
+PACOTES="mono-complete libgdiplus xvfb xauth fonts-dejavu-core fonts-symbola postgresql poppler-utils openssl cups cups-client ghostscript"
 FALTAM=""
 for p in $PACOTES; do dpkg -s "$p" >/dev/null 2>&1 || FALTAM="$FALTAM $p"; done
 if [ -n "$FALTAM" ]; then

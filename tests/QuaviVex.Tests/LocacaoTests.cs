@@ -72,6 +72,19 @@ public class LocacaoTests
         Assert.Equal(new ContratoRepositorio().ContarAtivos(), new DashboardRepositorio().Resumo(DateTime.Today).ContratosAtivos);
     }
 
+    [Fact] // Mono: Rows.Add entra em edição (EditOnEnter) antes de gravar os valores; a 1ª linha voltava sem descrição e sumia ao salvar.
+    public void ItemAdicionadoNaGradeDoContrato_ManteADescricao()
+    {
+        using var janela = new Form();
+        var view = new ContratoEditView(null) { Dock = DockStyle.Fill };
+        janela.Controls.Add(view);
+        janela.Show();
+        var grade = Todos<DataGridView>(view).Single();
+        grade.Rows.Add(0, "Betoneira 400L", "MÊS", "1", "450,00", "");
+        grade.EndEdit();
+        Assert.Equal("Betoneira 400L", grade.Rows[0].Cells["Descricao"].Value);
+    }
+
     static IEnumerable<T> Todos<T>(Control c) where T : Control
         => c.Controls.Cast<Control>().SelectMany(f => (f is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(Todos<T>(f)));
 }

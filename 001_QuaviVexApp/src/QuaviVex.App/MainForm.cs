@@ -276,6 +276,8 @@ public sealed class MainForm : Form
         }
         foreach (TabPage p in _abas.TabPages)
             if (p.Name == chave) { _abas.SelectedTab = p; return; }
+        foreach (Form f in OwnedForms)
+            if (f.Name == chave && !f.IsDisposed) { f.Activate(); return; }
 
         var tela = CriarTela(chave);
         if (tela is Telas.Configuracoes.AssinaturaView assinatura) assinatura.LicencaAlterada += LicencaAlterada;
@@ -283,6 +285,7 @@ public sealed class MainForm : Form
         if (tela is Form janela)
         {
             janela.StartPosition = FormStartPosition.CenterScreen;
+            janela.Name = chave;
             janela.Show(this);
             return;
         }
