@@ -538,7 +538,7 @@ public static class CupomNfcePrinter
             {
                 e.Graphics.TranslateTransform(60, 40);
             }
-            RenderFechamento(e.Graphics, larguraCentesimos, emit, sessao, r, valorContado, ehZ, false, movimentos, cabecalho);
+            RenderFechamento(e.Graphics, larguraCentesimos, emit, sessao, r, valorContado, ehZ, false, movimentos, cabecalho, EscalaTexto(doc));
         };
         if (doc.PrinterSettings.IsValid && (forcarImpressao || (cfg.CupomImprimirAuto && !forcarPreview)))
             doc.Print();
@@ -555,7 +555,7 @@ public static class CupomNfcePrinter
     private static float RenderFechamento(Graphics g, int largura, Empresa emit, CaixaSessao sessao,
                                           ResumoCaixa r, decimal valorContado, bool ehZ, bool medir,
                                           IReadOnlyList<MovimentoCaixa>? movs = null,
-                                          string? cabecalho = null)
+                                          string? cabecalho = null, float escTexto = 1f)
     {
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         int x = 8, w = largura - 16;
@@ -571,7 +571,10 @@ public static class CupomNfcePrinter
             if (!medir)
             {
                 using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip, Trimming = StringTrimming.EllipsisCharacter };
+                var st = g.Save();
+                g.ScaleTransform(escTexto, escTexto);
                 g.DrawString(txt, f, Brushes.Black, new RectangleF(x, y, w, LnH(f)), sf);
+                g.Restore(st);
             }
             y += LnH(f);
         }
@@ -665,7 +668,7 @@ public static class CupomNfcePrinter
         doc.PrintPage += (_, e) =>
         {
             if (cfg.CupomPapelA4) e.Graphics.TranslateTransform(60, 40);
-            RenderVendasPeriodo(e.Graphics, larguraCentesimos, emit, de, ate, vendas, medir: false);
+            RenderVendasPeriodo(e.Graphics, larguraCentesimos, emit, de, ate, vendas, medir: false, EscalaTexto(doc));
         };
         if (doc.PrinterSettings.IsValid && (forcarImpressao || (cfg.CupomImprimirAuto && !forcarPreview)))
             doc.Print();
@@ -674,7 +677,7 @@ public static class CupomNfcePrinter
     }
 
     private static float RenderVendasPeriodo(Graphics g, int largura, Empresa emit, DateTime de,
-                                             DateTime ate, IReadOnlyList<Venda> vendas, bool medir)
+                                             DateTime ate, IReadOnlyList<Venda> vendas, bool medir, float escTexto = 1f)
     {
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         int x = 8, w = largura - 16;
@@ -690,7 +693,10 @@ public static class CupomNfcePrinter
             if (!medir)
             {
                 using var sf = new StringFormat(fmt) { Alignment = al, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip, Trimming = StringTrimming.EllipsisCharacter };
+                var st = g.Save();
+                g.ScaleTransform(escTexto, escTexto);
                 g.DrawString(txt, f, Brushes.Black, new RectangleF(x, y, w, LnH(f)), sf);
+                g.Restore(st);
             }
             y += LnH(f);
         }
