@@ -48,7 +48,7 @@ public sealed class MainForm : Form
     public static bool PodeAbrir(string chave)
         => !ModuloDoId.TryGetValue(chave, out var modulo) || Permissoes.Ver(modulo);
 
-    /// <summary>O mapa id → tela. Um Form abre como janela própria; null = tela ainda fora do build.</summary>
+    /// <summary>O mapa id → tela. Um Form abre como janela própria; null = id sem tela (as ações diretas ficam em Abrir).</summary>
     private static Control? CriarTela(string chave) => chave switch
     {
         // Cadastros
@@ -289,17 +289,13 @@ public sealed class MainForm : Form
             janela.Show(this);
             return;
         }
-        tela ??= new AvisoFaseView(chave.Split('.').Last(), Emoji(chave), titulo,
-            "Esta tela ainda não está disponível nesta versão.");
+        if (tela is null) return;
         tela.Dock = DockStyle.Fill;
         var aba = new TabPage(titulo) { Name = chave, BackColor = UiTheme.Fundo };
         aba.Controls.Add(tela);
         _abas.TabPages.Add(aba);
         _abas.SelectedTab = aba;
     }
-
-    private static string Emoji(string chave)
-        => MenuDefinicao.Menus.SelectMany(m => m.Itens).FirstOrDefault(i => i.Chave == chave)?.Emoji ?? "";
 
     /// <summary>Teclado: Alt+letra dos atalhos do Início, F5 abre o PDV, Esc fecha a aba, Ctrl+Tab troca de aba.</summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
