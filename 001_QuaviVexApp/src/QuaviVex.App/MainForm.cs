@@ -161,6 +161,7 @@ public sealed class MainForm : Form
         Controls.Add(new Panel { Dock = DockStyle.Left, Width = 1, BackColor = UiTheme.Borda });
         Shown += (_, _) => AlertaFinanceiro();
         Shown += (_, _) => AposLogin();
+        FormClosed += (_, _) => AuditoriaRepositorio.Registrar("Sistema", AuditoriaRepositorio.Acoes.Logout, "Usuário", 0, "Saiu do sistema");
     }
 
     private Licenca.SituacaoLicenca _licenca;

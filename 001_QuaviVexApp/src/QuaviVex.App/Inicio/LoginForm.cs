@@ -55,6 +55,7 @@ public sealed class LoginForm : Form
         if (u is null) return "Usuário ou senha inválidos.";
         Sessao.Usuario = u.Login;
         Permissoes.Carregar(u);
+        AuditoriaRepositorio.Registrar("Sistema", AuditoriaRepositorio.Acoes.Login, "Usuário", u.Id, "Entrou no sistema");
         return null;
     }
 

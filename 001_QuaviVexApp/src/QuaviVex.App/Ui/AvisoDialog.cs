@@ -36,8 +36,9 @@ public static class AvisoDialog
         };
         var lblMsg = new Label
         {
-            Text = mensagem, AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(89, 56),
-            ForeColor = UiTheme.Texto, UseMnemonic = false,
+            Text = mensagem, Location = new Point(89, 56), ForeColor = UiTheme.Texto, UseMnemonic = false,
+            // Altura medida com quebra em 400 px (o AutoSize com MaximumSize não quebra linha no Mono).
+            Size = TextRenderer.MeasureText(mensagem, UiTheme.Base, new Size(400, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix),
         };
         var rodape = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = UiTheme.Fundo };
         rodape.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
@@ -51,7 +52,7 @@ public static class AvisoDialog
         f.Controls.Add(rodape);
         f.AcceptButton = ok;
         f.CancelButton = ok;
-        f.ClientSize = new Size(520, Math.Max(96, 56 + lblMsg.PreferredSize.Height + 24) + rodape.Height);
+        f.ClientSize = new Size(520, Math.Max(96, 56 + lblMsg.Height + 24) + rodape.Height);
 
         // Centraliza sobre o dono, sem sair da área útil da tela.
         var sobre = (dono is Control c ? c.FindForm() ?? c : dono != null ? Control.FromHandle(dono.Handle) : null) as Control;

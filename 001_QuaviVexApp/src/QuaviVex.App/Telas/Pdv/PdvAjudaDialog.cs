@@ -58,7 +58,7 @@ namespace QuaviVex.App.Telas.Pdv
                     ("F10", "Receber (contas a receber)"),
                     ("F12", "Devolução de venda")))
             {
-                Dock = DockStyle.Fill
+                Dock = DockStyle.Top
             };
             var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 18, 20, 18), BackColor = UiTheme.Fundo, AutoScroll = true };
             corpo.Controls.Add(atalhos);

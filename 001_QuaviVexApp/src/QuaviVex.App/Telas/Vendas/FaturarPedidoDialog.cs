@@ -88,6 +88,7 @@ public sealed class FaturarPedidoDialog : CartaoForm
             acum += parcela;
             _grid.Rows.Add("Boleto", venc.AddMonths(i).ToString("dd/MM/yyyy"), v.ToString("N2", PtBr));
         }
+        _grid.RefreshEdit();   // a célula que o grid pôs em edição ao incluir as linhas mostra (e grava) o meio dela
         AtualizarSoma();
     }
 
