@@ -58,7 +58,7 @@ public sealed class ContasBancariasView : UserControl
     private void Recarregar()
     {
         _grid.Rows.Clear();
-        foreach (var c in ContaBancariaRepositorio.Listar(somenteAtivas: true))
+        foreach (var c in ContaBancariaRepositorio.Listar(somenteAtivas: false))
         {
             var cta = string.Join(" / ", new[] { c.Agencia, c.Conta }.Where(s => !string.IsNullOrWhiteSpace(s)));
             var idx = _grid.Rows.Add(c.Id,
