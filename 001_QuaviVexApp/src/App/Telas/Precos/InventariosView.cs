@@ -470,5 +470,5 @@ public sealed class InventariosView : UserControl
     }
 
     private static int Int(DataGridViewRow r, string col) => int.TryParse(r.Cells[col].Value?.ToString(), out int n) ? n : 0;
-    private static decimal Dec(string? s) => decimal.TryParse((s ?? "").Replace('.', ','), NumberStyles.Any, PtBr, out var d) ? d : 0;
+    private static decimal Dec(string? s) => decimal.TryParse((s ?? "").Contains(',') ? (s ?? "") : (s ?? "").Replace('.', ','), NumberStyles.Any, PtBr, out var d) ? d : 0;
 }
