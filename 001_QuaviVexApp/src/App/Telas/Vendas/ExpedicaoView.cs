@@ -87,8 +87,8 @@ public sealed class ExpedicaoView : UserControl
         _grid.Columns.Add(Col("EntregueEm", "Entregue em", 16));
         _grid.CellDoubleClick += (_, e) =>
         {
-            if (e.RowIndex >= 0 && e.RowIndex < _dados.Count)
-                VerDetalhes(_dados[e.RowIndex]);
+            if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].Tag is Venda v)
+                VerDetalhes(v);
         };
         wrap.Controls.Add(_grid);
 
@@ -178,12 +178,12 @@ public sealed class ExpedicaoView : UserControl
 
         _grid.Rows.Clear();
         foreach (var v in _dados)
-            _grid.Rows.Add(v.Numero, v.Data, v.ClienteNome, v.EntregaResumo(),
+            _grid.Rows[_grid.Rows.Add(v.Numero, v.Data, v.ClienteNome, v.EntregaResumo(),
                 v.TaxaEntrega > 0 ? "R$ " + v.TaxaEntrega.ToString("N2", PtBr) : "—",
                 EntregaStatus.Rotulo(v.StatusEntrega),
                 string.IsNullOrWhiteSpace(v.EntregadorNome) ? "—" : v.EntregadorNome,
                 string.IsNullOrWhiteSpace(v.DataEntregaPrevista) ? "—" : v.DataEntregaPrevista,
-                string.IsNullOrWhiteSpace(v.EntregueEm) ? "—" : v.EntregueEm);
+                string.IsNullOrWhiteSpace(v.EntregueEm) ? "—" : v.EntregueEm)].Tag = v;
 
         _lblContagem.Text = $"{_dados.Count} entrega(s)" +
                             (_dados.Count > 0 ? "  ·  Taxas: R$ " + _dados.Sum(v => v.TaxaEntrega).ToString("N2", PtBr) : "");
@@ -191,9 +191,7 @@ public sealed class ExpedicaoView : UserControl
 
     private Venda? Selecionada()
     {
-        var idx = _grid.CurrentRow?.Index ?? -1;
-        if (idx < 0 || idx >= _dados.Count) return null;
-        return _dados[idx];
+        return _grid.CurrentRow?.Tag as Venda;
     }
 
     /// <summary>Avança uma etapa na ordem do fluxo de entrega, registra e recarrega.</summary>
