@@ -110,7 +110,7 @@ public sealed class PainelRolavel : Panel, IMessageFilter
         var cur = PointToClient(System.Windows.Forms.Cursor.Position);
         if (!ClientRectangle.Contains(cur)) return false;
         int delta = unchecked((short)((long)m.WParam >> 16));
-        Rolar(delta / 120 * Passo);
+        Rolar(delta * Passo / 120);
         return true;
     }
 
