@@ -539,6 +539,10 @@ namespace QuaviVex.App.Telas.Fiscal
                     Emitida = nota;   // a última emitida, se alguma foi
                 }
             }
+            catch (Exception ex)
+            {
+                falha = ex.Message;
+            }
             finally
             {
                 Cursor = Cursors.Default;
