@@ -186,7 +186,7 @@ public sealed partial class PdvForm : Form
     /// <summary>Consome a quantidade pendente (Informe / multiplicador) na primeira entrada do cupom.</summary>
     private decimal ConsumirQtd(decimal? multiplicador)
     {
-        var q = multiplicador ?? (_qtdPendente > 1m ? _qtdPendente : QtdInterativa());
+        var q = multiplicador ?? (_qtdPendente != 1m ? _qtdPendente : QtdInterativa());
         _qtdPendente = 1m;
         AtualizarHintQtd();
         return q > 0m ? q : 1m;
@@ -203,7 +203,7 @@ public sealed partial class PdvForm : Form
     private void AtualizarHintQtd()
     {
         if (_lblInforme == null) return;
-        var q = _multiplicadorDigitado is decimal md ? md : (_qtdPendente > 1m ? _qtdPendente : 0m);
+        var q = _multiplicadorDigitado is decimal md ? md : (_qtdPendente != 1m ? _qtdPendente : 0m);
         _lblInforme.Text = q > 0m
             ? $"INFORME O PRODUTO   ·   ×{q.ToString("0.##", PtBr)} unidade(s)"
             : "INFORME O PRODUTO";
@@ -305,7 +305,7 @@ public sealed partial class PdvForm : Form
 
     /// <summary>Captura estado do cupom para undo/redo.</summary>
     private (List<Linha>, decimal) CopiaCupom() =>
-        (_itens.Select(i => new Linha { ProdutoId = i.ProdutoId, VariacaoId = i.VariacaoId, VariacaoDescricao = i.VariacaoDescricao, Codigo = i.Codigo, CodigoBarras = i.CodigoBarras, Descricao = i.Descricao, Unidade = i.Unidade, Quantidade = i.Quantidade, ValorUnitario = i.ValorUnitario, DescontoValor = i.DescontoValor, PrecoBase = i.PrecoBase, Grupo = i.Grupo, SemTabela = i.SemTabela, SemDescontoGeral = i.SemDescontoGeral }).ToList(), _descontoCupom);
+        (_itens.Select(i => new Linha { ProdutoId = i.ProdutoId, VariacaoId = i.VariacaoId, VariacaoDescricao = i.VariacaoDescricao, Codigo = i.Codigo, CodigoBarras = i.CodigoBarras, Descricao = i.Descricao, Unidade = i.Unidade, Quantidade = i.Quantidade, ValorUnitario = i.ValorUnitario, DescontoValor = i.DescontoValor, PrecoBase = i.PrecoBase, Grupo = i.Grupo, SemTabela = i.SemTabela, SemDescontoGeral = i.SemDescontoGeral, AvisoValidade = i.AvisoValidade, AvisoData = i.AvisoData, AvisoVencido = i.AvisoVencido }).ToList(), _descontoCupom);
 
     /// <summary>Aplica estado salvo no cupom.</summary>
     private void AplicarEstadoCupom((List<Linha>, decimal) e) { _itens.Clear(); _itens.AddRange(e.Item1); _descontoCupom = e.Item2; AtualizarCupom(); }
