@@ -174,7 +174,7 @@ public sealed class PdvFechamentoDialog : Form
     private void Confirmar(Resultado acao)
     {
         // O operador tem que informar o que CONTOU na gaveta (não pode aceitar o chute)
-        if (acao == Resultado.FechamentoZ && ContadoVazio)
+        if (acao == Resultado.FechamentoZ && (ContadoVazio || !TentarLerContado(out _)))
         {
             MessageBox.Show(this, "Conte o dinheiro da gaveta e digite o valor contado.\n\n(Se a gaveta estiver vazia, digite 0.)",
                 "Fechar Caixa", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -189,9 +189,14 @@ public sealed class PdvFechamentoDialog : Form
 
     private decimal LerContado()
     {
+        return TentarLerContado(out var v) ? v : 0m;
+    }
+
+    private bool TentarLerContado(out decimal v)
+    {
         string t = _txtContado.Campo.Text.Trim();
         if (!t.Contains(',')) t = t.Replace('.', ',');
-        return decimal.TryParse(t, System.Globalization.NumberStyles.Any, PtBr, out var v) ? v : 0m;
+        return decimal.TryParse(t, System.Globalization.NumberStyles.Any, PtBr, out v);
     }
 
     private void AtualizarDif()
