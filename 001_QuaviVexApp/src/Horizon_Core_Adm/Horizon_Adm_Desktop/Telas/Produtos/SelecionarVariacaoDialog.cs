@@ -51,6 +51,7 @@ public sealed class SelecionarVariacaoDialog : Form
         foreach (var v in _variacoes)
         {
             var rowIdx = _grid.Rows.Add(v.Descricao, v.Saldo.ToString("N2", PtBr));
+            _grid.Rows[rowIdx].Tag = v;
             if (v.Saldo <= 0) _grid.Rows[rowIdx].Cells["Saldo"].Style.ForeColor = UiTheme.Vermelho;
         }
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Confirmar(); };
@@ -84,9 +85,8 @@ public sealed class SelecionarVariacaoDialog : Form
 
     private void Confirmar()
     {
-        var idx = _grid.CurrentRow?.Index ?? -1;
-        if (idx < 0 || idx >= _variacoes.Count) return;
-        Selecionada = _variacoes[idx];
+        if (_grid.CurrentRow?.Tag is not ProdutoVariacao sel) return;
+        Selecionada = sel;
         DialogResult = DialogResult.OK;
         Close();
     }
