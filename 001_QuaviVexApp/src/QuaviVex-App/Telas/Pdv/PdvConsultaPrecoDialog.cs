@@ -132,6 +132,7 @@ public sealed class PdvConsultaPrecoDialog : Form
         foreach (var l in _dados)
         {
             int idx = _grid.Rows.Add(l.Codigo, l.Barras, l.Nome, l.Saldo.ToString("0.###", PtBr), "R$ " + l.Preco.ToString("N2", PtBr));
+            _grid.Rows[idx].Tag = l;
             if (l.Saldo <= 0) _grid.Rows[idx].Cells[3].Style.ForeColor = UiTheme.Vermelho;
         }
         if (_grid.Rows.Count > 0) { _grid.CurrentCell = _grid.Rows[0].Cells[0]; AtualizarCartao(); }
@@ -140,9 +141,7 @@ public sealed class PdvConsultaPrecoDialog : Form
 
     private void AtualizarCartao()
     {
-        int i = _grid.CurrentRow?.Index ?? -1;
-        if (i < 0 || i >= _dados.Count) { LimparCartao(); return; }
-        var l = _dados[i];
+        if (_grid.CurrentRow?.Tag is not LinhaConsulta l) { LimparCartao(); return; }
         var chips = new List<PdvCartaoProduto.Chip>();
         if (Permissoes.Pdv("Visualizar Qtd. Produto"))
         {
