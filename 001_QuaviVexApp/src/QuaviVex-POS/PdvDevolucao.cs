@@ -143,7 +143,7 @@ namespace QuaviVex.App.Telas.Pdv
             _venda = v;
             _txtVenda.Text = "nº " + v.Numero;
             bool identificado = v.ClienteId > 0;
-            _txtCliente.Campo.ReadOnly = !identificado;
+            _txtCliente.Campo.ReadOnly = identificado;
             _txtCliente.Width = identificado ? 400 : 280;
             _lblTelefone.Visible = _txtTelefone.Visible = !identificado;
             if (!identificado)
