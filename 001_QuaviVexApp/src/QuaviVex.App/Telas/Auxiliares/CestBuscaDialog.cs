@@ -56,7 +56,7 @@ public sealed class CestBuscaDialog : CartaoForm
             return;
         }
         _dados = CestRepositorio.Buscar(_txt.Text, 300).ToList();
-        foreach (var c in _dados) _grid.Rows.Add(c.Codigo, c.Descricao);
+        foreach (var c in _dados) _grid.Rows[_grid.Rows.Add(c.Codigo, c.Descricao)].Tag = c;
         _lblInfo.Text = $"{_dados.Count} resultado(s)   ·   duplo-clique para selecionar";
     }
 
@@ -64,7 +64,8 @@ public sealed class CestBuscaDialog : CartaoForm
     {
         var i = _grid.CurrentRow?.Index ?? -1;
         if (i < 0 || i >= _dados.Count) return;
-        CodigoSelecionado = _dados[i].Codigo;
+        if (_grid.CurrentRow?.Tag is not Cest c) return;
+        CodigoSelecionado = c.Codigo;
         DialogResult = DialogResult.OK;
         Close();
     }
