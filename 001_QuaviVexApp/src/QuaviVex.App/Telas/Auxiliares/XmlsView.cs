@@ -92,8 +92,9 @@ public sealed class XmlsView : UserControl
                 var nfe = ImportadorNfe.Ler(caminho);
                 if (nfe.ChaveAcesso.Length == 0) continue; // não é uma NF-e válida
                 _caminhos.Add(caminho);
-                _grid.Rows.Add(Path.GetFileName(caminho), nfe.Numero, nfe.Emitente.RazaoSocial,
+                int linha = _grid.Rows.Add(Path.GetFileName(caminho), nfe.Numero, nfe.Emitente.RazaoSocial,
                     nfe.ChaveAcesso, "R$ " + nfe.Totais.ValorNota.ToString("N2", PtBr));
+                _grid.Rows[linha].Tag = _caminhos.Count - 1;
             }
             catch { /* arquivo fora do padrão NF-e */ }
         }
@@ -105,7 +106,7 @@ public sealed class XmlsView : UserControl
 
     private void AbrirSelecionado()
     {
-        int i = _grid.CurrentRow?.Index ?? -1;
+        int i = _grid.CurrentRow?.Tag is int t ? t : -1;
         if (i < 0 || i >= _caminhos.Count) return;
         try
         {
