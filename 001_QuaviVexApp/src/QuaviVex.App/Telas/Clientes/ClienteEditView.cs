@@ -480,6 +480,7 @@ public sealed class ClienteEditView : UserControl
         _txtLimite.Text = "0,00"; _limiteOriginal = 0; AplicarTravaLimite();
         _foto = ""; AtualizarFoto();
         _cboUf.SelectedIndex = 0;
+        _cboTabela.SelectedIndex = 0;
         _enderecos.Clear(); RefreshEnderecos(); LimparFormEnd();
         AtualizarRotuloDoc();
         MostrarAba(0);
