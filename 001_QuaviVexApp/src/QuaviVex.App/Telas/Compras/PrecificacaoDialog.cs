@@ -156,6 +156,13 @@ public sealed class PrecificacaoDialog : Form
             if (row.IsNewRow) continue;
             var pid = int.TryParse(row.Cells["ProdutoId"].Value?.ToString(), out var v) ? v : 0;
             if (pid <= 0) continue;
+            if (!decimal.TryParse(row.Cells["Preco"].Value?.ToString(), NumberStyles.Any, PtBr, out _))
+            {
+                MessageBox.Show(this, $"Preço inválido para “{row.Cells["Descricao"].Value}”.", Text,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                _grid.CurrentCell = row.Cells["Preco"];
+                return;
+            }
             // Com imposto marcado, o preço final é o da coluna “Com imp.”
             var preco = _chImpostos.Checked ? Dec(row.Cells["PrecoImp"].Value) : Dec(row.Cells["Preco"].Value);
             res.Add(new Resultado(pid, preco, Dec(row.Cells["Margem"].Value)));
