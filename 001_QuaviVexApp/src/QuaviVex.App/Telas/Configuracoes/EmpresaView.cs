@@ -739,6 +739,7 @@ public sealed class EmpresaView : UserControl
         ConfiguracaoFiscalRepositorio.Salvar(fiscal);
         if (fiscal.SerieNfce != _serieNfceCarregada || fiscal.ProximoNumeroNfce != _proxNfceCarregado)
             NfceNumeracaoRepositorio.DefinirProximo(fiscal.SerieNfce, fiscal.ProximoNumeroNfce);
+        _serieNfceCarregada = fiscal.SerieNfce; _proxNfceCarregado = fiscal.ProximoNumeroNfce;
         SalvarGeral();
         EmpresaSalva?.Invoke();
         MessageBox.Show(this, "Dados da empresa salvos com sucesso.", "Vértice ERP", MessageBoxButtons.OK, MessageBoxIcon.Information);
