@@ -447,8 +447,8 @@ public sealed class ImportadorView : UserControl
         catch { texto = Encoding.Latin1.GetString(bytes); } // ANSI/Latin-1 caso não seja UTF-8
         if (texto.Length > 0 && texto[0] == '\uFEFF') texto = texto[1..];
 
-        var linhasBrutas = texto.Replace("\r\n", "\n").Replace('\r', '\n')
-                                .Split('\n').Where(x => x.Length > 0).ToList();
+        var linhasBrutas = SepararRegistros(texto.Replace("\r\n", "\n").Replace('\r', '\n'))
+                                .Where(x => x.Length > 0).ToList();
         if (linhasBrutas.Count == 0) return (new List<string>(), new List<string[]>());
 
         char delim = DetectarDelim(linhasBrutas[0]);
@@ -460,6 +460,22 @@ public sealed class ImportadorView : UserControl
             if (campos.Any(c => c.Trim().Length > 0)) linhas.Add(campos);
         }
         return (cabec, linhas);
+    }
+
+    /// <summary>Separa o texto em registros por quebra de linha, mantendo quebras dentro de aspas no campo.</summary>
+    private static List<string> SepararRegistros(string texto)
+    {
+        var registros = new List<string>();
+        var atual = new StringBuilder();
+        bool emAspas = false;
+        foreach (char ch in texto)
+        {
+            if (ch == '"') emAspas = !emAspas;
+            if (ch == '\n' && !emAspas) { registros.Add(atual.ToString()); atual.Clear(); }
+            else atual.Append(ch);
+        }
+        registros.Add(atual.ToString());
+        return registros;
     }
 
     private static char DetectarDelim(string cabecalho)
