@@ -154,7 +154,7 @@ public sealed class BaixaDialog : Form
             t.Campo.TextChanged += (_, _) => { AtualizarLiquido(); AtualizarTaxa(); };
         AtualizarDestino();
         AtualizarLiquido();
-        Shown += (_, _) => { _txtValor.Campo.Focus(); _txtValor.Campo.SelectAll(); };
+        Shown += (_, _) => { AtualizarTaxa(); _txtValor.Campo.Focus(); _txtValor.Campo.SelectAll(); };
     }
 
     decimal Dec(string? s) => decimal.TryParse(s, NumberStyles.Any, PtBr, out var v) ? v : 0m;
