@@ -57,8 +57,9 @@ public sealed class ComissoesView : UserControl
 
     public void Apurar()
     {
-        _de = _dtDe.Value.Date; _ate = _dtAte.Value.Date;
-        if (_ate < _de) { DialogoFin.Aviso(this, "A data final não pode ser antes da inicial."); return; }
+        var de = _dtDe.Value.Date; var ate = _dtAte.Value.Date;
+        if (ate < de) { DialogoFin.Aviso(this, "A data final não pode ser antes da inicial."); return; }
+        _de = de; _ate = ate;
         _itens = ComissaoRepositorio.Apurar(_de, _ate);
         _grid.Rows.Clear();
         foreach (var a in _itens)
