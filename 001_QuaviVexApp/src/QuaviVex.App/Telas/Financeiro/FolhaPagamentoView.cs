@@ -177,7 +177,7 @@ public sealed class FolhaPagamentoView : UserControl
 
     private (int Id, string Nome, decimal Qtd, decimal Total)? ProdSelecionado()
     {
-        var i = _gridProd.CurrentRow?.Index ?? -1;
+        var i = _gridProd.CurrentRow is { } r ? _dadosProd.FindIndex(d => Equals(d.Id, r.Cells["Id"].Value)) : -1;
         return (i >= 0 && i < _dadosProd.Count) ? _dadosProd[i] : null;
     }
 
@@ -459,6 +459,7 @@ public sealed class FolhaPagamentoView : UserControl
 
     private void GerarEntregadores()
     {
+        AtualizarEntregadores();
         if (_dadosEnt.Count == 0)
         { Aviso("Nenhuma comissão de entregador a pagar no período.\n\nDefina a comissão no cadastro do entregador (Expedição → Entregadores) e atribua as entregas."); return; }
         if (!PermUi.PodeInserir(this, Modulo)) return;
