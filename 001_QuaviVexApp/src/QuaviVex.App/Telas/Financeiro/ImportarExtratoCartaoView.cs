@@ -155,7 +155,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
 
         foreach (var (_, nome) in Modalidades) _cboModalidade.Items.Add(nome);
         _cboModalidade.SelectedIndex = 0;
-        _cboModalidade.Combo.SelectedIndexChanged += (_, _) => CarregarOperadoras();
+        _cboModalidade.Combo.SelectedIndexChanged += (_, _) => { CarregarOperadoras(); Reprocessar(); };
         CarregarOperadoras();
 
         foreach (var c in ContaBancariaRepositorio.Listar(true))
@@ -243,6 +243,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
                 e.Parcelas + "x",
                 e.Bandeira,
                 e.Casado ? $"Venda {e.VendaNumero}" : "— sem correspondência —");
+            _grid.Rows[r].Tag = e;
             if (!e.Casado)
             {
                 _grid.Rows[r].DefaultCellStyle.ForeColor = Header.Vermelho;
@@ -254,11 +255,11 @@ public sealed class ImportarExtratoCartaoView : UserControl
 
     private IEnumerable<LinhaExtrato> Selecionadas()
     {
-        for (int i = 0; i < _grid.Rows.Count && i < _extrato.Count; i++)
+        foreach (DataGridViewRow row in _grid.Rows)
         {
-            if (!_extrato[i].Casado) continue;
-            var v = _grid.Rows[i].Cells["Sel"].Value;
-            if (v is bool b && b) yield return _extrato[i];
+            if (row.Tag is not LinhaExtrato l || !l.Casado) continue;
+            var v = row.Cells["Sel"].Value;
+            if (v is bool b && b) yield return l;
         }
     }
 
