@@ -76,7 +76,7 @@ public sealed class PainelConciliacaoView : UserControl
         _cboFiltro.Combo.SelectedIndexChanged += (_, _) => CarregarGrade();
         Campo(filtro, "Mostrar", _cboFiltro, 24, 6, 260);
 
-        // ----- Barra da conciliação manual (visível só no filtro PREVISTO) -----
+        // ----- Barra da conciliação manual (visível nos filtros PREVISTO e RECEBIDO) -----
         _barraManual = new Panel { Dock = DockStyle.Bottom, Height = 66, BackColor = Color.White };
         _barraManual.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
         _cboCredito.Combo.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -183,7 +183,7 @@ public sealed class PainelConciliacaoView : UserControl
         _grid.Rows.Clear();
         _recebiveis = new List<RecebivelCartao>();
         var editavel = FiltroSel == "PREVISTO";
-        _barraManual.Visible = editavel;
+        _barraManual.Visible = editavel || FiltroSel == "RECEBIDO";
         _grid.Columns["Sel"].Visible = editavel;
 
         if (FiltroSel == "SEM_REPASSE")
