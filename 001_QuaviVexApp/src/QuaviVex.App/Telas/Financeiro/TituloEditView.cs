@@ -181,6 +181,8 @@ public sealed class TituloEditView : UserControl
         if (!PermUi.PodeSalvar(this, ModuloPerm(), _id == 0)) return;
         if (string.IsNullOrWhiteSpace(_txtDescricao.Text))
         { MessageBox.Show(this, "Informe a descrição.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Warning); _txtDescricao.Focus(); return; }
+        if (!decimal.TryParse(_txtValor.Text, System.Globalization.NumberStyles.Any, PtBr, out var v))
+        { MessageBox.Show(this, "Informe um valor válido.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Warning); _txtValor.Focus(); return; }
         var tit = new Titulo
         {
             Id = _id, Tipo = _tipo, Descricao = _txtDescricao.Text.Trim(),
@@ -188,7 +190,7 @@ public sealed class TituloEditView : UserControl
             PessoaNome = _txtPessoa.Text.Trim(), Documento = _txtDocumento.Text.Trim(),
             // "30062026" / "300626" / "30-06-2026" vira 30/06/2026 e não some o dígito
             Emissao = NormalizarData(_txtEmissao.Text), Vencimento = NormalizarData(_txtVencimento.Text),
-            Valor = decimal.TryParse(_txtValor.Text, System.Globalization.NumberStyles.Any, PtBr, out var v) ? v : 0,
+            Valor = v,
             Especie = _cboEspecie.SelectedItem?.ToString() ?? "", Observacoes = _txtObs.Text.Trim()
         };
         _id = TituloRepositorio.Salvar(tit);
