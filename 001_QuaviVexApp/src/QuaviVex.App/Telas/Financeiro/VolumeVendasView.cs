@@ -220,7 +220,7 @@ public sealed class VolumeVendasView : UserControl
     private void ExportarPdf()
     {
         var (ini, fim) = Periodo();
-        _ult ??= VolumeVendasRepositorio.Apurar(ini, fim);
+        _ult = VolumeVendasRepositorio.Apurar(ini, fim);
         RecalcularRateio(); // preenche o Valor da linha com o cálculo atual
         try
         {
