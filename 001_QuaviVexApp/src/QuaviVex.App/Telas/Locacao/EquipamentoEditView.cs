@@ -118,6 +118,7 @@ public sealed class EquipamentoEditView : UserControl
     {
         s = (s ?? "").Trim();
         if (s.Length == 0) return 0;
+        if (s.Contains('.') && !s.Contains(',') && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var p)) return p;
         if (double.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out var d)) return d;
         if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return d;
         return 0;
