@@ -126,7 +126,7 @@ using Permissoes = QuaviVex.Core.Permissoes;
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        private NotaFiscal? Selecionada => _grid.CurrentRow is { Index: >= 0 } r && r.Index < _dados.Count ? _dados[r.Index] : null;
+        private NotaFiscal? Selecionada => _grid.CurrentRow is { Index: >= 0 } r ? r.Tag as NotaFiscal : null;
 
         private void Recarregar()
         {
@@ -151,6 +151,7 @@ using Permissoes = QuaviVex.Core.Permissoes;
                 if (autorizada) { total += n.ValorTotal; autorizadas++; }
                 string estLabel = n.Estacao > 0 ? $"Caixa {n.Estacao}" : "—";
                 int idx = _grid.Rows.Add(false, estLabel, n.Numero, n.Serie, n.DataEmissao, n.Status, "R$ " + n.ValorTotal.ToString("N2", PtBr), n.Chave);
+                _grid.Rows[idx].Tag = n;
                 if (!autorizada) _grid.Rows[idx].DefaultCellStyle.ForeColor = UiTheme.Vermelho;
             }
             string origem = (_chkTodosCaixas.Checked ? "Todos os caixas" : EstacaoLocal.Atual.Rotulo) + " · " + _cboPeriodo.Text;
@@ -176,8 +177,8 @@ using Permissoes = QuaviVex.Core.Permissoes;
 
         private IEnumerable<NotaFiscal> Marcadas()
         {
-            for (int i = 0; i < _grid.Rows.Count && i < _dados.Count; i++)
-                if (_grid.Rows[i].Cells[0].Value is bool b && b) yield return _dados[i];
+            foreach (DataGridViewRow r in _grid.Rows)
+                if (r.Cells[0].Value is bool b && b && r.Tag is NotaFiscal n) yield return n;
         }
 
         private List<NotaFiscal> Alvos()
