@@ -712,7 +712,8 @@ public sealed class PdvPagamentoDialog : Form
                 Close();
                 return true;
             case Keys.Delete:
-                RemoverUltimo();
+                if (_grid.Focused) RemoverSelecionado();
+                else RemoverUltimo();
                 return true;
             case Keys.Subtract:
             case Keys.OemMinus:
