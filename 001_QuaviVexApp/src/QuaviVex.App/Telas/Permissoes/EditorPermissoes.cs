@@ -104,6 +104,8 @@ public sealed class EditorPermissoes : UserControl
         alterarLimite = _chAlterarLimite.Checked;
     }
 
+    public bool DescontoValido => decimal.TryParse(_txtDescontoMax.Text.Trim(), System.Globalization.NumberStyles.Any, PtBr, out _);
+
     private static bool Bool(object? v) => v is bool b && b;
 
     private static DataGridViewCheckBoxColumn ColCheck(string nome) => new()

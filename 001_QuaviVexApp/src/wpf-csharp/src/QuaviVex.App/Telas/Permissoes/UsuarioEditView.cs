@@ -193,6 +193,7 @@ public sealed class UsuarioEditView : UserControl
         { Aviso("Informe o Login (ou um E-mail/CPF, que também servem para entrar)."); _txtLogin.Focus(); return; }
         if (UsuarioRepositorio.Listar().Any(x => x.Id != _id && string.Equals(x.Login, login, StringComparison.OrdinalIgnoreCase)))
         { Aviso($"Já existe um usuário com o login \"{login}\". Escolha outro."); _txtLogin.Focus(); return; }
+        if (_chPersonalizar.Checked && !_chAdmin.Checked && !_editor.DescontoValido) { Aviso("Informe um desconto máximo válido."); return; }
 
         Usuario u = new()
         {
