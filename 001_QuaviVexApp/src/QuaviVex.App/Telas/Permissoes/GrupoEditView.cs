@@ -171,7 +171,12 @@ public sealed class GrupoEditView : UserControl
                 Excluir = Bool(r.Cells["Excluir"].Value),
             });
         var pdvMarcado = string.Join(';', _pdvChecks.Where(c => c.Checked).Select(c => c.Tag?.ToString() ?? ""));
-        decimal.TryParse(_txtDescontoMax.Text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out var descMax);
+        if (!decimal.TryParse(_txtDescontoMax.Text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out var descMax))
+        {
+            MessageBox.Show(this, "Informe um desconto máximo válido.", "Horizon Gestão", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            _txtDescontoMax.Focus();
+            return;
+        }
         var g = new Grupo
         {
             Id = _id,
