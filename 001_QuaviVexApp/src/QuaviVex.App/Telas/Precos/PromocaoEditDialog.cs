@@ -91,7 +91,7 @@ public sealed class PromocaoEditDialog : CartaoForm
     private void AddLinha(string alvo, int produtoId, string nome, string tipoDesc, decimal valor)
     {
         int i = _grid.Rows.Add(Alvos.First(a => a.Codigo == alvo).Rotulo, nome,
-            TiposDesc.First(t => t.Codigo == tipoDesc || t.Codigo == "PCT").Rotulo, valor.ToString("N2", PtBr));
+            TiposDesc.FirstOrDefault(t => t.Codigo == tipoDesc).Rotulo ?? TiposDesc[0].Rotulo, valor.ToString("N2", PtBr));
         _grid.Rows[i].Tag = (alvo, produtoId);
         _grid.Rows[i].Cells["Nome"].ReadOnly = alvo != "GRUPO";
         if (alvo == "GRUPO") { _grid.CurrentCell = _grid.Rows[i].Cells["Nome"]; _grid.BeginEdit(true); }
