@@ -151,6 +151,7 @@ namespace QuaviVex.App.Telas.Produtos
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Preco", HeaderText = "Preço (0 = herda)", FillWeight = 20,
                 DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight } });
             _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Ativo", HeaderText = "Ativo", FillWeight = 10 });
+            foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.CellEndEdit += (_, _) => AtualizarTotal();
 
             centro.Controls.Add(_grid);
