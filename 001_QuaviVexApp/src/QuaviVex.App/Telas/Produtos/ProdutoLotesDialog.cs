@@ -45,14 +45,14 @@ public sealed class ProdutoLotesDialog : CartaoForm
         Recarregar();
     }
 
-    private Lote? Atual() => _grid.CurrentRow is { Index: >= 0 } r && r.Index < _lotes.Count ? _lotes[r.Index] : null;
+    private Lote? Atual() => _grid.CurrentRow?.Tag as Lote;
 
     private void Recarregar()
     {
         _lotes = LoteRepositorio.Listar(_produtoId).ToList();
         _grid.Rows.Clear();
         foreach (var l in _lotes)
-            _grid.Rows.Add(l.Numero, l.Fabricacao, l.Validade, l.Saldo.ToString("N2", PtBr), l.Ativo ? "Ativo" : "Encerrado");
+            _grid.Rows[_grid.Rows.Add(l.Numero, l.Fabricacao, l.Validade, l.Saldo.ToString("N2", PtBr), l.Ativo ? "Ativo" : "Encerrado")].Tag = l;
         _lblSemLote.Text = "Estoque ainda sem lote (depósito padrão): " + LoteRepositorio.SaldoSemLote(_produtoId, 0, 0).ToString("N2", PtBr);
     }
 
