@@ -79,7 +79,7 @@ public sealed class VencimentosView : UserControl
         _grid.Columns.Add(Col("Situacao", "Situação", 22));
         _grid.CellDoubleClick += (_, e) =>
         {
-            if (e.RowIndex >= 0 && e.RowIndex < _dados.Count) AbrirProduto(_dados[e.RowIndex].ProdutoId);
+            if (e.RowIndex >= 0 && e.RowIndex < _dados.Count && _grid.Rows[e.RowIndex].Tag is Linha l) AbrirProduto(l.ProdutoId);
         };
         area.Controls.Add(_grid);
 
@@ -153,6 +153,7 @@ public sealed class VencimentosView : UserControl
             var i = _grid.Rows.Add(l.Produto, string.IsNullOrWhiteSpace(l.Lote) ? "— sem lote" : l.Lote,
                                    l.Validade, l.Dias.ToString(), l.Saldo.ToString("N2", PtBr), Situacao(l.Dias));
             var row = _grid.Rows[i];
+            row.Tag = l;
             if (l.Dias < 0) { row.DefaultCellStyle.BackColor = FundoVencido; row.DefaultCellStyle.ForeColor = TextoVencido; }
             else if (l.Dias == 0) { row.DefaultCellStyle.BackColor = FundoHoje; row.DefaultCellStyle.ForeColor = TextoHoje; }
             else if (l.Dias <= 30) row.DefaultCellStyle.BackColor = FundoAtencao;
@@ -174,7 +175,7 @@ public sealed class VencimentosView : UserControl
     private Linha? Selecionada()
     {
         var i = _grid.CurrentRow?.Index ?? -1;
-        return i >= 0 && i < _dados.Count ? _dados[i] : null;
+        return i >= 0 && i < _dados.Count ? _grid.Rows[i].Tag as Linha : null;
     }
 
     private void GerarPdf()
