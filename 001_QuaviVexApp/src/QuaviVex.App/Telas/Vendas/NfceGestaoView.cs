@@ -258,7 +258,7 @@ public sealed class NfceGestaoView : UserControl
     }
 
     private NotaFiscalRepositorio.CupomItem? Selecionado =>
-        _grid.CurrentRow is { Index: >= 0 } cr && cr.Index < _dados.Count ? _dados[cr.Index] : null;
+        _grid.CurrentRow?.Tag as NotaFiscalRepositorio.CupomItem;
 
     private void Recarregar()
     {
@@ -296,6 +296,7 @@ public sealed class NfceGestaoView : UserControl
                 x.Usuario,
                 RotuloSituacao(x));
             var row = _grid.Rows[ri];
+            row.Tag = x;
             if (cancelada)
                 row.DefaultCellStyle.ForeColor = UiTheme.Vermelho;
             else if (fechada)
