@@ -473,7 +473,8 @@ public static class CupomNfcePrinter
             var png = new PngByteQRCode(data);
             byte[] bytes = png.GetGraphic(8);
             using var ms = new System.IO.MemoryStream(bytes);
-            return new Bitmap(ms);
+            using var tmp = new Bitmap(ms);
+            return new Bitmap(tmp);
         }
         catch { return null; }
     }
