@@ -75,8 +75,9 @@ public sealed class DanfeViewerDialog : Form
             };
             foreach (byte[] bytes in _doc.GenerateImages(settings))
             using (var ms = new MemoryStream(bytes))
+            using (var origem = new Bitmap(ms))
             {
-                Bitmap bmp = new Bitmap(ms);
+                Bitmap bmp = new Bitmap(origem);
                 _imagens.Add(bmp);
                 PictureBox pb = new PictureBox { Image = bmp, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Tag = (double)bmp.Height / bmp.Width };
                 _paginas.Controls.Add(pb);
