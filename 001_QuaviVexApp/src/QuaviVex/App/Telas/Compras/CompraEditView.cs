@@ -72,6 +72,7 @@ public sealed class CompraEditView : UserControl
     private List<Produto> _sugAtuais = new();
     private readonly ListBox _listaSug = new();
     private string _sugTermo = "";
+    private bool _escolhendoSug;
 
     // ---- totais ----
     private readonly CaixaArredondada _txtCondPagto = new(false), _txtDesconto = new(false), _txtFrete = new(false), _txtSeguro = new(false), _txtOutras = new(false);
@@ -497,7 +498,7 @@ public sealed class CompraEditView : UserControl
 
     private void Grid_CellEndEdit(object? sender, DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0) return;
+        if (e.RowIndex < 0 || _escolhendoSug) return;
         var r = _grid.Rows[e.RowIndex];
         var nome = _grid.Columns[e.ColumnIndex].Name;
         if (nome == "Codigo") { PreencherProdutoDaLinha(r, "Codigo"); return; }
@@ -796,7 +797,8 @@ public sealed class CompraEditView : UserControl
         if (atual != null && atual.RowIndex >= 0)
         {
             var r = _grid.Rows[atual.RowIndex];
-            _grid.EndEdit();
+            _escolhendoSug = true;
+            try { _grid.EndEdit(); } finally { _escolhendoSug = false; }
             PreencherProduto(r, pr);
             // segue para o campo Qtd (digita a quantidade e Enter grava a linha)
             try { _grid.CurrentCell = r.Cells["Qtd"]; _grid.BeginEdit(true); } catch { }
@@ -841,7 +843,7 @@ public sealed class CompraEditView : UserControl
         foreach (DataGridViewRow r in _grid.Rows)
             if (!r.IsNewRow) prod += Dec(r.Cells["Total"].Value);
         var tot = prod - Dec(_txtDesconto.Text) + Dec(_txtFrete.Text) + Dec(_txtSeguro.Text) + Dec(_txtOutras.Text)
-                  + Dec(_txtIpi.Text) + Dec(_txtIcmsSt.Text) + Dec(_txtFcp.Text) + Dec(_txtFcpSt.Text);
+                  + Dec(_txtIpi.Text) + Dec(_txtIcmsSt.Text) + Dec(_txtFcpSt.Text);
         if (tot < 0) tot = 0;
         _lblTotal.Text = "R$ " + tot.ToString("N2", PtBr);
     }
