@@ -81,6 +81,8 @@ public sealed class NcmBuscaDialog : Form
 
         AcceptButton = btnSel;
         CancelButton = btnFechar;
+        _txt.Enter += (_, _) => AcceptButton = btnBuscar;
+        _txt.Leave += (_, _) => AcceptButton = btnSel;
 
         Shown += (_, _) => { _txt.Focus(); _txt.SelectAll(); };
 
@@ -98,15 +100,15 @@ public sealed class NcmBuscaDialog : Form
         _dados = NcmRepositorio.Buscar(_txt.Text, 300).ToList();
         _grid.Rows.Clear();
         foreach (var n in _dados)
-            _grid.Rows.Add(Formatar(n.Codigo), n.Descricao);
+            _grid.Rows[_grid.Rows.Add(Formatar(n.Codigo), n.Descricao)].Tag = n;
         _lblInfo.Text = $"{_dados.Count} resultado(s)   ·   duplo-clique para selecionar";
     }
 
     private void Selecionar()
     {
         var linha = _grid.CurrentRow;
-        if (linha == null || linha.Index < 0 || linha.Index >= _dados.Count) return;
-        CodigoSelecionado = _dados[linha.Index].Codigo;
+        if (linha?.Tag is not Ncm ncm) return;
+        CodigoSelecionado = ncm.Codigo;
         DialogResult = DialogResult.OK;
         Close();
     }
