@@ -179,6 +179,18 @@ internal sealed class Transformacao : Recipiente
     }
 }
 
+/// <summary>ShowOnce: o filho só aparece na primeira página em que é medido (ex.: no cabeçalho da página).</summary>
+internal sealed class UmaVez : Recipiente
+{
+    int _pagina;
+    public override Plano Medir(Contexto c, float l, float a)
+    {
+        if (_pagina == 0) _pagina = c.Pagina;
+        return _pagina == c.Pagina ? base.Medir(c, l, a) : Plano.Vazio;
+    }
+    public override void Desenhar(Contexto c, float x, float y, float l, float a) { if (_pagina == c.Pagina) base.Desenhar(c, x, y, l, a); }
+}
+
 internal sealed class QuebraPagina : Elemento
 {
     bool _feita;

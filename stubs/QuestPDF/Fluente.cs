@@ -297,6 +297,7 @@ public static class ElementExtensions
     public static IContainer MaxHeight(this IContainer element, float value, Unit unit = Unit.Point) => Por(element, new Restricao { AlturaMax = value.Pt(unit) });
     public static IContainer Width(this IContainer element, float value, Unit unit = Unit.Point) => Por(element, new Restricao { Largura = value.Pt(unit) });
     public static IContainer Extend(this IContainer element) => Por(element, new Estender());
+    public static IContainer ShowOnce(this IContainer element) => Por(element, new UmaVez());
 
     public static IContainer Rotate(this IContainer element, float angle) => Por(element, new Transformacao { Graus = angle });
     public static IContainer TranslateX(this IContainer element, float value, Unit unit = Unit.Point) => Por(element, new Transformacao { Dx = value.Pt(unit) });

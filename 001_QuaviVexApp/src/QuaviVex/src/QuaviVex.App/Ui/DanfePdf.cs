@@ -88,10 +88,13 @@ public static class DanfePdf
                     page.Foreground().AlignCenter().AlignMiddle().Rotate(-35).Text("SEM VALOR FISCAL")
                         .FontSize(58).Bold().FontColor("#F0D0D0");
 
+                page.Header().Column(h =>
+                {
+                    h.Item().ShowOnce().Column(c => { Canhoto(c, nf); c.Item().Height(6); });
+                    Cabecalho(h, nf);
+                });
                 page.Content().Column(col =>
                 {
-                    Canhoto(col, nf); col.Item().Height(6);
-                    Cabecalho(col, nf);
                     NaturezaProtocolo(col, nf);
                     Inscricoes(col, nf);
                     col.Item().Height(5);
@@ -160,7 +163,11 @@ public static class DanfePdf
                 });
                 c.Item().AlignCenter().Text("Nº " + FmtNum(nf.Numero)).Bold().FontSize(9);
                 c.Item().AlignCenter().Text("SÉRIE " + nf.Serie).FontSize(8);
-                c.Item().AlignCenter().Text("FOLHA 1/1").FontSize(7);
+                c.Item().AlignCenter().Text(t =>
+                {
+                    t.DefaultTextStyle(s => s.FontSize(7));
+                    t.Span("FOLHA "); t.CurrentPageNumber(); t.Span("/"); t.TotalPages();
+                });
             });
             row.RelativeItem(22).Padding(6).AlignMiddle().Column(c =>
             {
