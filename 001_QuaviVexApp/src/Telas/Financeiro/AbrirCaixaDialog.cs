@@ -60,7 +60,14 @@ namespace QuaviVex.App.Telas.Financeiro
         /// <summary>Parseia o valor, guarda operador e fecha o diálogo com OK.</summary>
         private void Confirmar()
         {
-            Valor = decimal.TryParse(_txtValor.Text, NumberStyles.Any, PtBr, out var v) ? v : 0;
+            if (!decimal.TryParse(_txtValor.Text, NumberStyles.Any, PtBr, out var v))
+            {
+                MessageBox.Show(this, "Valor inválido.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                _txtValor.Campo.Focus();
+                _txtValor.Campo.SelectAll();
+                return;
+            }
+            Valor = v;
             Operador = _txtOperador.Text.Trim();
             DialogResult = DialogResult.OK;
             Close();
