@@ -149,10 +149,13 @@ namespace QuaviVex.App.Telas.Financeiro
         }
 
         private static readonly System.Globalization.CultureInfo PtBr = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
-        private decimal LerContado()
+        private decimal LerContado() => TentarLerContado(out var v) ? v : 0m;
+
+        private bool TentarLerContado(out decimal v)
         {
-            var t = _txtContado.Campo.Text.Trim().Replace('.', ',');
-            return decimal.TryParse(t, System.Globalization.NumberStyles.Any, PtBr, out var v) ? v : 0m;
+            var t = _txtContado.Campo.Text.Trim();
+            if (!t.Contains(',')) t = t.Replace('.', ',');
+            return decimal.TryParse(t, System.Globalization.NumberStyles.Any, PtBr, out v);
         }
 
         private bool ContadoVazio => string.IsNullOrWhiteSpace(_txtContado.Campo.Text);
@@ -180,7 +183,7 @@ namespace QuaviVex.App.Telas.Financeiro
         private void Finalizar()
         {
             // Z cego exige a CONTAGEM informada. Vazio não vira 0 silencioso.
-            if (Acao == Resultado.FechamentoZ && ContadoVazio)
+            if (Acao == Resultado.FechamentoZ && (ContadoVazio || !TentarLerContado(out _)))
             {
                 MessageBox.Show(this, "Conte o dinheiro da gaveta e digite o valor contado.\n\n(Se a gaveta estiver vazia, digite 0.)",
                     "Fechamento de Caixa", MessageBoxButtons.OK, MessageBoxIcon.Information);
