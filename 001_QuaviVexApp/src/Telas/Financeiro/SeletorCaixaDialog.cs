@@ -147,15 +147,15 @@ namespace QuaviVex.App.Telas.Financeiro
                     string.IsNullOrWhiteSpace(s.Operador) ? "—" : s.Operador,
                     "R$ " + s.ValorAbertura.ToString("N2", PtBr),
                     s.Aberta ? "—" : "R$ " + s.ValorFechamento.ToString("N2", PtBr));
+                _grid.Rows[i].Tag = s;
                 if (s.Aberta) _grid.Rows[i].Cells["Status"].Style.ForeColor = UiTheme.Verde;
             }
         }
 
         private void Selecionar()
         {
-            int i = _grid.CurrentRow?.Index ?? -1;
-            if (i < 0 || i >= _dados.Count) return;
-            Escolhida = _dados[i];
+            if (_grid.CurrentRow?.Tag is not CaixaSessao s) return;
+            Escolhida = s;
             DialogResult = DialogResult.OK;
             Close();
         }
