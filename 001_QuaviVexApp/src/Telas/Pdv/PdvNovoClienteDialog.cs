@@ -165,10 +165,11 @@ public sealed class PdvNovoClienteDialog : Form
             if (string.IsNullOrWhiteSpace(_txtNumero.Text)) _txtNumero.Text = d.Numero;
             if (string.IsNullOrWhiteSpace(_txtBairro.Text)) _txtBairro.Text = d.Bairro;
             if (string.IsNullOrWhiteSpace(_txtCep.Text)) _txtCep.Text = d.Cep;
-            if (string.IsNullOrWhiteSpace(_txtMunicipio.Text)) _txtMunicipio.Text = d.Municipio;
+            bool municipioVazio = string.IsNullOrWhiteSpace(_txtMunicipio.Text);
+            if (municipioVazio) _txtMunicipio.Text = d.Municipio;
             if (string.IsNullOrWhiteSpace(_txtUf.Text) && !string.IsNullOrWhiteSpace(d.Uf)) _txtUf.Text = d.Uf;
             string? cod = MunicipioIbge.CodigoPorNome(d.Municipio, d.Uf);
-            if (!string.IsNullOrWhiteSpace(cod)) _codMunicipio = cod;
+            if (municipioVazio && !string.IsNullOrWhiteSpace(cod)) _codMunicipio = cod;
         }
         catch (Exception ex)
         {
@@ -202,8 +203,11 @@ public sealed class PdvNovoClienteDialog : Form
         bool pj = _cboTipo.SelectedIndex == 1 || doc.Length == 14;
         string municipio = _txtMunicipio.Text.Trim();
         string uf = _txtUf.Text.Trim().ToUpperInvariant();
-        string codm = !string.IsNullOrWhiteSpace(_codMunicipio)
-            ? _codMunicipio
+        var munCod = string.IsNullOrWhiteSpace(_codMunicipio) ? null : MunicipioIbge.PorCodigo(_codMunicipio);
+        string codm = munCod is not null
+                && string.Equals(munCod.Nome, municipio, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(munCod.Uf, uf, StringComparison.OrdinalIgnoreCase)
+            ? munCod.Codigo
             : MunicipioIbge.CodigoPorNome(municipio, uf) ?? "";
 
         var c = new Cliente
