@@ -196,6 +196,7 @@ public sealed class VendaEditView : UserControl
     {
         if (keyData == (Keys.Control | Keys.S))
         {
+            _grid.EndEdit();
             Guardar();
             return true;
         }
@@ -1057,6 +1058,7 @@ public sealed class VendaEditView : UserControl
         {
             var r = _grid.Rows[cel.RowIndex];
             _grid.EndEdit();
+            r.Cells["VlrUnit"].Value = 0m.ToString("N2", PtBr);
             PreencherProduto(r, pr);
             try
             {
