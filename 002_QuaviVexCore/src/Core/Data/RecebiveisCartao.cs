@@ -117,7 +117,7 @@ public static class RecebivelCartaoRepositorio
             int ja = con.ExecuteScalar<int>(
                 @"SELECT COUNT(*) FROM MovimentosBancarios
                 WHERE ContaId=@c AND Data=@d AND Valor=@v AND Descricao=@desc AND Origem='EXTRATO'",
-                new { c = contaId, d = l.Data, v = Math.Abs(l.Valor), desc = l.Historico });
+                new { c = contaId, d = l.Data, v = Math.Abs(l.Valor), desc = string.IsNullOrWhiteSpace(l.Historico) ? "Extrato bancário" : l.Historico });
             if (ja > 0) continue;
 
             BancoRepositorio.Registrar(new MovimentoBancario
