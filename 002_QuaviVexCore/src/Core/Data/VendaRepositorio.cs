@@ -464,7 +464,7 @@ public static class VendaRepositorio
         tx.Commit();
 
         // MEI: faturamento simples — efetiva na hora (baixa estoque + titulo).
-        if (v.Tipo == "FATURAMENTO" && EmpresaRepositorio.Atual().EhMei)
+        if (v.Tipo == "FATURAMENTO" && !v.Efetivado && EmpresaRepositorio.Atual().EhMei)
             EfetivarVenda(v.Id, marcarFaturado: false);
 
         return v.Id;
@@ -650,7 +650,7 @@ public static class VendaRepositorio
             TransportadoraNome = origem.TransportadoraNome, Placa = origem.Placa, UfPlaca = origem.UfPlaca,
             Antt = origem.Antt, QuantVolumes = origem.QuantVolumes, EspecieVolumes = origem.EspecieVolumes,
             MarcaVolumes = origem.MarcaVolumes, PesoBruto = origem.PesoBruto, PesoLiquido = origem.PesoLiquido,
-            DepositoId = origem.DepositoId,
+            DepositoId = origem.DepositoId, Efetivado = origem.Efetivado,
             Entrega = origem.Entrega, EnderecoEntregaId = origem.EnderecoEntregaId, EntregaNome = origem.EntregaNome,
             EntregaTelefone = origem.EntregaTelefone, EntregaDescricao = origem.EntregaDescricao, EntregaCep = origem.EntregaCep,
             EntregaLogradouro = origem.EntregaLogradouro, EntregaNumero = origem.EntregaNumero,
