@@ -108,7 +108,7 @@ public sealed class Compra
     public void Recalcular(IEnumerable<CompraItem> itens)
     {
         ValorProdutos = itens.Sum(i => i.ValorTotal);
-        ValorTotal = ValorProdutos - Descontos + Frete + Seguro + OutrasDespesas + ValorIpi + ValorIcmsSt + ValorFcp + ValorFcpSt;
+        ValorTotal = ValorProdutos - Descontos + Frete + Seguro + OutrasDespesas + ValorIpi + ValorIcmsSt + ValorFcpSt;
         if (ValorTotal < 0) ValorTotal = 0;
     }
 }
