@@ -45,7 +45,8 @@ public static class NcmRepositorio
     public static void SubstituirTodos(IReadOnlyList<Ncm> itens, string atualizado)
     {
         using var cn = (Npgsql.NpgsqlConnection)Db.Abrir();
-        using (var del = new Npgsql.NpgsqlCommand("DELETE FROM Ncms", cn)) del.ExecuteNonQuery();
+        using var trans = cn.BeginTransaction();
+        using (var del = new Npgsql.NpgsqlCommand("DELETE FROM Ncms", cn, trans)) del.ExecuteNonQuery();
 
         using var tx = cn.BeginBinaryImport("COPY Ncms (Codigo, Descricao, Atualizado) FROM STDIN (FORMAT BINARY)");
         foreach (var n in itens)
@@ -56,5 +57,7 @@ public static class NcmRepositorio
             tx.Write(atualizado ?? "", NpgsqlTypes.NpgsqlDbType.Text);
         }
         tx.Complete();
+        tx.Dispose();
+        trans.Commit();
     }
 }
