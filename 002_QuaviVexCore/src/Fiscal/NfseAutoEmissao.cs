@@ -7,7 +7,7 @@ namespace QuaviVex.Core.Fiscal;
 public sealed record NfseAutoResultado(List<string> Emitidas, List<string> SemCodigo, string Erro);
 
 /// <summary>
-/// Emite as NFS-e dos serviços de uma venda — 1 NFS-e por código de tributação nacional, no formato
+/// Emite as NFS-e dos serviços de uma venda — 1 NFS-e por código de tributação nacional, alíquota e código municipal, no formato
 /// padrão nacional (LC 116) do Ambiente Nacional. A primeira rejeição ou falha interrompe a emissão e
 /// volta em Erro; itens sem código de tributação ficam em SemCodigo.
 /// </summary>
@@ -85,9 +85,9 @@ public static class NfseAutoEmissao
                                       out var cm) ? cm : 0;
         var service = new NfseEmissaoService(emit, cfg.ParaMotor(emit.Uf, false));
 
-        foreach (var grupo in itens.GroupBy(d => d.Lc))
+        foreach (var grupo in itens.GroupBy(d => (d.Lc, d.Aliq, d.CodMun)))
         {
-            string lc = grupo.Key;
+            string lc = grupo.Key.Lc;
             string discriminacao = string.Join("\r\n", grupo.Select(x => x.Desc));
             double valor = grupo.Sum(x => x.Valor);
             double aliq = grupo.Select(x => x.Aliq).FirstOrDefault(a => a > 0);
