@@ -300,7 +300,9 @@ FROM ProdutoVariacaoValores WHERE ProdutoId = ANY(@ids)", new { ids }).AsList();
                 // confirma na loja que esse pedido virou orçamento, pra não importar de novo
                 using var ok = Req(HttpMethod.Post, $"/api/sync/pedidos/{pedido.Id}/baixado");
                 ok.Content = JsonContent.Create(new { numeroOrcamento = numOrc.ToString() }, options: Json);
-                await Http.SendAsync(ok);
+                using var conf = await Http.SendAsync(ok);
+                if (!conf.IsSuccessStatusCode)
+                    throw new HttpRequestException($"A nuvem respondeu {(int)conf.StatusCode} ao confirmar o pedido {pedido.Numero} (orçamento {numOrc}).");
                 criados++;
             }
             catch (Exception ex)
