@@ -22,7 +22,7 @@ public static class HttpMtls
         var ext = Path.GetExtension(path).ToLowerInvariant();
         if (ext == ".pfx" || ext == ".p12")
             return new X509Certificate2(path, c.ApiCertificadoSenha ?? "",
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
 
         // PEM-based
         var keyPath = string.IsNullOrWhiteSpace(c.ApiKeyPath) ? path : c.ApiKeyPath.Trim();
