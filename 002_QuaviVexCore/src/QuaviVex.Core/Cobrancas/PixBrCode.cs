@@ -27,8 +27,9 @@ public static class PixBrCode
 
         // Conta bancária (campo 26): GUI + chave (+ descrição opcional)
         var merchant = Tlv("00", "br.gov.bcb.pix") + Tlv("01", chave);
-        if (!string.IsNullOrWhiteSpace(descricao))
-            merchant += Tlv("02", Sanitizar(descricao, 40));
+        var maxDescricao = 99 - merchant.Length - 4; // o campo 26 não pode passar de 99 caracteres
+        if (!string.IsNullOrWhiteSpace(descricao) && maxDescricao > 0)
+            merchant += Tlv("02", Sanitizar(descricao, System.Math.Min(40, maxDescricao)));
 
         var add = Tlv("05", txid); // campo 62: referência da conciliação
 
