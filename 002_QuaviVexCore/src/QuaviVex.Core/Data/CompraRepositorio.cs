@@ -143,11 +143,12 @@ namespace QuaviVex.Core.Data
                 if (c.Numero == 0) c.Numero = cn.ExecuteScalar<int>("SELECT Numero FROM Compras WHERE Id=@Id", c, tx); // a tela não reenvia o número
                 if (notaEntrada)
                 {
+                    int depAntigo = cn.ExecuteScalar<int>("SELECT COALESCE(DepositoId,0) FROM Compras WHERE Id=@Id", c, tx);
                     var antigos = cn.Query<CompraItem>("SELECT RefId, Quantidade, VariacaoId, LoteId FROM CompraItens WHERE CompraId=@Id", c, tx);
                     foreach (var a in antigos)
                         if (a.RefId > 0)
                             MovimentacaoEstoqueRepositorio.Registrar(cn, tx, a.RefId, -a.Quantidade,
-                                "S", "Estorno compra", "Re-salvamento da nota de entrada", Sessao.Usuario, custo: 0, documento: $"Nota entrada {c.Numero}", variacaoId: a.VariacaoId, depositoId: c.DepositoId, loteId: a.LoteId);
+                                "S", "Estorno compra", "Re-salvamento da nota de entrada", Sessao.Usuario, custo: 0, documento: $"Nota entrada {c.Numero}", variacaoId: a.VariacaoId, depositoId: depAntigo, loteId: a.LoteId);
                 }
 
                 cn.Execute(SqlUpdate, c, tx);
