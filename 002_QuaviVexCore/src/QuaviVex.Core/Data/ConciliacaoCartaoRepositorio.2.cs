@@ -81,7 +81,7 @@ public static class ConciliacaoCartaoRepositorio
             bruto += p.Valor;
             taxaTotal += tx?.Calcular(p.Valor) ?? 0;
         }
-        Gravar(cn, ids, operadora, contaBancariaId, dataDeposito, descricao, bruto, taxaTotal);
+        Gravar(cn, parcelas.Select(p => p.PagamentoId).ToArray(), operadora, contaBancariaId, dataDeposito, descricao, bruto, taxaTotal);
         return (bruto, taxaTotal, bruto - taxaTotal, parcelas.Count);
     }
 
