@@ -90,7 +90,7 @@ public static class ExtratoBancarioImportador
             else if (iCred < 0 && (c.Contains("credito") || c.Contains("entrada"))) iCred = i;
             else if (iDeb < 0 && (c.Contains("debito") || c.Contains("saida"))) iDeb = i;
             else if (iVal < 0 && (c.Contains("valor") || c.Contains("montante"))) iVal = i;
-            if (iHist < 0 && (c.Contains("historico") || c.Contains("descricao") || c.Contains("lancamento") || c.Contains("memo"))) iHist = i;
+            if (iHist < 0 && i != iData && (c.Contains("historico") || c.Contains("descricao") || c.Contains("lancamento") || c.Contains("memo"))) iHist = i;
         }
         var outLinhas = new List<LinhaExtratoBanco>();
         foreach (var l in linhas)
