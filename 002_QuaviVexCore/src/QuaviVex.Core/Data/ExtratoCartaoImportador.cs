@@ -121,7 +121,7 @@ public static class ExtratoCartaoImportador
             var e = new LinhaExtrato
             {
                 DataVenda = Campo(l, mapa.Data), DataPagamento = Campo(l, mapa.DataPagamento),
-                Bruto = Dec(Campo(l, mapa.Bruto)), Liquido = Dec(Campo(l, mapa.Liquido)), Taxa = Dec(Campo(l, mapa.Taxa)),
+                Bruto = Dec(Campo(l, mapa.Bruto)), Liquido = Math.Abs(Dec(Campo(l, mapa.Liquido))), Taxa = Math.Abs(Dec(Campo(l, mapa.Taxa))),
                 Parcelas = Math.Max(1, (int)Dec(Campo(l, mapa.Parcelas))),
                 Bandeira = Campo(l, mapa.Bandeira), Nsu = Campo(l, mapa.Nsu)
             };
@@ -166,6 +166,6 @@ public static class ExtratoCartaoImportador
         if (s.Contains(',') && s.Contains('.'))
             s = s.LastIndexOf(',') > s.LastIndexOf('.') ? s.Replace(".", "").Replace(",", ".") : s.Replace(",", "");
         else if (s.Contains(',')) s = s.Replace(".", "").Replace(",", ".");
-        return decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d) ? Math.Abs(d) : 0;
+        return decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d) ? d : 0;
     }
 }
