@@ -49,6 +49,7 @@ public sealed class MdeDistribuicaoService
 
         string chaveNsu = ChaveNsu(cnpj);
         string ultNsu = (ParametroRepositorio.Obter(chaveNsu) ?? "").PadLeft(15, '0');
+        string nsuInicial = ultNsu;
 
         string pastaXml = Path.Combine(Path.GetTempPath(), "QuaviVex", "mde", cnpj);
         Directory.CreateDirectory(pastaXml);
@@ -77,7 +78,7 @@ public sealed class MdeDistribuicaoService
 
                 if (ret.CStat == 138)
                 {
-                    try { dist.GravarXMLDocZIP(pastaXml, false, false); docsBaixados++; } catch { }
+                    dist.GravarXMLDocZIP(pastaXml, false, false); docsBaixados++;
                 }
 
                 string novoUlt = ret.UltNSU ?? ultNsu;
@@ -95,6 +96,8 @@ public sealed class MdeDistribuicaoService
 
         // Processa os XMLs baixados (resNFe/procNFe) → banco
         int gravados = 0;
+        int falhas = 0;
+        string erroXml = "";
         if (Directory.Exists(pastaXml))
         {
             foreach (var file in Directory.GetFiles(pastaXml, "*.xml", SearchOption.AllDirectories))
@@ -104,7 +107,13 @@ public sealed class MdeDistribuicaoService
                     var doc = XDocument.Load(file);
                     if (ProcessarXml(doc)) gravados++;
                 }
-                catch { }
+                catch (Exception ex) { falhas++; erroXml = Resumir(ex); }
+            }
+            if (falhas > 0)
+            {
+                ParametroRepositorio.Salvar(chaveNsu, nsuInicial);   // refaz a consulta na próxima vez
+                resultado.Ok = false;
+                resultado.Mensagem = $"Falha ao processar {falhas} documento(s): {erroXml}";
             }
             try { Directory.Delete(pastaXml, true); } catch { }
         }
