@@ -413,7 +413,7 @@ public static class NotaFiscalService
         if (defCfop.Length != 4) defCfop = "5102";
         var cfopDefault = internaBase
             ? defCfop
-            : (defCfop.StartsWith('5') ? "6" + defCfop[1..] : "6102");
+            : (defCfop.StartsWith('5') ? CfopPeloDestino(defCfop, false) : "6102");
 
         // Indicador da IE do destinatário: com IE → 1; sem IE ou ISENTO → 9.
         bool temIe = !string.IsNullOrWhiteSpace(cliente.InscricaoEstadual)
