@@ -56,13 +56,13 @@ public static class SpedContribuicoesService
         arq.Reg("0100", emp.ContadorNome, SpedTexto.So(emp.ContadorCpf), emp.ContadorCrc, "",
             SpedTexto.So(emp.Cep), emp.Logradouro, emp.Numero, emp.Complemento, emp.Bairro,
             SpedTexto.So(emp.Telefone), "", emp.ContadorEmail, emp.CodMunicipio);
-        arq.Reg("0110", indEscrituracao, regimeReal ? "1" : "", regimeReal ? "1" : "", "");
+        arq.Reg("0110", indEscrituracao, regimeReal ? "1" : "", regimeReal ? "1" : "", regimeReal ? "" : "9");
         arq.Reg("0140", "0001", emp.RazaoSocial, Formatadores.LimparDocumento(emp.Cnpj),
             emp.Uf, SpedTexto.So(emp.InscricaoEstadual), emp.CodMunicipio, "", "");
 
         var bc = new SpedTexto();
         bc.Reg("C001", "0");
-        bc.Reg("C010", Formatadores.LimparDocumento(emp.Cnpj), "1");
+        bc.Reg("C010", Formatadores.LimparDocumento(emp.Cnpj), "2");
 
         foreach (var d in notas)
         {
@@ -78,9 +78,9 @@ public static class SpedContribuicoesService
             {
                 receita += it.VlItem;
                 if (Tributavel(it.CstPis))         { baseTributada += it.BcPis;    pisTotal += it.VlPis; }
-                else if (consumidor)                 AcumRecSemDebito(pisNaoTrib, it.CstPis, it.VlItem);
+                else                                 AcumRecSemDebito(pisNaoTrib, it.CstPis, it.VlItem);
                 if (Tributavel(it.CstCofins))      { baseTributavelC += it.BcCofins; cofinsTotal += it.VlCofins; }
-                else if (consumidor)                 AcumRecSemDebito(cofinsNaoTrib, it.CstCofins, it.VlItem);
+                else                                 AcumRecSemDebito(cofinsNaoTrib, it.CstCofins, it.VlItem);
 
                 if (!consumidor)
                 {
