@@ -109,6 +109,7 @@ public sealed class NfeEmissaoService
         decimal restFrete = e.ValorFrete;
         decimal restSeguro = e.ValorSeguro;
         decimal restOutras = e.ValorOutrasDespesas;
+        decimal restDesc = e.ValorDesconto;
         var somaVProd = e.Itens.Sum(i => i.ValorTotal > 0 ? i.ValorTotal : i.Quantidade * i.ValorUnitario);
         int posRateio = 0;
         int totalItens = e.Itens.Count;
@@ -122,14 +123,15 @@ public sealed class NfeEmissaoService
         {
             var vProd = it.ValorTotal > 0 ? it.ValorTotal : it.Quantidade * it.ValorUnitario;
             tProd += vProd;
-            tDesc += it.Desconto;
 
             var ultimoItem = ++posRateio == totalItens;
             var itFrete = RatearItem(ref restFrete, e.ValorFrete, vProd, somaVProd, ultimoItem);
             var itSeguro = RatearItem(ref restSeguro, e.ValorSeguro, vProd, somaVProd, ultimoItem);
             var itOutras = RatearItem(ref restOutras, e.ValorOutrasDespesas, vProd, somaVProd, ultimoItem);
+            var itDesc = it.Desconto + RatearItem(ref restDesc, e.ValorDesconto, vProd, somaVProd, ultimoItem);
+            tDesc += itDesc;
 
-            var vbcItem = vProd - it.Desconto;
+            var vbcItem = vProd - itDesc;
 
             // Se o usuário informou apenas a alíquota (BC zerada), calcula BC e ICMS do item
             // antes dos demais tributos, que usam o valor do ICMS.
@@ -160,7 +162,7 @@ public sealed class NfeEmissaoService
                 rProd = IbsCbsCalculo.Calcular(new IbsCbsCalculo.Entrada
                 {
                     VProd = vProd,
-                    VDesc = it.Desconto,
+                    VDesc = itDesc,
                     VFrete = itFrete,
                     VSeg = itSeguro,
                     VOutro = itOutras,
@@ -210,7 +212,7 @@ public sealed class NfeEmissaoService
                     UTrib = Nz(it.Unidade, "UN"),
                     QTrib = Qtd(it.Quantidade),
                     VUnTrib = it.ValorUnitario,
-                    VDesc = it.Desconto > 0 ? (double)it.Desconto : 0,
+                    VDesc = itDesc > 0 ? (double)itDesc : 0,
                     // Frete/seguro/outras rateados pelo valor do item para a soma bater com os
                     // totais; o último item absorve o resíduo de centavos.
                     VFrete = itFrete > 0 ? (double)itFrete : 0,
@@ -229,7 +231,7 @@ public sealed class NfeEmissaoService
             });
         }
 
-        var vDesc = tDesc + e.ValorDesconto;
+        var vDesc = tDesc;
         var vNf = tProd - vDesc + e.ValorFrete + e.ValorSeguro + e.ValorOutrasDespesas;
 
         return new NFe
