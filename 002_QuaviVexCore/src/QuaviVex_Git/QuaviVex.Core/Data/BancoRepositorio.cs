@@ -30,8 +30,9 @@ public static class BancoRepositorio
         var p = new { contaId, like = "%" + termo + "%", limite };
 
         using var c = Db.Abrir();
-        var itens = c.Query<MovimentoBancario>($"SELECT * FROM MovimentosBancarios {where} ORDER BY Id DESC LIMIT @limite", p).ToList()
-                      .Where(m => DentroPeriodo(m.Data, de, ate)).ToList();
+        var lim = de == null && ate == null ? " LIMIT @limite" : "";
+        var itens = c.Query<MovimentoBancario>($"SELECT * FROM MovimentosBancarios {where} ORDER BY Id DESC{lim}", p).ToList()
+                      .Where(m => DentroPeriodo(m.Data, de, ate)).Take(limite).ToList();
         var entradas = itens.Where(m => m.Tipo == "ENTRADA").Sum(m => m.Valor);
         var saidas   = itens.Where(m => m.Tipo == "SAIDA").Sum(m => m.Valor);
         decimal saldoInicial, saldo;
