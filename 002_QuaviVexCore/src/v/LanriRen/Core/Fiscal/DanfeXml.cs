@@ -229,7 +229,7 @@ public static class DanfeXml
     {
         if (string.IsNullOrWhiteSpace(v)) return "";
         return DateTimeOffset.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dt)
-            ? dt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss")
+            ? (v.Contains('T') ? dt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss") : dt.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture))
             : v;
     }
 
