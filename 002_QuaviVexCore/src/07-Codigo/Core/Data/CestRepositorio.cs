@@ -48,7 +48,8 @@ public static class CestRepositorio
     public static void SubstituirTodos(IReadOnlyList<Cest> itens, string atualizado)
     {
         using var c = (NpgsqlConnection)Db.Abrir();
-        using (var del = new NpgsqlCommand("DELETE FROM Cests", c))
+        using var trans = c.BeginTransaction();
+        using (var del = new NpgsqlCommand("DELETE FROM Cests", c, trans))
             del.ExecuteNonQuery();
 
         using var importador = c.BeginBinaryImport("COPY Cests (Codigo, Descricao, Atualizado) FROM STDIN (FORMAT BINARY)");
@@ -60,5 +61,7 @@ public static class CestRepositorio
             importador.Write(atualizado ?? "", NpgsqlTypes.NpgsqlDbType.Text);
         }
         importador.Complete();
+        importador.Dispose();
+        trans.Commit();
     }
 }
