@@ -726,6 +726,7 @@ namespace QuaviVex.App.Telas.Fiscal
         private double Num(CaixaArredondada c)
         {
             string s = (c.Text ?? "").Trim().Replace("R$", "").Replace(" ", "");
+            if (s.Contains('.') && !s.Contains(',') && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double p)) return p;
             if (double.TryParse(s, NumberStyles.Any, PtBr, out double v)) return v;
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
             return 0;
