@@ -158,7 +158,7 @@ public static class ImportadorNfe
     {
         if (string.IsNullOrWhiteSpace(valor)) return "";
         if (DateTimeOffset.TryParse(valor, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d))
-            return d.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+            return valor.Contains('T') ? d.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : d.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
         return valor;
     }
 
