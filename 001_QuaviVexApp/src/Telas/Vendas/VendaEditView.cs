@@ -197,6 +197,7 @@ public sealed class VendaEditView : UserControl
         if (keyData == (Keys.Control | Keys.S))
         {
             _grid.EndEdit();
+            _grdPag.EndEdit();
             Guardar();
             return true;
         }

@@ -451,6 +451,7 @@ public sealed class InventariosView : UserControl
         {
             if (keyData == (Keys.Control | Keys.S) && _btnSalvar.Enabled)
             {
+                _gridItens.EndEdit();
                 SalvarRascunho();
                 _lblStatus.Text = "✔ Rascunho salvo.";
                 _lblStatus.ForeColor = UiTheme.Acento;

@@ -29,7 +29,7 @@ public sealed class TransportadoraEditView : UserControl
     // Ctrl+S salva o registro sem sair da tela
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        if (keyData == (Keys.Control | Keys.S)) { Guardar(); return true; }
+        if (keyData == (Keys.Control | Keys.S)) { _grdVeic.EndEdit(); Guardar(); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 

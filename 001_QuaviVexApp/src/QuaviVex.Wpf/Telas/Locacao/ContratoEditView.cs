@@ -44,7 +44,7 @@ public sealed class ContratoEditView : UserControl
     /// <summary>Guardar com Ctrl+S (atalho de guardar do sistema).</summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        if (keyData == (Keys.Control | Keys.S)) { Guardar(); return true; }
+        if (keyData == (Keys.Control | Keys.S)) { _grid.EndEdit(); Guardar(); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 

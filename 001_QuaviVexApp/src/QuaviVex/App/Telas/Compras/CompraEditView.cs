@@ -18,7 +18,7 @@ public sealed class CompraEditView : UserControl
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        if (keyData == (Keys.Control | Keys.S)) { Guardar(); return true; }
+        if (keyData == (Keys.Control | Keys.S)) { _grid.EndEdit(); _grdParcelas.EndEdit(); Guardar(); return true; }
         if (_listaSug.Visible)
         {
             switch (keyData)
