@@ -140,7 +140,7 @@ public sealed class PdvVendasDnfDialog : Form
     }
 
     private Venda? Selecionada =>
-        _grid.CurrentRow is { Index: >= 0 } r && r.Index < _dados.Count ? _dados[r.Index] : null;
+        _grid.CurrentRow?.Tag as Venda;
 
     private void Recarregar()
     {
@@ -172,6 +172,7 @@ public sealed class PdvVendasDnfDialog : Form
             if (fiscal) { totalFiscal += v.ValorTotal; qtdFiscal++; }
             int i = _grid.Rows.Add(false, v.Numero, v.Data, v.ClienteNome, "R$ " + v.ValorTotal.ToString("N2", PtBr), situacao);
             DataGridViewRow row = _grid.Rows[i];
+            row.Tag = v;
             if (cancelada) row.DefaultCellStyle.ForeColor = UiTheme.Vermelho;
             else if (fiscal) { row.Cells[5].Style.ForeColor = _notas[v.Id].Modelo == "55" ? UiTheme.Primaria : UiTheme.Acento; row.Cells[5].Style.Font = UiTheme.Negrito; }
         }
@@ -185,6 +186,7 @@ public sealed class PdvVendasDnfDialog : Form
             ? $"✔ {qtdFiscal} já virou nota: R$ {totalFiscal.ToString("N2", PtBr)}"
             : "";
         PosFiscalTopo();
+        AtualizarBotaoNfe();
     }
 
     /// <summary>(v1.3.7.0) Mantém os totais fiscais colados à direita do painel, sem invadir o campo de busca.</summary>
@@ -211,7 +213,7 @@ public sealed class PdvVendasDnfDialog : Form
     private IEnumerable<Venda> Marcadas()
     {
         for (int i = 0; i < _grid.Rows.Count && i < _dados.Count; i++)
-            if (_grid.Rows[i].Cells[0].Value is bool b && b) yield return _dados[i];
+            if (_grid.Rows[i].Cells[0].Value is bool b && b) yield return (Venda)_grid.Rows[i].Tag;
     }
 
     private List<Venda> Alvos()

@@ -97,13 +97,14 @@ public sealed class PdvBuscaDialog : Form
     {
         try { _dados = _buscar(_txt.Text.Trim()); } catch { _dados = new(); }
         _grid.Rows.Clear();
-        foreach (var d in _dados) _grid.Rows.Add(d.Nome, d.Extra);
+        foreach (var d in _dados) _grid.Rows[_grid.Rows.Add(d.Nome, d.Extra)].Tag = d;
     }
 
     private void Escolher(int index)
     {
         if (index < 0 || index >= _dados.Count) { if (_dados.Count == 0) return; index = 0; }
-        Id = _dados[index].Id; Nome = _dados[index].Nome;
+        var d = ((int Id, string Nome, string Extra))_grid.Rows[index].Tag;
+        Id = d.Id; Nome = d.Nome;
         DialogResult = DialogResult.OK;
         Close();
     }

@@ -267,7 +267,7 @@ public sealed class ClienteEditView : UserControl
             var endereco = e.Logradouro + (string.IsNullOrWhiteSpace(e.Numero) ? "" : ", " + e.Numero)
                 + (string.IsNullOrWhiteSpace(e.Complemento) ? "" : " — " + e.Complemento);
             var cidade = e.Municipio + (string.IsNullOrWhiteSpace(e.Uf) ? "" : "/" + e.Uf);
-            _grdEnd.Rows.Add(string.IsNullOrWhiteSpace(e.Descricao) ? "—" : e.Descricao, endereco, e.Bairro, cidade, e.Cep);
+            _grdEnd.Rows[_grdEnd.Rows.Add(string.IsNullOrWhiteSpace(e.Descricao) ? "—" : e.Descricao, endereco, e.Bairro, cidade, e.Cep)].Tag = e;
         }
         _rebindEnd = false;
         var vazio = _enderecos.Count == 0;
@@ -277,8 +277,8 @@ public sealed class ClienteEditView : UserControl
 
     void CarregarEndNoForm(int i)
     {
-        _endEditIndex = i;
-        var e = _enderecos[i];
+        var e = (ClienteEndereco)_grdEnd.Rows[i].Tag;
+        _endEditIndex = _enderecos.IndexOf(e);
         _edDesc.Combo.Text = e.Descricao;
         _edCep.Text = e.Cep; _edLogr.Text = e.Logradouro; _edNum.Text = e.Numero;
         _edCompl.Text = e.Complemento; _edBairro.Text = e.Bairro; _edMunic.Text = e.Municipio;
@@ -319,7 +319,7 @@ public sealed class ClienteEditView : UserControl
 
     void RemoverEnderecoSel()
     {
-        var i = _grdEnd.CurrentRow?.Index ?? -1;
+        var i = _grdEnd.CurrentRow?.Tag is ClienteEndereco sel ? _enderecos.IndexOf(sel) : -1;
         if (i < 0 || i >= _enderecos.Count)
         { MessageBox.Show(this, "Selecione um endereço na lista para remover.", "Endereços", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
         _enderecos.RemoveAt(i); RefreshEnderecos(); LimparFormEnd();

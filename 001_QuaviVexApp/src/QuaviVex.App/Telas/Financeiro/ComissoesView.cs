@@ -63,15 +63,14 @@ public sealed class ComissoesView : UserControl
         _itens = ComissaoRepositorio.Apurar(_de, _ate);
         _grid.Rows.Clear();
         foreach (var a in _itens)
-            _grid.Rows.Add(a.VendedorNome, a.QtdVendas, DialogoFin.Rs(a.Base), a.Percentual.ToString("N2", DialogoFin.PtBr), DialogoFin.Rs(a.Valor),
-                a.Pago ? "Paga" : a.GeradaId > 0 ? "Gerada (a pagar)" : "Não gerada");
+            _grid.Rows[_grid.Rows.Add(a.VendedorNome, a.QtdVendas, DialogoFin.Rs(a.Base), a.Percentual.ToString("N2", DialogoFin.PtBr), DialogoFin.Rs(a.Valor),
+                a.Pago ? "Paga" : a.GeradaId > 0 ? "Gerada (a pagar)" : "Não gerada")].Tag = a;
         _lblResumo.Text = $"{_itens.Count} vendedor(es)    ·    Total de comissões: {DialogoFin.Rs(_itens.Sum(i => i.Valor))}";
     }
 
     private ComissaoApuracao? Selecionado()
     {
-        int i = _grid.CurrentRow?.Index ?? -1;
-        return i >= 0 && i < _itens.Count ? _itens[i] : null;
+        return _grid.CurrentRow?.Tag as ComissaoApuracao;
     }
 
     private void VerVendas()

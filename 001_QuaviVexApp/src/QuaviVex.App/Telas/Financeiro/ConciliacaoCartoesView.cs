@@ -194,6 +194,7 @@ public sealed class ConciliacaoCartoesView : UserControl
                 !p.Conciliado, p.PagamentoId, p.DataVenda, p.Numero, p.ClienteNome,
                 string.IsNullOrWhiteSpace(p.Operadora) ? "—" : p.Operadora, p.Parcelas + "x",
                 p.Valor.ToString("N2", PtBr), "0,00", "0,00", p.Conciliado ? "Conciliada" : "A conciliar");
+            _grid.Rows[i].Tag = p;
             if (p.Conciliado)
             {
                 // Conciliação já feita (lote inclusive): não concilia de novo por engano.
@@ -211,7 +212,7 @@ public sealed class ConciliacaoCartoesView : UserControl
         string op = ModalidadeSel == "TODOS" ? "" : OperadoraSel;
         for (int i = 0; i < _pendentes.Count && i < _grid.Rows.Count; i++)
         {
-            var p = _pendentes[i];
+            var p = (CartaoPendente)_grid.Rows[i].Tag;
             p.Taxa = op.Length > 0 ? ConciliacaoCartaoRepositorio.TaxaDe(p, op) : 0m;
             _grid.Rows[i].Cells["Taxa"].Value = p.Taxa.ToString("N2", PtBr);
             _grid.Rows[i].Cells["Liquido"].Value = p.Liquido.ToString("N2", PtBr);
@@ -239,7 +240,7 @@ public sealed class ConciliacaoCartoesView : UserControl
     {
         for (int i = 0; i < _grid.Rows.Count; i++)
             if (_grid.Rows[i].Cells["Sel"].Value is true && i < _pendentes.Count)
-                yield return _pendentes[i];
+                yield return (CartaoPendente)_grid.Rows[i].Tag;
     }
 
     private void AtualizarTotais()
@@ -262,7 +263,7 @@ public sealed class ConciliacaoCartoesView : UserControl
     private void DesfazerConciliacao()
     {
         var row = _grid.CurrentRow;
-        if (row == null || row.Index < 0 || row.Index >= _pendentes.Count || !_pendentes[row.Index].Conciliado)
+        if (row?.Tag is not CartaoPendente sel || !sel.Conciliado)
         {
             MessageBox.Show(this,
                 "Escolha em \"Situação\" a opção \"Conciliadas\", clique na venda que foi " +
@@ -272,7 +273,7 @@ public sealed class ConciliacaoCartoesView : UserControl
         }
         if (!PermUi.PodeExcluir(this, "Movimentação Bancária")) return;
 
-        var lote = ConciliacaoCartaoRepositorio.LoteDe(_pendentes[row.Index].PagamentoId);
+        var lote = ConciliacaoCartaoRepositorio.LoteDe(sel.PagamentoId);
         if (lote == null) { Buscar(); return; }
 
         var lista = string.Join("\n", lote.Vendas.Take(12)
@@ -294,7 +295,7 @@ public sealed class ConciliacaoCartoesView : UserControl
 
         try
         {
-            int n = ConciliacaoCartaoRepositorio.Desfazer(_pendentes[row.Index].PagamentoId);
+            int n = ConciliacaoCartaoRepositorio.Desfazer(sel.PagamentoId);
             MessageBox.Show(this, $"Conciliação desfeita: {n} venda(s) voltaram para \"A conciliar\".",
                 "Desfazer conciliação", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -309,7 +310,7 @@ public sealed class ConciliacaoCartoesView : UserControl
     private void VerDetalhe(int row)
     {
         if (row < 0 || row >= _pendentes.Count) return;
-        var p = _pendentes[row];
+        var p = (CartaoPendente)_grid.Rows[row].Tag;
         var venda = VendaRepositorio.Obter(p.VendaId);
         var itens = venda != null
             ? VendaRepositorio.Itens(p.VendaId).Where(i => i.TipoItem == "P").ToList()

@@ -292,6 +292,7 @@ public sealed class FolhaPagamentoView : UserControl
         _gridFixo.Columns.Add(ColCentro("Periodicidade", "Periodicidade", 18));
         _gridFixo.Columns.Add(ColDir("Dias", "Dias (diária)", 14));
         _gridFixo.Columns.Add(ColDir("Valor", "A pagar", 28));
+        foreach (DataGridViewColumn c in _gridFixo.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
         _gridFixo.CellEndEdit += (_, e) => { if (_gridFixo.Columns[e.ColumnIndex].Name == "Dias") RecalcularFixo(e.RowIndex); };
         grid.Controls.Add(_gridFixo);
 

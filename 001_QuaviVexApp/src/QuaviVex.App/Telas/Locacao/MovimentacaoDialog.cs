@@ -80,7 +80,7 @@ public sealed class MovimentacaoDialog : Form
     {
         _grid.Rows.Clear();
         foreach (var it in _contrato.Itens)
-            _grid.Rows.Add(it.Descricao, it.SituacaoMovimentacao, it.DataSaidaBr, it.DataDevolucaoBr);
+            _grid.Rows[_grid.Rows.Add(it.Descricao, it.SituacaoMovimentacao, it.DataSaidaBr, it.DataDevolucaoBr)].Tag = it;
     }
 
     /// <summary>Indices das linhas alvo da ação: as selecionadas, ou a atual.</summary>
@@ -99,7 +99,7 @@ public sealed class MovimentacaoDialog : Form
         foreach (int i in LinhasSelecionadas())
         {
             if (i < 0 || i >= _contrato.Itens.Count) continue;
-            var item = _contrato.Itens[i];
+            var item = (ContratoItem)_grid.Rows[i].Tag;
             if (saida) item.DataSaida = data;
             else
             {
@@ -117,8 +117,9 @@ public sealed class MovimentacaoDialog : Form
         foreach (int i in LinhasSelecionadas())
             if (i >= 0 && i < _contrato.Itens.Count)
             {
-                _contrato.Itens[i].DataSaida = "";
-                _contrato.Itens[i].DataDevolucao = "";
+                var item = (ContratoItem)_grid.Rows[i].Tag;
+                item.DataSaida = "";
+                item.DataDevolucao = "";
             }
         Preencher();
     }

@@ -221,10 +221,10 @@ public sealed partial class PdvForm
         foreach (var s in _sugestoes.Take(40))
         {
             decimal preco = PrecoCtx().Resolver(s.Produto.Id, s.VariacaoId, s.VariacaoPreco > 0 ? s.VariacaoPreco : s.Produto.PrecoVenda, s.Produto.Grupo ?? "", out _, out _);
-            _gridSug.Rows.Add(s.Produto.Codigo, s.Produto.CodigoBarras,
+            _gridSug.Rows[_gridSug.Rows.Add(s.Produto.Codigo, s.Produto.CodigoBarras,
                 s.VariacaoDesc.Length > 0 ? s.Produto.Nome + " — " + s.VariacaoDesc : s.Produto.Nome,
                 string.IsNullOrWhiteSpace(s.Produto.UnidadeSaida) ? "UN" : s.Produto.UnidadeSaida,
-                s.Produto.Saldo.ToString("0.##", PtBr), preco.ToString("N2", PtBr));
+                s.Produto.Saldo.ToString("0.##", PtBr), preco.ToString("N2", PtBr))].Tag = s;
         }
         _gridSug.Visible = _sugestoes.Count > 0;
     }
@@ -248,7 +248,7 @@ public sealed partial class PdvForm
     private void AdicionarDaSugestao(int linha)
     {
         if (linha < 0 || linha >= _sugestoes.Count || !GarantirCupomAberto()) return;
-        var s = _sugestoes[linha];
+        var s = (SugestaoItem)_gridSug.Rows[linha].Tag;
         var mult = _multiplicadorDigitado; _multiplicadorDigitado = null;
         if (AdicionarProduto(s.Produto, ConsumirQtd(mult), null, s.VariacaoId > 0 ? s.VariacaoId : null, s.VariacaoDesc, s.VariacaoPreco))
         {

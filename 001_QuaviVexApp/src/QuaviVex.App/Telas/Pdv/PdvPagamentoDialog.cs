@@ -152,6 +152,7 @@ public sealed class PdvPagamentoDialog : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Forma", FillWeight = 44, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Vencimento", FillWeight = 32, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Valor", FillWeight = 24, ReadOnly = true });
+        foreach (DataGridViewColumn c in _grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
         _grid.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete) RemoverSelecionado(); };
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) RemoverSelecionado(); };
         miolo.Controls.Add(_grid);

@@ -64,6 +64,7 @@ public sealed class DistribuirGradeDialog : Form
         foreach (var v in _variacoes)
         {
             var i = _grid.Rows.Add(v.Descricao, v.Saldo.ToString("N2", PtBr), "0,000");
+            _grid.Rows[i].Tag = v;
             if (v.Saldo <= 0) _grid.Rows[i].Cells["Saldo"].Style.ForeColor = UiTheme.Vermelho;
             _grid.Rows[i].Cells["Qtd"].Style.BackColor = Color.FromArgb(255, 252, 235); // célula editável
         }
@@ -157,8 +158,8 @@ public sealed class DistribuirGradeDialog : Form
         for (int i = 0; i < _variacoes.Count; i++)
         {
             decimal q = Qtd(_grid.Rows[i]);
-            if (q <= 0) continue;
-            Resultado.Add((_variacoes[i].Id, _variacoes[i].Descricao, q));
+            if (q <= 0 || _grid.Rows[i].Tag is not ProdutoVariacao v) continue;
+            Resultado.Add((v.Id, v.Descricao, q));
             soma += q;
         }
         if (Resultado.Count == 0)

@@ -132,12 +132,11 @@ public sealed class PdvProdutosDialog : Form
     private void AtualizarPreview()
     {
         var i = _grid.CurrentRow?.Index ?? -1;
-        if (i < 0 || i >= _dados.Count)
+        if (i < 0 || i >= _dados.Count || _grid.Rows[i].Tag is not Produto p)
         {
             _card.Limpar(string.IsNullOrWhiteSpace(_txt.Text) ? "Digite para buscar um produto" : "Nenhum produto encontrado.");
             return;
         }
-        var p = _dados[i];
         var chips = new List<PdvCartaoProduto.Chip>();
         var un = string.IsNullOrWhiteSpace(p.UnidadeSaida) ? "UN" : p.UnidadeSaida;
         // Quem não pode ver o estoque não vê a contagem nem no preview (mesmo critério da coluna do grid).
@@ -180,15 +179,16 @@ public sealed class PdvProdutosDialog : Form
             var row = _grid.Rows.Add(p.Codigo, p.CodigoBarras, nome,
                 string.IsNullOrWhiteSpace(p.UnidadeSaida) ? "UN" : p.UnidadeSaida,
                 p.Saldo.ToString("0.###", PtBr), "R$ " + p.PrecoVenda.ToString("N2", PtBr));
+            _grid.Rows[row].Tag = p;
             if (p.Saldo <= 0) _grid.Rows[row].Cells[4].Style.ForeColor = UiTheme.Vermelho;
         }
         if (_grid.Rows.Count > 0) _grid.CurrentCell = _grid.Rows[0].Cells[0];
+        AtualizarPreview();
     }
 
     private void Adicionar(int index)
     {
-        if (index < 0 || index >= _dados.Count) return;
-        var p = _dados[index];
+        if (index < 0 || index >= _dados.Count || _grid.Rows[index].Tag is not Produto p) return;
         var qtd = Qtd();
         if (!_adicionar(p, qtd)) return; // callback recusou
         _lancamentos++;
