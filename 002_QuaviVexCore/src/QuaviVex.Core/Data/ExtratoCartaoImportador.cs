@@ -35,7 +35,7 @@ public sealed class MapaColunasExtrato
 
 /// <summary>
 /// Lê o resumo de transações da adquirente (CSV) e casa com os pagamentos em
-/// cartão pendentes do caixa (migração B.2, item 13).
+/// cartão pendentes do caixa.
 /// </summary>
 public static class ExtratoCartaoImportador
 {

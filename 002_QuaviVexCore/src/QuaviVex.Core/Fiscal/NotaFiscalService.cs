@@ -13,7 +13,7 @@ namespace QuaviVex.Core.Fiscal;
 public static class NotaFiscalService
 {
     /// <summary>
-    /// V1.3.0 — Falha de comunicação (timeout / queda de rede) no envio de uma NFC-e.
+    /// Falha de comunicação (timeout / queda de rede) no envio de uma NFC-e.
     /// A SEFAZ pode ter recebido e processado — e até AUTORIZADO — sem que a resposta chegasse.
     /// Devolver o número nesse caso e reemitir gera duplicidade fiscal. Antes de desfazer a
     /// reserva do número, consultamos a situação da chave na SEFAZ. Se a nota está autorizada,
@@ -81,7 +81,7 @@ public static class NotaFiscalService
         if (string.IsNullOrWhiteSpace(empresa.Cnpj) || string.IsNullOrWhiteSpace(empresa.RazaoSocial))
             throw new InvalidOperationException("Configure os dados da empresa emitente (CNPJ e Razão Social) antes de emitir.");
 
-        // V1.3.2: empresa MEI — dispensada de emitir NF-e modelo 55. Antes de dar erro
+        // Empresa MEI — dispensada de emitir NF-e modelo 55. Antes de dar erro
         // técnico de schema, o sistema informa a orientação correta.
         if (empresa.EhMei)
             throw new InvalidOperationException(
@@ -200,7 +200,7 @@ public static class NotaFiscalService
         var motorCfg = fisCfg.ParaMotor(empresa.Uf, false);
         var emiSvc = new NfeEmissaoService(empresa, motorCfg);
         var res = emiSvc.Emitir(pedido);
-        // V1.3.0 — timeout/queda sem retorno: a SEFAZ pode ter autorizado antes da queda.
+        // Timeout/queda sem retorno: a SEFAZ pode ter autorizado antes da queda.
         // Antes de devolver o número (e possivelmente reemitir, gerando duplicidade), consulta.
         bool mantenhaNumero = false;
         if (res.FalhaComunicacao)
@@ -554,7 +554,7 @@ public static class NotaFiscalService
                 CstIcms = "00"
             };
 
-            // V1.3.1 — Tributação do produto: a estadual (ICMS) e a federal (PIS/COFINS) são
+            // Tributação do produto: a estadual (ICMS) e a federal (PIS/COFINS) são
             // buscadas pela descrição. Cada campo só sobrescreve o default se o cadastro tem
             // valor preenchido.
             var trip = QuaviVex.Core.Data.TributacaoRepositorio.ObterPorDescricao(prod?.TributacaoEstadual);
@@ -581,7 +581,7 @@ public static class NotaFiscalService
                 if (tripPerm.AliquotaCofins > 0m) item.CstCofins = "01";
             }
 
-            // ---- V1.3.2/V1.4.0.3 — OVERRIDE final POR ITEM ----
+            // ---- OVERRIDE final POR ITEM ----
             // Precedência: CFOP e CST/CSOSN gravados no item da venda > tributação > default
             // do destino. Por fim o CFOP é normalizado ao destino (5.x interna / 6.x
             // interestadual, mesmo sufixo).
@@ -619,7 +619,7 @@ public static class NotaFiscalService
         if (pedido.Itens.Count == 0)
             throw new InvalidOperationException("O documento não tem itens de produto para emitir na NF-e (modelo 55 é de mercadorias).");
 
-        // ---- V1.4.1.1 — RATEIO do desconto da venda por item ------------------
+        // ---- RATEIO do desconto da venda por item ------------------
         // Cada item recebe um pedaço do desconto, na proporção do seu valor total sobre o
         // valor dos itens-produto, com 2 casas decimais. O resíduo de arredondamento vai
         // para o último item para a soma FECHAR.

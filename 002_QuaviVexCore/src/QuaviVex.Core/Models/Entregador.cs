@@ -9,7 +9,6 @@ public sealed class Entregador
     public string Placa { get; set; } = "";
     public bool Ativo { get; set; } = true;
     public string CriadoEm { get; set; } = "";
-    // #29 — campos novos:
     public bool Padrao { get; set; }           // entregador padrão pré-selecionado na venda
     public string TipoComissao { get; set; } = "PERCENT"; // PERCENT (% da taxa) ou FIXO (R$ por entrega)
     public decimal ValorComissao { get; set; } // valor paramétrico

@@ -1,7 +1,7 @@
 namespace QuaviVex.Core.Models;
 
 /// <summary>
-/// Forma de pagamento (#13): descrição do usuário + código do meio oficial da NF-e (tag detPag/tPag),
+/// Forma de pagamento: descrição do usuário + código do meio oficial da NF-e (tag detPag/tPag),
 /// que é o que vale na emissão. Na NFC-e todo recebimento tem meio obrigatório (&lt;tag tPag&gt;).
 /// </summary>
 public sealed class FormaPagamento
