@@ -87,7 +87,7 @@ namespace QuaviVex.Core.Data
 			{
 				if (!(baseNormalizada == "Preço de Venda"))
 				{
-					result = ((pr.CustoMedio > (decimal)0) ? pr.CustoMedio : pr.Custo);
+					result = ((pr.CustoMedio > 0m) ? pr.CustoMedio : pr.Custo);
 				}
 				else
 				{
@@ -131,7 +131,7 @@ namespace QuaviVex.Core.Data
 		public static (Montagem Cab, List<MontagemItem> Itens) ProduzirMais(int id, decimal delta, int colaboradorId = -1, bool usarCustoAtual = false)
 		{
 			Montagem montagem = Obter(id) ?? throw new InvalidOperationException("Montagem não encontrada.");
-			if (delta <= (decimal)0)
+			if (delta <= 0m)
 			{
 				throw new InvalidOperationException("Informe uma quantidade maior que zero.");
 			}

@@ -120,7 +120,7 @@ public static class VolumeVendasRepositorio
     private static List<VolumeDespesa> DespesasSistema(DateTime de, DateTime ate)
     {
         using var cn = Db.Abrir();
-        var (de6, ate6) = ((string)de.ToString("dd/MM/yyyy"), (string)ate.ToString("dd/MM/yyyy"));
+        var (de6, ate6) = (de.ToString("dd/MM/yyyy"), ate.ToString("dd/MM/yyyy"));
         var rows = cn.Query<VolumeDespesa>(
             @"SELECT Descricao, Valor FROM Titulos
                WHERE Tipo='PAGAR' AND OrigemTipo=@o AND COALESCE(Vencimento,'') <> '' AND " + PeriodoVenc + @"
@@ -132,7 +132,7 @@ public static class VolumeVendasRepositorio
     private static decimal FolhaSistema(DateTime de, DateTime ate)
     {
         using var cn = Db.Abrir();
-        var (de6, ate6) = ((string)de.ToString("dd/MM/yyyy"), (string)ate.ToString("dd/MM/yyyy"));
+        var (de6, ate6) = (de.ToString("dd/MM/yyyy"), ate.ToString("dd/MM/yyyy"));
         return cn.ExecuteScalar<decimal>(
             @"SELECT COALESCE(SUM(Valor),0) FROM Titulos
                WHERE Tipo='PAGAR' AND OrigemTipo LIKE 'FOLHA%' AND COALESCE(Vencimento,'') <> '' AND " + PeriodoVenc, new { de = de6, ate = ate6 });
