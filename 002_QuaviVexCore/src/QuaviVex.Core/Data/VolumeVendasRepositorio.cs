@@ -121,11 +121,10 @@ public static class VolumeVendasRepositorio
     {
         using var cn = Db.Abrir();
         var (de6, ate6) = (de.ToString("dd/MM/yyyy"), ate.ToString("dd/MM/yyyy"));
-        var rows = cn.Query<VolumeDespesa>(
+        return cn.Query<VolumeDespesa>(
             @"SELECT Descricao, Valor FROM Titulos
                WHERE Tipo='PAGAR' AND OrigemTipo=@o AND COALESCE(Vencimento,'') <> '' AND " + PeriodoVenc + @"
                ORDER BY Valor DESC", new { de = de6, ate = ate6, o = OrigemDespesa }).ToList();
-        return rows;
     }
 
     /// <summary>Folha do Pessoal no período — soma dos títulos a pagar de folha (OrigemTipo=FOLHA...). Mesma base das Despesas do sistema.</summary>

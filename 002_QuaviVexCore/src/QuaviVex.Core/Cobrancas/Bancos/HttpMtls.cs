@@ -39,7 +39,6 @@ public static class HttpMtls
             ClientCertificateOptions = ClientCertificateOption.Manual,
             ClientCertificates = { CarregarCertificado(c) }
         };
-        var cliente = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeoutSegundos) };
-        return cliente;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeoutSegundos) };
     }
 }
