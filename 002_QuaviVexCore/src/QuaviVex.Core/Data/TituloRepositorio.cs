@@ -327,7 +327,7 @@ public static class TituloRepositorio
 
     /// <summary>
     /// Versão do mesmo fluxo na conexão/transação informada, para ser chamada de dentro de
-    /// outra transação (F-10).
+    /// outra transação.
     /// </summary>
     public static void GerarRecebiveis(string origemTipo, int origemId, int numero, string clienteNome,
         string data, IReadOnlyList<VendaPagamento> pagamentos, decimal valorTotal,
@@ -392,7 +392,7 @@ public static class TituloRepositorio
         catch { tx.Rollback(); throw; }
     }
 
-    /// <summary>Versão da sincronização da Nota de Entrada na conexão/transação informada (F-10).</summary>
+    /// <summary>Versão da sincronização da Nota de Entrada na conexão/transação informada.</summary>
     public static void SincronizarNotaEntrada(int notaId, int numero, string fornecedorNome, string emissao,
         decimal valorTotal, IReadOnlyList<CompraParcela> parcelas, System.Data.IDbConnection cn, System.Data.IDbTransaction? tx)
     {

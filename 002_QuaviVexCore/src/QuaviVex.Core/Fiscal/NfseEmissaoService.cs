@@ -212,7 +212,7 @@ public sealed class NfseEmissaoService
     private static int ParseInt(string? s) => int.TryParse(SoDigitos(s), out var n) ? n : 0;
     private static string Truncar(string? s, int max) { s = (s ?? "").Trim(); return s.Length <= max ? s : s[..max].Trim(); }
 }
-/// <summary>Traduz codigos/retorno de rejeicao da NFS-e Nacional para mensagem acionavel por municipio (M12.16).</summary>
+/// <summary>Traduz codigos/retorno de rejeicao da NFS-e Nacional para mensagem acionavel por municipio.</summary>
 public static class NfseErros
 {
     public static string Amigavel(string? retornoBruto, int cStat = 0)
