@@ -198,11 +198,11 @@ public static class MovimentacaoEstoqueRepositorio
     {
         if (variacaoId <= 0) { ComTransacao(produtoId, delta, tipo, origem, motivo, custo, documento); return; }
         string nome;
-        string var;
+        string variacao;
         using (var cnInfo = Db.Abrir())
         {
             nome = cnInfo.ExecuteScalar<string>("SELECT Nome FROM Produtos WHERE Id=@id", new { id = produtoId }) ?? "";
-            var = cnInfo.ExecuteScalar<string>("SELECT Descricao FROM ProdutoVariacoes WHERE Id=@id", new { id = variacaoId }) ?? "";
+            variacao = cnInfo.ExecuteScalar<string>("SELECT Descricao FROM ProdutoVariacoes WHERE Id=@id", new { id = variacaoId }) ?? "";
         }
         using var cn = Db.Abrir();
         using var tx = cn.BeginTransaction();
@@ -210,7 +210,7 @@ public static class MovimentacaoEstoqueRepositorio
         tx.Commit();
         string acao = tipo == "A" ? "Ajuste" : tipo == "E" ? "Entrada" : "Saída";
         AuditoriaRepositorio.Registrar("Produtos", "ESTOQUE", "Produto", produtoId,
-            $"{acao} de estoque em \"{nome}\" ({var})",
+            $"{acao} de estoque em \"{nome}\" ({variacao})",
             $"Qtd {delta:+0.###;-0.###} · {origem}" + (string.IsNullOrWhiteSpace(motivo) ? "" : " · " + motivo));
     }
 

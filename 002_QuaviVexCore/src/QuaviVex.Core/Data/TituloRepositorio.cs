@@ -319,10 +319,10 @@ public static class TituloRepositorio
     public static void GerarRecebiveis(string origemTipo, int origemId, int numero, string clienteNome,
         string data, IReadOnlyList<VendaPagamento> pagamentos, decimal valorTotal)
     {
-        using var cn0 = Db.Abrir();
-        using var tx0 = cn0.BeginTransaction();
-        try { GerarRecebiveis(origemTipo, origemId, numero, clienteNome, data, pagamentos, valorTotal, cn0, tx0); tx0.Commit(); }
-        catch { tx0.Rollback(); throw; }
+        using var cn = Db.Abrir();
+        using var tx = cn.BeginTransaction();
+        try { GerarRecebiveis(origemTipo, origemId, numero, clienteNome, data, pagamentos, valorTotal, cn, tx); tx.Commit(); }
+        catch { tx.Rollback(); throw; }
     }
 
     /// <summary>

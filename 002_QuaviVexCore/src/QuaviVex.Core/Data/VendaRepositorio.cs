@@ -452,10 +452,10 @@ public static class VendaRepositorio
         }
         if (pagamentos != null)
         {
-            int ordem3 = 0;
+            int ordemPagamento = 0;
             foreach (var p in pagamentos.Where(p => p.Valor != 0 || !string.IsNullOrWhiteSpace(p.Vencimento)))
             {
-                p.VendaId = v.Id; p.Ordem = ordem3++;
+                p.VendaId = v.Id; p.Ordem = ordemPagamento++;
                 cn.Execute(@"INSERT INTO VendaPagamentos (VendaId, Ordem, Meio, Vencimento, Valor, Operadora, Parcelas, Nsu, Autorizacao, Bandeira)
                              VALUES (@VendaId, @Ordem, @Meio, @Vencimento, @Valor, @Operadora, @Parcelas, @Nsu, @Autorizacao, @Bandeira)", p, transaction: tx);
             }

@@ -32,9 +32,9 @@ public sealed class NfseEmissaoService
         try { svc.Executar(); }
         catch (Exception ex)
         {
-            var bruto0 = svc.RetornoWSString;
-            var msg = NfseErros.Amigavel(bruto0);
-            if (string.IsNullOrWhiteSpace(bruto0)) { msg = ex.Message; }
+            var bruto = svc.RetornoWSString;
+            var msg = NfseErros.Amigavel(bruto);
+            if (string.IsNullOrWhiteSpace(bruto)) { msg = ex.Message; }
             return new NfseEmissaoResultado(false, 0, msg, "", "", svc.ConteudoXMLAssinado?.OuterXml ?? xml.OuterXml, "");
         }
         var nfse = svc.Result;
@@ -42,9 +42,9 @@ public sealed class NfseEmissaoService
         var xmlAss = svc.ConteudoXMLAssinado?.OuterXml ?? xml.OuterXml;
         if (inf is null)
         {
-            var msg0 = NfseErros.Amigavel(svc.RetornoWSString);
-            if (string.IsNullOrWhiteSpace(svc.RetornoWSString)) { msg0 = "Retorno vazio do Ambiente Nacional."; }
-            return new NfseEmissaoResultado(false, 0, msg0, "", "", xmlAss, "");
+            var msg = NfseErros.Amigavel(svc.RetornoWSString);
+            if (string.IsNullOrWhiteSpace(svc.RetornoWSString)) { msg = "Retorno vazio do Ambiente Nacional."; }
+            return new NfseEmissaoResultado(false, 0, msg, "", "", xmlAss, "");
         }
 
         var autorizado = inf.CStat == 100 || !string.IsNullOrWhiteSpace(inf.NNFSe);

@@ -30,14 +30,14 @@ public static class NotaFiscalService
         {
             var (sitStatus, msg, proto, _) = new SefazService(motorCfg).ConsultarSituacao(r.Chave);
             bool autorizada = sitStatus == 100;
-            var ok = new NfeEmissaoResultado(
+            var recuperado = new NfeEmissaoResultado(
                 autorizada, sitStatus,
                 (autorizada ? "Autorizada" : "Não consta como autorizada")
                     + " (recuperada após falha de comunicação): " + msg,
                 r.Chave,
                 autorizada ? proto : "",
                 r.XmlAssinado, r.XmlAssinado, false);
-            return (ok, false);
+            return (recuperado, false);
         }
         catch
         {
@@ -97,9 +97,9 @@ public static class NotaFiscalService
             throw new InvalidOperationException(
                 $"O cliente \"{cliente.Nome}\" está sem o Código do Município (IBGE). Complete o cadastro do cliente antes de emitir.");
 
-        var fisCfg0 = ConfiguracaoFiscalRepositorio.Atual();
-        var pedido = MontarPedido(venda, cliente, fisCfg0);
-        var motorCfg = fisCfg0.ParaMotor(empresa.Uf, false);
+        var fisCfg = ConfiguracaoFiscalRepositorio.Atual();
+        var pedido = MontarPedido(venda, cliente, fisCfg);
+        var motorCfg = fisCfg.ParaMotor(empresa.Uf, false);
         var emiSvc = new NfeEmissaoService(empresa, motorCfg);
         var res = emiSvc.Emitir(pedido);
 
@@ -108,7 +108,7 @@ public static class NotaFiscalService
         {
             VendaId = venda.Id,
             Modelo = "55",
-            Serie = fisCfg0.Serie,
+            Serie = fisCfg.Serie,
             Numero = pedido.Numero,
             Chave = res.Chave,
             Protocolo = res.Protocolo,
@@ -117,7 +117,7 @@ public static class NotaFiscalService
                      : "REJEITADA",
             CStat = res.CStat,
             Motivo = res.Motivo,
-            Ambiente = fisCfg0.Ambiente,
+            Ambiente = fisCfg.Ambiente,
             DataEmissao = pedido.DataEmissao.ToString("dd/MM/yyyy HH:mm"),
             ValorTotal = venda.ValorTotal,
             XmlAssinado = res.XmlAssinado,
