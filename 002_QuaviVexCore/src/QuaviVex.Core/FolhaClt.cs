@@ -20,7 +20,7 @@ public static class FolhaClt
         (1518.00m, 0.075m),
         (2793.88m, 0.090m),
         (4190.83m, 0.120m),
-        (8157.41m, 0.140m),
+        (TetoInss, 0.140m),
     };
 
     private static readonly (decimal Ate, decimal Aliq, decimal Parcela)[] FaixasIrrf =
