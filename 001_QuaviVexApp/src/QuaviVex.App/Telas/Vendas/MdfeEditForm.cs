@@ -255,9 +255,9 @@ public sealed class MdfeEditForm : Form
         var chaves = _lstNfes.CheckedIndices.Cast<int>().Select(i => _nfesDisponiveis[i].Chave).ToList();
         if (chaves.Count == 0) { Aviso("Marque ao menos uma NF-e para transportar."); return; }
         if (string.IsNullOrWhiteSpace(_txtPlaca.Text)) { Aviso("Informe a placa do veículo."); return; }
-        if (Soo(_txtCondCpf.Text).Length != 11 || string.IsNullOrWhiteSpace(_txtCondNome.Text))
+        if (SoDigitos(_txtCondCpf.Text).Length != 11 || string.IsNullOrWhiteSpace(_txtCondNome.Text))
         { Aviso("Informe o nome e o CPF (11 dígitos) do condutor."); return; }
-        if (Soo(_txtNcm.Text).Length != 8) { Aviso("Informe o NCM (8 dígitos) do produto predominante."); return; }
+        if (SoDigitos(_txtNcm.Text).Length != 8) { Aviso("Informe o NCM (8 dígitos) do produto predominante."); return; }
         if (string.IsNullOrWhiteSpace(_txtCodMunDescarga.Text))
         { Aviso("Informe o município de descarregamento (use Buscar município)."); return; }
         if (Dec(_txtPeso.Text) <= 0) { Aviso("Informe o peso total da carga."); return; }
@@ -269,9 +269,9 @@ public sealed class MdfeEditForm : Form
             TipoEmitente = 2,
             UfIni = _cboUfIni.SelectedItem?.ToString() ?? _emit.Uf,
             UfFim = _cboUfFim.SelectedItem?.ToString() ?? _emit.Uf,
-            CodMunCarrega = Soo(_txtCodMunCarrega.Text),
+            CodMunCarrega = SoDigitos(_txtCodMunCarrega.Text),
             MunCarrega = _txtMunCarrega.Text.Trim(),
-            CodMunDescarga = Soo(_txtCodMunDescarga.Text),
+            CodMunDescarga = SoDigitos(_txtCodMunDescarga.Text),
             MunDescarga = _txtMunDescarga.Text.Trim(),
             Veiculo = new Veiculo
             {
@@ -282,11 +282,11 @@ public sealed class MdfeEditForm : Form
                 TipoRodado = Cod(_cboRodado.SelectedItem?.ToString()),
                 TipoCarroceria = Cod(_cboCarroceria.SelectedItem?.ToString())
             },
-            Condutor = new Motorista { Nome = _txtCondNome.Text.Trim(), Cpf = Soo(_txtCondCpf.Text) },
+            Condutor = new Motorista { Nome = _txtCondNome.Text.Trim(), Cpf = SoDigitos(_txtCondCpf.Text) },
             Rntrc = _txtRntrc.Text.Trim(),
             ChavesNfe = chaves,
             ProdutoPredominante = _txtProdPred.Text.Trim(),
-            NcmProduto = Soo(_txtNcm.Text),
+            NcmProduto = SoDigitos(_txtNcm.Text),
             TipoCarga = 5,
             ValorCarga = Dec(_txtValorCarga.Text),
             PesoKg = Dec(_txtPeso.Text),
@@ -377,8 +377,8 @@ public sealed class MdfeEditForm : Form
         MessageBox.Show(this, msg, "MDF-e", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    private static string Soo(string? s) => new string((s ?? "").Where(char.IsDigit).ToArray());
+    private static string SoDigitos(string? s) => new string((s ?? "").Where(char.IsDigit).ToArray());
     private static string Cod(string? opcao) => (opcao ?? "").Split(' ')[0];
-    private static int Int(string s, int def) { int.TryParse(Soo(s), out int n); return n == 0 && !int.TryParse(Soo(s), out _) ? def : n; }
+    private static int Int(string s, int def) { int.TryParse(SoDigitos(s), out int n); return n == 0 && !int.TryParse(SoDigitos(s), out _) ? def : n; }
     private static decimal Dec(string s) { decimal.TryParse(s, System.Globalization.NumberStyles.Any, PtBr, out var d); return d; }
 }
