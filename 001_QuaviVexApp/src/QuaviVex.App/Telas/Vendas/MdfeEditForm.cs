@@ -359,7 +359,7 @@ public sealed class MdfeEditForm : Form
         y += 34;
     }
 
-    private static void Campo(Panel p, string rotulo, Control c, int x, int y, bool _sofrimento = false)
+    private static void Campo(Panel p, string rotulo, Control c, int x, int y, bool largo = false)
     {
         var lbl = new Label { Text = rotulo, AutoSize = true, Font = UiTheme.RotuloCampoFonte, ForeColor = UiTheme.Sub, Location = new Point(x, y) };
         c.SetBounds(x, y + 22, c.Width, 40);
