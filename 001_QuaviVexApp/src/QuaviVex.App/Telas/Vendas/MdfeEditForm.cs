@@ -83,90 +83,90 @@ public sealed class MdfeEditForm : Form
 
     private Panel MontarCabecalho()
     {
-        var path = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = UiTheme.Primaria, Padding = new Padding(20, 0, 20, 0) };
+        var p = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = UiTheme.Primaria, Padding = new Padding(20, 0, 20, 0) };
         _lblNumero.Text = $"MDF-e nº {_numero}   ·   Manifesto Eletrônico de Documentos Fiscais";
         _lblNumero.Location = new Point(20, 16);
-        path.Controls.Add(_lblNumero);
-        return path;
+        p.Controls.Add(_lblNumero);
+        return p;
     }
 
     private Panel MontarRodape()
     {
-        var path = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White };
-        path.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
+        var p = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White };
+        p.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
 
         var btnEmitir = UiTheme.BotaoPrimario("Transmitir MDF-e", UiTheme.Acento); btnEmitir.Width = 200;
         var btnFechar = UiTheme.BotaoSecundario("Fechar"); btnFechar.Width = 120;
         btnEmitir.Click += (_, _) => Transmitir();
         btnFechar.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        path.Controls.Add(UiTheme.BarraDireita(btnEmitir, btnFechar));
+        p.Controls.Add(UiTheme.BarraDireita(btnEmitir, btnFechar));
 
-        var path2 = new Panel { Dock = DockStyle.Left, Width = 560, Padding = new Padding(20, 0, 0, 0) };
-        path2.Controls.Add(_lblStatus);
-        path.Controls.Add(path2);
-        return path;
+        var p2 = new Panel { Dock = DockStyle.Left, Width = 560, Padding = new Padding(20, 0, 0, 0) };
+        p2.Controls.Add(_lblStatus);
+        p.Controls.Add(p2);
+        return p;
     }
 
     private Panel MontarCorpo()
     {
-        var path = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, AutoScroll = true, Padding = new Padding(20, 12, 20, 12) };
+        var p = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, AutoScroll = true, Padding = new Padding(20, 12, 20, 12) };
         int y = 6;
 
-        Secao(path, "Viagem", ref y);
-        Campo(path, "Série", _txtSerie, 20, y);
-        Campo(path, "UF Início", _cboUfIni, 92, y);
-        Campo(path, "UF Fim", _cboUfFim, 194, y);
+        Secao(p, "Viagem", ref y);
+        Campo(p, "Série", _txtSerie, 20, y);
+        Campo(p, "UF Início", _cboUfIni, 92, y);
+        Campo(p, "UF Fim", _cboUfFim, 194, y);
         y += 66;
-        Campo(path, "Município de Carregamento", _txtMunCarrega, 20, y, true);
-        Campo(path, "Cód. IBGE", _txtCodMunCarrega, 332, y);
+        Campo(p, "Município de Carregamento", _txtMunCarrega, 20, y, true);
+        Campo(p, "Cód. IBGE", _txtCodMunCarrega, 332, y);
         y += 66;
-        Campo(path, "Município de Descarregamento", _txtMunDescarga, 20, y, true);
-        Campo(path, "Cód. IBGE", _txtCodMunDescarga, 332, y);
+        Campo(p, "Município de Descarregamento", _txtMunDescarga, 20, y, true);
+        Campo(p, "Cód. IBGE", _txtCodMunDescarga, 332, y);
         var btnBuscarMun = UiTheme.BotaoSecundario("Buscar município");
         btnBuscarMun.MinimumSize = new Size(0, 0); ; btnBuscarMun.SetBounds(464, y + 24, 170, 36);
         btnBuscarMun.Click += (_, _) => BuscarMunicipioDescarga();
-        path.Controls.Add(btnBuscarMun);
+        p.Controls.Add(btnBuscarMun);
         y += 66;
 
-        Secao(path, "Veículo de tração", ref y);
-        Campo(path, "Placa", _txtPlaca, 20, y);
-        Campo(path, "UF", _cboUfVeic, 152, y);
-        Campo(path, "Tara (kg)", _txtTara, 254, y);
-        Campo(path, "Cap. (kg)", _txtCapKg, 366, y);
-        Campo(path, "RNTRC", _txtRntrc, 478, y);
+        Secao(p, "Veículo de tração", ref y);
+        Campo(p, "Placa", _txtPlaca, 20, y);
+        Campo(p, "UF", _cboUfVeic, 152, y);
+        Campo(p, "Tara (kg)", _txtTara, 254, y);
+        Campo(p, "Cap. (kg)", _txtCapKg, 366, y);
+        Campo(p, "RNTRC", _txtRntrc, 478, y);
         var btnVeic = UiTheme.BotaoSecundario("Selecionar cadastrado");
         btnVeic.MinimumSize = new Size(0, 0); ; btnVeic.SetBounds(632, y + 24, 200, 36);
         btnVeic.Click += (_, _) => SelecionarVeiculo();
-        path.Controls.Add(btnVeic);
+        p.Controls.Add(btnVeic);
         y += 66;
-        Campo(path, "Tipo de Rodado", _cboRodado, 20, y);
-        Campo(path, "Tipo de Carroceria", _cboCarroceria, 232, y);
+        Campo(p, "Tipo de Rodado", _cboRodado, 20, y);
+        Campo(p, "Tipo de Carroceria", _cboCarroceria, 232, y);
         y += 66;
 
-        Secao(path, "Condutor", ref y);
-        Campo(path, "Nome do Condutor", _txtCondNome, 20, y, true);
-        Campo(path, "CPF", _txtCondCpf, 392, y);
+        Secao(p, "Condutor", ref y);
+        Campo(p, "Nome do Condutor", _txtCondNome, 20, y, true);
+        Campo(p, "CPF", _txtCondCpf, 392, y);
         var btnCond = UiTheme.BotaoSecundario("Selecionar cadastrado");
         btnCond.MinimumSize = new Size(0, 0); ; btnCond.SetBounds(568, y + 24, 200, 36);
         btnCond.Click += (_, _) => SelecionarCondutor();
-        path.Controls.Add(btnCond);
+        p.Controls.Add(btnCond);
         y += 66;
 
-        Secao(path, "Carga", ref y);
-        Campo(path, "Produto Predominante", _txtProdPred, 20, y, true);
-        Campo(path, "NCM", _txtNcm, 392, y);
+        Secao(p, "Carga", ref y);
+        Campo(p, "Produto Predominante", _txtProdPred, 20, y, true);
+        Campo(p, "NCM", _txtNcm, 392, y);
         y += 66;
-        Campo(path, "Valor da Carga (R$)", _txtValorCarga, 20, y);
-        Campo(path, "Peso Total", _txtPeso, 172, y);
-        Campo(path, "Unidade", _cboUnidade, 324, y);
+        Campo(p, "Valor da Carga (R$)", _txtValorCarga, 20, y);
+        Campo(p, "Peso Total", _txtPeso, 172, y);
+        Campo(p, "Unidade", _cboUnidade, 324, y);
         y += 66;
 
-        Secao(path, "NF-e a transportar (marque as notas desta viagem)", ref y);
+        Secao(p, "NF-e a transportar (marque as notas desta viagem)", ref y);
         _lstNfes.SetBounds(20, y, 940, 150); _lstNfes.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-        path.Controls.Add(_lstNfes);
+        p.Controls.Add(_lstNfes);
         _lstNfes.ItemCheck += (_, _) => BeginInvoke(new Action(AtualizarTotais));
 
-        return path;
+        return p;
     }
 
     private void Carregar()
