@@ -121,7 +121,7 @@ public sealed class EmpresaView : UserControl
         Campo(p, "Complemento", _txtCompl, 748, 186, 164);
         Campo(p, "Bairro", _txtBairro, 0, 246, 200);
         Campo(p, "Município", _txtMunic, 216, 246, 180);
-        var btnBuscarCid = (BotaoArredondado)UiTheme.BotaoSecundario("Buscar cidade");
+        var btnBuscarCid = UiTheme.BotaoSecundario("Buscar cidade");
         btnBuscarCid.Image = null;
         btnBuscarCid.RecalcularLargura();
         btnBuscarCid.AutoSize = false;

@@ -374,7 +374,7 @@ public sealed class ProdutoEditView : UserControl
         Campo(p, "Validade (data)", _txtValidade, 24, 602, 180);
         _txtValidade.Campo.PlaceholderText = "dd/mm/aaaa";
         AplicarMascaraData(_txtValidade.Campo);
-        var btnCalVal = (BotaoArredondado)UiTheme.BotaoSecundario("");
+        var btnCalVal = UiTheme.BotaoSecundario("");
         btnCalVal.MinimumSize = new Size(0, 0);
         btnCalVal.Image = Icones.Obter("calendario", "📅", 20);
         btnCalVal.IconeCentralizado = true; btnCalVal.TabStop = false;
@@ -411,12 +411,12 @@ public sealed class ProdutoEditView : UserControl
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0), Padding = new Padding(0),
         };
-        var btnGrade = (BotaoArredondado)UiTheme.BotaoPrimario("Editar Grade / Variações", UiTheme.Primaria);
+        var btnGrade = UiTheme.BotaoPrimario("Editar Grade / Variações", UiTheme.Primaria);
         btnGrade.MinimumSize = new Size(0, 0); btnGrade.Raio = 10;
         btnGrade.Size = new Size(264, 40); btnGrade.Margin = new Padding(0, 0, 10, 0);
         btnGrade.Click += (_, _) => AbrirGrade();
         extras.Controls.Add(btnGrade);
-        var btnLotes = (BotaoArredondado)UiTheme.BotaoSecundario("Lotes / Validade");
+        var btnLotes = UiTheme.BotaoSecundario("Lotes / Validade");
         btnLotes.MinimumSize = new Size(0, 0); btnLotes.Raio = 10;
         btnLotes.Size = new Size(200, 40); btnLotes.Margin = new Padding(0);
         btnLotes.Visible = _chLote.Checked; // só faz sentido com o controle de lote ligado
@@ -457,7 +457,7 @@ public sealed class ProdutoEditView : UserControl
 
     private BotaoArredondado BotaoPager(Panel p, string texto, int x, int y, Action onClick)
     {
-        var b = (BotaoArredondado)UiTheme.BotaoSecundario(texto);
+        var b = UiTheme.BotaoSecundario(texto);
         b.MinimumSize = new Size(0, 0);
         b.SetBounds(x, y, 128, 34);
         b.TabStop = false;
@@ -475,7 +475,7 @@ public sealed class ProdutoEditView : UserControl
 
     private BotaoArredondado BotaoMov(Panel p, string texto, Color cor, int x, int y, Action onClick)
     {
-        var b = (BotaoArredondado)UiTheme.BotaoPrimario(texto, cor);
+        var b = UiTheme.BotaoPrimario(texto, cor);
         b.SetBounds(x, y, 120, 42);
         b.Click += (_, _) => onClick();
         p.Controls.Add(b);
@@ -588,7 +588,7 @@ public sealed class ProdutoEditView : UserControl
 
     private Button BotaoTexto(int x, int y, int w, string texto, string dica, Action onClick)
     {
-        var b = (BotaoArredondado)UiTheme.BotaoSecundario(texto);
+        var b = UiTheme.BotaoSecundario(texto);
         b.Image = null; b.AutoSize = false;
         b.MinimumSize = new Size(w, 40); b.MaximumSize = new Size(w, 40);
         b.TabStop = false;
@@ -618,7 +618,7 @@ public sealed class ProdutoEditView : UserControl
 
     private BotaoArredondado BotaoBuscar(int x, int y, Action onClick)
     {
-        var b = (BotaoArredondado)UiTheme.BotaoSecundario("");
+        var b = UiTheme.BotaoSecundario("");
         b.MinimumSize = new Size(0, 0);
         b.Image = Icones.Obter("buscar", "🔍", 18);
         b.IconeCentralizado = true;
@@ -830,7 +830,7 @@ public sealed class ProdutoEditView : UserControl
 
     private BotaoArredondado BotaoMais(int x, int y, string dica, Action onClick)
     {
-        var b = (BotaoArredondado)UiTheme.BotaoSecundario("");
+        var b = UiTheme.BotaoSecundario("");
         b.MinimumSize = new Size(0, 0);
         b.Image = Icones.Obter("adicionar", "➕", 20);
         b.IconeCentralizado = true;
