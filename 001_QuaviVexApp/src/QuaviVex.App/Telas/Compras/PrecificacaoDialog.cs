@@ -90,7 +90,7 @@ public sealed class PrecificacaoDialog : Form
         foreach (var it in _itens)
         {
             var preco = it.PrecoAtual > it.Custo && it.PrecoAtual > 0
-                ? it.PrecoAtual : PrecoDe(it.Custo, 30m);
+                ? it.PrecoAtual : PrecoDe(it.Custo, MargemPadrao);
             var margem = MargemDe(it.Custo, preco);
             var (delta, cor) = DeltaCusto(it.CustoAnterior, it.Custo);
             var ri = _grid.Rows.Add(it.ProdutoId, it.ImpostoEntrada.ToString(CultureInfo.InvariantCulture),
