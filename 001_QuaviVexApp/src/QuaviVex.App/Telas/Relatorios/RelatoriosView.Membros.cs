@@ -30,5 +30,5 @@ public sealed partial class RelatoriosView
 
     private static string FaixaDeAtraso(int dias) => FaixaAtraso(dias);
 
-    private static string apt(string tipo) => TipoConta(tipo);
+    private static string TipoDeConta(string tipo) => TipoConta(tipo);
 }

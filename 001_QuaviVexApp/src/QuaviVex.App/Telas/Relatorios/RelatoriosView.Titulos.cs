@@ -149,7 +149,7 @@ public sealed partial class RelatoriosView : UserControl
         RelatorioPdf.GerarEAbrir("Saldo de Caixa e Bancos", $"Posição em {DateTime.Now:dd/MM/yyyy}",
             new[] { new RelatorioPdf.Col("Conta", 3.4f), new RelatorioPdf.Col("Tipo", 1.4f), new RelatorioPdf.Col("Situação", 1.2f),
                     new RelatorioPdf.Col("Saldo inicial", 1.8f, true), new RelatorioPdf.Col("Saldo atual", 1.8f, true) },
-            rows.Select(x => new[] { x.c.Rotulo, apt(x.c.Tipo), x.c.Ativo ? "Ativa" : "Inativa",
+            rows.Select(x => new[] { x.c.Rotulo, TipoDeConta(x.c.Tipo), x.c.Ativo ? "Ativa" : "Inativa",
                 Moeda(x.c.SaldoInicial), Moeda(x.Item2) }),
             $"{contas.Count} conta(s)  ·  Saldo total atual: {Moeda(total)}");
     }
