@@ -18,11 +18,11 @@ public sealed class PdvVendasDnfDialog : Form
     private readonly ComboBox _cboPeriodo;
     private readonly DataGridView _grid;
     private readonly Label _lblRodape;
-    private readonly Label _lblFiscalTopo;      // (v1.3.7.0) fiscal DESTACADO no topo do painel
+    private readonly Label _lblFiscalTopo;      // fiscal DESTACADO no topo do painel
     private Panel? _topo;
     private List<Venda> _dados = new();
-    private Dictionary<int, (string Modelo, int Numero)> _notas = new();   // (v1.3.6.0) vendas que JÁ viraram nota fiscal (mapa venda → NF), pra marcar e evitar cobrança dupla
-    private Button _btnNfe = null!;   // (v1.3.7.0) "Emitir NF-e" — habilitado conforme a seleção (cliente com CNPJ)
+    private Dictionary<int, (string Modelo, int Numero)> _notas = new();   // vendas que JÁ viraram nota fiscal (mapa venda → NF), pra marcar e evitar cobrança dupla
+    private Button _btnNfe = null!;   // "Emitir NF-e" — habilitado conforme a seleção (cliente com CNPJ)
     private bool _todosMarcados;
     private static readonly CultureInfo PtBr = CultureInfo.GetCultureInfo("pt-BR");
 
@@ -72,7 +72,7 @@ public sealed class PdvVendasDnfDialog : Form
         _cboPeriodo.SetBounds(576, 13, 160, 28);
         _cboPeriodo.SelectedIndexChanged += (_, _) => Recarregar();
 
-        // (v1.3.7.0) A seção fiscal fica no TOPO, à direita, em destaque (mesma cor do rodapé).
+        // A seção fiscal fica no TOPO, à direita, em destaque (mesma cor do rodapé).
         _lblFiscalTopo.Location = new Point(760, 18);
         topo.Controls.AddRange(new Control[] { _txt, _chkTodosCaixas, lblPeriodo, _cboPeriodo, _lblFiscalTopo });
         _topo = topo;
@@ -99,13 +99,13 @@ public sealed class PdvVendasDnfDialog : Form
         Button btnVer = UiTheme.BotaoSecundario("Ver Detalhes");
         Button btnReimprimir = UiTheme.BotaoPrimario("Reimprimir", UiTheme.Primaria);
         Button btnTodos = UiTheme.BotaoSecundario("Marcar todos");
-        Button btnNfce = UiTheme.BotaoPrimario("Emitir NFC-e", UiTheme.Acento);     // (v1.3.6.0) transforma em nota fiscal
-        _btnNfe = UiTheme.BotaoPrimario("Emitir NF-e", UiTheme.Primaria);          // (v1.3.7.0) venda de VERDADE pra empresa (CNPJ)
+        Button btnNfce = UiTheme.BotaoPrimario("Emitir NFC-e", UiTheme.Acento);     // transforma em nota fiscal
+        _btnNfe = UiTheme.BotaoPrimario("Emitir NF-e", UiTheme.Primaria);          // venda de VERDADE pra empresa (CNPJ)
         Button btnCancelar = UiTheme.BotaoPrimario("Cancelar", UiTheme.Vermelho);
         btnVer.Size = new Size(120, 40);
         btnReimprimir.Size = new Size(120, 40);
         btnTodos.Size = new Size(125, 40);
-        btnNfce.Size = new Size(135, 40);       // (v1.3.6.0) fiscal DESTACADA; os botões operacionais não mudaram
+        btnNfce.Size = new Size(135, 40);       // fiscal DESTACADA; os botões operacionais não mudaram
         _btnNfe.Size = new Size(125, 40);
         btnCancelar.Size = new Size(120, 40);
         btnVer.Click += (_, _) => VerDetalhes();
@@ -115,7 +115,7 @@ public sealed class PdvVendasDnfDialog : Form
         _btnNfe.Click += (_, _) => EmitirNfe();
         btnCancelar.Click += (_, _) => Cancelar();
 
-        // (v1.3.7.0) as infos fiscais NÃO ficam mais no rodapé (migraram pro topo); só o rodapé operacional aqui.
+        // as infos fiscais NÃO ficam mais no rodapé (migraram pro topo); só o rodapé operacional aqui.
         Panel rodInfo = new() { Dock = DockStyle.Bottom, Height = 28, BackColor = Color.White };
         _lblRodape.Location = new Point(16, 5);
         rodInfo.Controls.Add(_lblRodape);
@@ -159,7 +159,7 @@ public sealed class PdvVendasDnfDialog : Form
         _notas = NotaFiscalRepositorio.AutorizadasPorVenda(_dados.Select(v => v.Id));
 
         _grid.Rows.Clear();
-        decimal total = 0, totalFiscal = 0;          // (v1.2.1) rodapé com TOTAL e TOTAL FISCAL
+        decimal total = 0, totalFiscal = 0;          // rodapé com TOTAL e TOTAL FISCAL
         int qtd = 0, qtdFiscal = 0;
         foreach (Venda v in _dados)
         {
@@ -178,7 +178,7 @@ public sealed class PdvVendasDnfDialog : Form
         }
 
         string escopo = (_chkTodosCaixas.Checked ? "Todos os caixas" : EstacaoLocal.Atual.Rotulo) + " · " + _cboPeriodo.Text;
-        bool mostraValores = Permissoes.Pdv("Visualizar Totais");    // (v1.3.6.0) valores respeitam a permissão do operador
+        bool mostraValores = Permissoes.Pdv("Visualizar Totais");    // valores respeitam a permissão do operador
         _lblRodape.Text = mostraValores
             ? $"{escopo}  —  {qtd} venda(s)  ·  Total: R$ {total.ToString("N2", PtBr)}"
             : $"{escopo}  —  {qtd} venda(s)";
@@ -189,7 +189,7 @@ public sealed class PdvVendasDnfDialog : Form
         AtualizarBotaoNfe();
     }
 
-    /// <summary>(v1.3.7.0) Mantém os totais fiscais colados à direita do painel, sem invadir o campo de busca.</summary>
+    /// <summary>Mantém os totais fiscais colados à direita do painel, sem invadir o campo de busca.</summary>
     private void PosFiscalTopo()
     {
         if (_topo == null) return;
@@ -251,7 +251,7 @@ public sealed class PdvVendasDnfDialog : Form
     private void Cancelar()
     {
         int jaFiscal = Alvos().Count(v => v.Status != "CANCELADO" && _notas.ContainsKey(v.Id));
-        List<Venda> alvos = Alvos().Where(v => v.Status != "CANCELADO" && !_notas.ContainsKey(v.Id)).ToList();       // (v1.3.6.0) nota autorizada não se cancela com venda
+        List<Venda> alvos = Alvos().Where(v => v.Status != "CANCELADO" && !_notas.ContainsKey(v.Id)).ToList();       // nota autorizada não se cancela com venda
         if (alvos.Count == 0)
         {
             MessageBox.Show(this, jaFiscal > 0
@@ -282,7 +282,7 @@ public sealed class PdvVendasDnfDialog : Form
     }
 
     /// <summary>
-    /// (v1.3.6.0) Transforma a(s) venda(s) DNF marcada(s) (ou a selecionada) em NFC-e fiscal.
+    /// Transforma a(s) venda(s) DNF marcada(s) (ou a selecionada) em NFC-e fiscal.
     /// O caixa NÃO é mexido: é só a mesma venda ganhando nota. Depois de emitida, ela passa a
     /// aparecer aqui marcada "→ NFC-e nº …".
     /// </summary>
@@ -293,7 +293,7 @@ public sealed class PdvVendasDnfDialog : Form
             MessageBox.Show(this, "Você não tem permissão para emitir nota fiscal.", "PDV", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        int jaFiscal = Alvos().Count(v => v.Status != "CANCELADO" && _notas.ContainsKey(v.Id));       // (v1.3.6.0) já tem nota: pular (não duplica)
+        int jaFiscal = Alvos().Count(v => v.Status != "CANCELADO" && _notas.ContainsKey(v.Id));       // já tem nota: pular (não duplica)
         List<Venda> alvos = Alvos().Where(v => v.Status != "CANCELADO" && !_notas.ContainsKey(v.Id)).ToList();
         if (alvos.Count == 0)
         {
@@ -318,7 +318,7 @@ public sealed class PdvVendasDnfDialog : Form
                 NotaFiscal? nota = NotaFiscalService.EmitirNfceDaVenda(v.Id);
                 if (nota != null && nota.Status == "AUTORIZADA")
                 {
-                    // (v1.3.6.0) Autorizada: imprime o cupom da NFC-e para o cliente.
+                    // Autorizada: imprime o cupom da NFC-e para o cliente.
                     try
                     {
                         CupomNfcePrinter.Imprimir(nota, v, VendaRepositorio.Pagamentos(v.Id), 0m, false, false);
@@ -363,9 +363,9 @@ public sealed class PdvVendasDnfDialog : Form
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
-    // ===== (v1.3.7.0) NF-e: venda de verdade pra empresa (CNPJ) =====
+    // ===== NF-e: venda de verdade pra empresa (CNPJ) =====
 
-    /// <summary>(v1.3.7.0) A NF-e modelo 55 exige CNPJ do destinatário — só faz sentido pra venda feita pra empresa.</summary>
+    /// <summary>A NF-e modelo 55 exige CNPJ do destinatário — só faz sentido pra venda feita pra empresa.</summary>
     private static bool EhClienteCnpj(Venda v)
     {
         if (v.ClienteId <= 0) return false;
@@ -427,7 +427,7 @@ public sealed class PdvVendasDnfDialog : Form
         Recarregar();
         AtualizarBotaoNfe();
 
-        // (v1.3.7.0) Uma nota só: já mostra o DANFE pra imprimir na hora, sem sair do PDV.
+        // Uma nota só: já mostra o DANFE pra imprimir na hora, sem sair do PDV.
         if (ok == 1 && alvos.Count == 1 && ultima != null && ultima.Status == "AUTORIZADA"
             && ultima.XmlAutorizado is { Length: > 0 } xml)
         {
