@@ -1,7 +1,6 @@
 using QuaviVex.App.Ui;
 using QuaviVex.Core.Data;
 using QuaviVex.Core.Models;
-using Header = QuaviVex.App.Ui.UiTheme;
 
 namespace QuaviVex.App.Telas.Financeiro;
 
@@ -31,16 +30,16 @@ public sealed class ImportarExtratoCartaoView : UserControl
     private readonly Label _lblArquivo = new()
     {
         AutoSize = true,
-        Font = Header.Rotulo,
-        ForeColor = Header.Sub,
+        Font = UiTheme.Rotulo,
+        ForeColor = UiTheme.Sub,
         BackColor = Color.Transparent,
     };
     private readonly DataGridView _grid = new();
     private readonly Label _lblTotais = new()
     {
         AutoSize = true,
-        Font = Header.Negrito,
-        ForeColor = Header.Texto,
+        Font = UiTheme.Negrito,
+        ForeColor = UiTheme.Texto,
         BackColor = Color.Transparent,
     };
     private readonly List<ContaBancaria> _contas = new();
@@ -51,17 +50,17 @@ public sealed class ImportarExtratoCartaoView : UserControl
     public ImportarExtratoCartaoView()
     {
         Dock = DockStyle.Fill;
-        BackColor = Header.Fundo;
+        BackColor = UiTheme.Fundo;
 
         // Topo
-        var top = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Header.Fundo, Padding = new Padding(24, 14, 24, 0) };
-        top.Controls.Add(Header.CabecalhoTitulo("financeiro", "📥", "Importar Extrato de Cartão"));
+        var top = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = UiTheme.Fundo, Padding = new Padding(24, 14, 24, 0) };
+        top.Controls.Add(UiTheme.CabecalhoTitulo("financeiro", "📥", "Importar Extrato de Cartão"));
 
         var filtros = new Panel
         {
             Dock = DockStyle.Top,
             Height = 92,
-            BackColor = Header.Fundo,
+            BackColor = UiTheme.Fundo,
         };
         Campo(filtros, "Operadora", _cboOperadora, 24, 6, 200);
         Campo(filtros, "Modalidade", _cboModalidade, 24 + 212, 6, 180);
@@ -69,7 +68,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
         Campo(filtros, "Data do depósito", _txtDeposito, 24 + 212 + 192 + 292, 6, 150);
         _txtDeposito.Text = DateTime.Now.ToString("dd/MM/yyyy");
 
-        var btnImportar = Header.BotaoPrimario("Importar arquivo");
+        var btnImportar = UiTheme.BotaoPrimario("Importar arquivo");
         btnImportar.SetBounds(24 + 212 + 192 + 292 + 162, 30, 180, 40);
         btnImportar.Click += (_, _) => ImportarArquivo();
         filtros.Controls.Add(btnImportar);
@@ -83,7 +82,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
         {
             Dock = DockStyle.Top,
             Height = 72,
-            BackColor = Header.Fundo,
+            BackColor = UiTheme.Fundo,
             Visible = false,
         };
         _painelMapa = painelMapa;
@@ -103,10 +102,10 @@ public sealed class ImportarExtratoCartaoView : UserControl
 
         // Rodapé
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 84, BackColor = Color.White };
-        footer.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Header.Borda });
+        footer.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
         _lblTotais.Location = new Point(24, 20);
         footer.Controls.Add(_lblTotais);
-        var btnConciliar = Header.BotaoPrimario("Salvar recebíveis do arquivo", Header.Acento);
+        var btnConciliar = UiTheme.BotaoPrimario("Salvar recebíveis do arquivo", UiTheme.Acento);
         btnConciliar.SetBounds(0, 0, 320, 44);
         btnConciliar.Click += (_, _) => SalvarRecebiveis();
         void PosicionarConciliar() => btnConciliar.Location =
@@ -115,9 +114,9 @@ public sealed class ImportarExtratoCartaoView : UserControl
         footer.Controls.Add(btnConciliar);
 
         // Grid
-        var corpo = new Panel { Dock = DockStyle.Fill, BackColor = Header.Fundo, Padding = new Padding(24, 4, 24, 4) };
+        var corpo = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(24, 4, 24, 4) };
         _grid.Dock = DockStyle.Fill;
-        Header.EstilizarGrade(_grid);
+        UiTheme.EstilizarGrade(_grid);
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Sel", HeaderText = "", FillWeight = 5 });
         _grid.Columns.Add(Col("Data", "Data venda", 12));
@@ -246,7 +245,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
             _grid.Rows[r].Tag = e;
             if (!e.Casado)
             {
-                _grid.Rows[r].DefaultCellStyle.ForeColor = Header.Vermelho;
+                _grid.Rows[r].DefaultCellStyle.ForeColor = UiTheme.Vermelho;
                 _grid.Rows[r].Cells["Sel"].ReadOnly = true;
             }
         }
@@ -276,7 +275,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
             $"Linhas: {_extrato.Count}  ·  casadas: {casadas}  ·  sem correspondência: {semCasa}    |    " +
             $"Selecionadas: {sel.Count}  ·  Bruto: R$ {bruto.ToString("N2", PtBr)}  ·  " +
             $"Taxa: R$ {taxa.ToString("N2", PtBr)}  ·  Líquido: R$ {liq.ToString("N2", PtBr)}";
-        _lblTotais.ForeColor = liq > 0 ? Header.Verde : Header.Sub;
+        _lblTotais.ForeColor = liq > 0 ? UiTheme.Verde : UiTheme.Sub;
     }
 
     private void SalvarRecebiveis()
@@ -309,7 +308,7 @@ public sealed class ImportarExtratoCartaoView : UserControl
 
     private static void Campo(Panel host, string rotulo, Control ctrl, int x, int y, int w, int h = 40)
     {
-        var lbl = Header.RotuloCampo(rotulo);
+        var lbl = UiTheme.RotuloCampo(rotulo);
         lbl.Location = new Point(x, y);
         ctrl.Location = new Point(x, y + 18);
         ctrl.Size = new Size(w, h);
