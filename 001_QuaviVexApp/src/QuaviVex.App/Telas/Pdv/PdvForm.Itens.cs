@@ -73,13 +73,13 @@ public sealed partial class PdvForm : Form
             _lblStatus.Text = $"\"{pdv.Nome}\" não é vendido fracionado — quantidade ajustada para {qtdInteira:0}";
             qtd = qtdInteira;
         }
-        // item 2 — produto igual soma quantidade (chave produto+variação)
+        // produto igual soma quantidade (chave produto+variação)
         var existente = precoUnitario is null ? _itens.FirstOrDefault(i => i.ProdutoId == p.Id && i.VariacaoId == varId) : null;
         var nome = string.IsNullOrWhiteSpace(p.Nome) ? p.Descricao : p.Nome;
         // Confere o estoque disponível (com a soma do que já está no cupom) antes de incluir.
         var nominais = _itens.Append(new Linha { ProdutoId = p.Id, VariacaoId = varId, Quantidade = qtd, Descricao = nome });
         if (!ConferirEstoque(nominais)) return false;
-        SnapshotDesfazer();   // item 4 — guarda o estado ANTES da mudança
+        SnapshotDesfazer();   // guarda o estado ANTES da mudança
 
         var descBase = string.IsNullOrWhiteSpace(p.Nome) ? p.Descricao : p.Nome;
         Linha linha;

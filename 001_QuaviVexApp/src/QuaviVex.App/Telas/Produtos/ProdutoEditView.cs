@@ -126,17 +126,17 @@ public sealed class ProdutoEditView : UserControl
 
     private void ConfigurarInteligencia()
     {
-        // Descrição espelha o Nome enquanto estiver vazia (item 13)
+        // Descrição espelha o Nome enquanto estiver vazia
         _txtNome.Campo.Leave += (_, _) =>
         {
             if (string.IsNullOrWhiteSpace(_txtDescricao.Text))
                 _txtDescricao.Text = _txtNome.Text.Trim();
         };
-        // Margem de Lucro ↔ Preço de Venda (item 14)
+        // Margem de Lucro ↔ Preço de Venda
         _txtCusto.Campo.Leave += (_, _) => RecalcularMargem();
         _txtPrecoVenda.Campo.Leave += (_, _) => RecalcularMargem();
         _txtMargem.Campo.Leave += (_, _) => RecalcularPrecoPelaMargem();
-        // Unidades de trabalho: ao escolher a unidade de saída, espelha nas demais vazias (item 15)
+        // Unidades de trabalho: ao escolher a unidade de saída, espelha nas demais vazias
         _cboUnSaida.Combo.SelectedIndexChanged += (_, _) => EspelharUnidades();
         // Subgrupo só lista os subgrupos do Grupo selecionado (recarrega ao trocar o grupo)
         _txtGrupo.Combo.SelectedIndexChanged += (_, _) => RecarregarSubgrupos();
@@ -1235,7 +1235,7 @@ public sealed class ProdutoEditView : UserControl
             return;
         }
 
-        // Aviso (item 4): sem preço de venda, unidade de saída ou NCM, o produto não pode ser vendido.
+        // Aviso: sem preço de venda, unidade de saída ou NCM, o produto não pode ser vendido.
         if (_cboClassificacao.SelectedItem?.ToString() != "Serviço")
         {
             var faltam = new List<string>();
