@@ -264,9 +264,7 @@ public sealed partial class PdvForm : Form
                 ? _clienteNome : dlg.CreditoClienteNome;
             if (creditoEmAberto > 0 && !string.IsNullOrWhiteSpace(clienteDoCredito))
             {
-                var nomeLock = clienteDoCredito;
-                var valorLock = creditoEmAberto;
-                QuaviVex.Core.Data.DevolucaoRepositorio.AbaterCredito(nomeLock, valorLock,
+                QuaviVex.Core.Data.DevolucaoRepositorio.AbaterCredito(clienteDoCredito, creditoEmAberto,
                     "Venda PDV nº " + _ultimaVenda?.Numero, _ultimaVenda?.Tipo ?? "", _ultimaVenda?.Numero ?? 0, _ultimaVenda?.Id ?? 0);
             }
         }
