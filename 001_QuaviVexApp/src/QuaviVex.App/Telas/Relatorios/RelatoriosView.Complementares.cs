@@ -7,7 +7,7 @@ namespace QuaviVex.App.Telas.Relatorios
 {
     public sealed partial class RelatoriosView : UserControl
     {
-        // ----------------------------------------------------------- onda 13: curva ABC de estoque
+        // ----------------------------------------------------------- Curva ABC de estoque
 
         // Classifica os produtos pelo valor imobilizado (saldo × custo), em ordem
         // descendente: A = os que acumulam até 80%, B = até 95%, C = o restante.
