@@ -71,7 +71,7 @@ public sealed partial class PdvForm : Form
             }
             else if (it.DescontoSacola > 0)
             {
-                string detalhe = it.QtdSacola > 0 && it.Quantidade > it.QtdSacola ? $"{"\uE000"} {it.QtdSacola} de {it.Quantidade.ToString("0.##", PtBr)} na sacola  ·  −R$ {it.DescontoSacola.ToString("N2", PtBr)}" : $"{"\uE000"} {it.PromocaoSacola}  ·  −R$ {it.DescontoSacola.ToString("N2", PtBr)}";
+                string detalhe = it.QtdSacola > 0 && it.Quantidade > it.QtdSacola ? $"{PdvUi.Icone} {it.QtdSacola} de {it.Quantidade.ToString("0.##", PtBr)} na sacola  ·  −R$ {it.DescontoSacola.ToString("N2", PtBr)}" : $"{PdvUi.Icone} {it.PromocaoSacola}  ·  −R$ {it.DescontoSacola.ToString("N2", PtBr)}";
                 aviso = detalhe;
             }
             else if (it.DescontoValor > 0)

@@ -224,7 +224,7 @@ public sealed partial class PdvForm
         _gridCupom.CellPainting += (_, e) =>
         {
             if (e.ColumnIndex != 0 || e.RowIndex < 0) return;
-            if (e.Value is not string texto || !texto.Contains('\uE000') || e.Graphics is null) return;
+            if (e.Value is not string texto || !texto.Contains(PdvUi.Icone) || e.Graphics is null) return;
             bool sel = (e.State & DataGridViewElementStates.Selected) != 0;
             e.PaintBackground(e.CellBounds, sel);
             var estilo = e.CellStyle;
