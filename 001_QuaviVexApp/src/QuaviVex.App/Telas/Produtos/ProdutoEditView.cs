@@ -1256,10 +1256,10 @@ public sealed class ProdutoEditView : UserControl
             }
             if (faltam.Count > 0)
             {
-                var near = MessageBox.Show(this,
+                var resp = MessageBox.Show(this,
                     "Este produto ainda não poderá ser vendido em NF-e / NFC-e. Falta(m):\n\n• " + string.Join("\n• ", faltam) + "\n\nDeseja salvar assim mesmo?",
                     "Campos fiscais incompletos", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                if (near != DialogResult.Yes) return;
+                if (resp != DialogResult.Yes) return;
             }
         }
 
