@@ -48,7 +48,7 @@ public sealed class MovimentacaoDialog : Form
         barra.Controls.Add(_dtData);
         barra.Controls.Add(rotulo);
 
-        var held = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(20, 0, 20, 8) };
+        var gradeHost = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Fundo, Padding = new Padding(20, 0, 20, 8) };
         _grid.Dock = DockStyle.Fill;
         UiTheme.EstilizarGrade(_grid);
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
@@ -58,7 +58,7 @@ public sealed class MovimentacaoDialog : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Situacao", HeaderText = "Situação", FillWeight = 22, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Saida", HeaderText = "Saída", FillWeight = 17, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Devolucao", HeaderText = "Devolução", FillWeight = 17, ReadOnly = true });
-        held.Controls.Add(_grid);
+        gradeHost.Controls.Add(_grid);
 
         var rodapeLista = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.White };
         rodapeLista.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = UiTheme.Borda });
@@ -68,7 +68,7 @@ public sealed class MovimentacaoDialog : Form
         btnFechar.Click += (_, __) => { DialogResult = DialogResult.Cancel; Close(); };
         rodapeLista.Controls.Add(UiTheme.BarraDireita(btnSalvar, btnFechar));
 
-        Controls.Add(held);
+        Controls.Add(gradeHost);
         Controls.Add(barra);
         Controls.Add(cabecalho);
         Controls.Add(rodapeLista);
