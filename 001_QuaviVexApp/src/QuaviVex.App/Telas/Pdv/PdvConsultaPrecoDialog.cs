@@ -66,16 +66,16 @@ public sealed class PdvConsultaPrecoDialog : Form
         dica.BringToFront();
         rodape.Resize += (_, _) => dica.SetBounds(20, 1, Math.Max(100, rodape.Width - 200), rodape.Height - 1);
 
-        var grideHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 0, 18, 12), BackColor = UiTheme.Fundo };
+        var gradeHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 0, 18, 12), BackColor = UiTheme.Fundo };
         var moldura = new PainelArredondado { Dock = DockStyle.Fill, Raio = 14, CorBorda = UiTheme.Borda, BackColor = Color.White, Padding = new Padding(8) };
         moldura.Controls.Add(_grid);
-        grideHost.Controls.Add(moldura);
+        gradeHost.Controls.Add(moldura);
 
         var cardHost = new Panel { Dock = DockStyle.Top, Height = 250, Padding = new Padding(18, 6, 18, 12), BackColor = UiTheme.Fundo };
         cardHost.Controls.Add(_card);
         Resize += (_, _) => cardHost.Height = Math.Clamp((int)(ClientSize.Height * 0.38), 170, 250);
 
-        Controls.Add(grideHost);
+        Controls.Add(gradeHost);
         Controls.Add(cardHost);
         Controls.Add(rodape);
         Controls.Add(topo);
