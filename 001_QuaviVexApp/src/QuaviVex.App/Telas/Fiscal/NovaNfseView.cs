@@ -648,22 +648,22 @@ namespace QuaviVex.App.Telas.Fiscal
             var linhas = servicos.Select(i =>
             {
                 string lc = "";
-                string disc = "";
+                string codMun = "";
                 double aliq = 0, valor = (double)i.ValorTotal;   // total da linha, não o unitário
                 if (i.RefId > 0)
                 {
-                    var meu = ServicoRepositorio.Obter(i.RefId);
-                    if (meu != null)
+                    var cadastro = ServicoRepositorio.Obter(i.RefId);
+                    if (cadastro != null)
                     {
-                        lc = new string((meu.CodTribNacional ?? "").Where(char.IsDigit).ToArray());
+                        lc = new string((cadastro.CodTribNacional ?? "").Where(char.IsDigit).ToArray());
                         if (lc.Length == 0)
-                            lc = new string((meu.Atividade ?? "").Where(char.IsDigit).ToArray());
+                            lc = new string((cadastro.Atividade ?? "").Where(char.IsDigit).ToArray());
                         if (lc.Length < 4) lc = "";
-                        aliq = (double)meu.AliquotaIss;
-                        disc = (meu.CodTribMunicipal ?? "").Trim();
+                        aliq = (double)cadastro.AliquotaIss;
+                        codMun = (cadastro.CodTribMunicipal ?? "").Trim();
                     }
                 }
-                return (Lc: lc, Desc: Descr(i), Valor: valor, Aliq: aliq, Mun: disc);
+                return (Lc: lc, Desc: Descr(i), Valor: valor, Aliq: aliq, Mun: codMun);
             }).ToList();
 
             // Um documento pode misturar serviços com códigos diferentes, e na NFS-e o código
