@@ -263,7 +263,7 @@ public sealed class PixQrDialog : Form
         _btnCancelar.Visible = false;
         CustomerDisplay.Aprovado(valor);
         // Breve exibição do estado de sucesso antes de fechar (feedback visual
-        // de aprovado, como solicitado).
+        // de aprovado).
         var fechar = new Timer { Interval = 1600 };
         fechar.Tick += (_, _) =>
         {
