@@ -62,11 +62,11 @@ public sealed class FornecedorListaView : UserControl
         EventHandler posicionarBusca = (_, _) =>
         {
             caixaBusca.SetBounds(24, 6, Math.Max(400, barraBusca.Width - 48), 46);
-            int const_y = caixaBusca.Height / 2;
-            _txtBusca.SetBounds(16, const_y - _txtBusca.Height / 2, 520, _txtBusca.Height);
-            separador.SetBounds(548, const_y - 14, 1, 28);
-            _cboCampo.SetBounds(560, const_y - _cboCampo.Height / 2, 200, _cboCampo.Height);
-            btnBuscar.SetBounds(776, const_y - btnBuscar.Height / 2, 110, btnBuscar.Height);
+            int meio = caixaBusca.Height / 2;
+            _txtBusca.SetBounds(16, meio - _txtBusca.Height / 2, 520, _txtBusca.Height);
+            separador.SetBounds(548, meio - 14, 1, 28);
+            _cboCampo.SetBounds(560, meio - _cboCampo.Height / 2, 200, _cboCampo.Height);
+            btnBuscar.SetBounds(776, meio - btnBuscar.Height / 2, 110, btnBuscar.Height);
         };
         barraBusca.Resize += posicionarBusca;
         posicionarBusca(null, EventArgs.Empty);
