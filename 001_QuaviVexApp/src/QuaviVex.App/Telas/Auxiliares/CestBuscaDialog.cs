@@ -62,8 +62,6 @@ public sealed class CestBuscaDialog : CartaoForm
 
     private void Selecionar()
     {
-        var i = _grid.CurrentRow?.Index ?? -1;
-        if (i < 0 || i >= _dados.Count) return;
         if (_grid.CurrentRow?.Tag is not Cest c) return;
         CodigoSelecionado = c.Codigo;
         DialogResult = DialogResult.OK;
