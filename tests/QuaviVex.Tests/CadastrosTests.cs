@@ -167,6 +167,14 @@ public class CadastrosTests
     }
 
     [Fact]
+    public void Produtos_EntradaGuardaOCustoComOsCentavos()
+    {
+        int id = Produto("PROD CUSTO");
+        MovimentacaoEstoqueRepositorio.Entrada(id, 1m, "teste custo", 123456.78m);
+        Assert.Equal(123456.78m, MovimentacaoEstoqueRepositorio.Historico(id).First().CustoUnitario);
+    }
+
+    [Fact]
     public void Produtos_MovimentacaoKardexGradeELotes()
     {
         int id = Produto("PROD ESTOQUE", lote: true);
@@ -250,5 +258,15 @@ public class CadastrosTests
         Assert.Equal("10", FormaPagamentoRepositorio.CodigoNfePorNome("Vale Teste"));
         FormaPagamentoRepositorio.Excluir(fp);
         Assert.Null(FormaPagamentoRepositorio.Obter(fp));
+    }
+
+    [Fact]
+    public void Promocao_ItemPrecoFixo_ReabertoESalvoContinuaFixo()
+    {
+        int id = PromocaoRepositorio.Salvar(new Promocao { Nome = "Fixo T" });
+        PromocaoRepositorio.SalvarItens(id, new[] { new PromocaoItem { ProdutoId = Produto("PROD PROMO FIXO"), TipoDesconto = "FIXO", Valor = 7m } });
+        using (var dlg = new QuaviVex.App.Telas.Precos.PromocaoEditDialog(id)) Chamar(dlg, "Salvar");
+        Assert.Equal("FIXO", PromocaoRepositorio.Itens(id).Single().TipoDesconto);
+        PromocaoRepositorio.Excluir(id);
     }
 }

@@ -109,6 +109,15 @@ public class ConfiguracoesTests
     }
 
     [Fact]
+    public void Importador_CsvComQuebraDeLinhaEntreAspas_FicaNumRegistro()
+    {
+        var csv = Path.GetTempFileName();
+        File.WriteAllText(csv, "CPF/CNPJ;Nome;Observações;UF\r\n529.982.247-25;Ana Aspas;\"linha 1\r\nlinha 2\";PA\r\n");
+        dynamic lido = typeof(ImportadorView).GetMethod("LerCsv", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { csv })!;
+        Assert.Equal(new[] { "529.982.247-25", "Ana Aspas", "linha 1\nlinha 2", "PA" }, Assert.Single((List<string[]>)lido.Item2));
+    }
+
+    [Fact]
     public async Task LojaVirtual_EnviaCatalogo_EPedidoFeitoNaLojaViraOrcamento()
     {
         var url = UrlLivre();

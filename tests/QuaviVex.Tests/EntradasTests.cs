@@ -1,6 +1,8 @@
+using System.Reflection;
 using System.Xml.Linq;
 using Dapper;
 using QuaviVex.App.Telas.Compras;
+using QuaviVex.App.Telas.Precos;
 using QuaviVex.Core.Data;
 using QuaviVex.Core.Fiscal;
 using QuaviVex.Core.Models;
@@ -52,6 +54,47 @@ public class EntradasTests
         Assert.Equal(("NOTA_ENTRADA", "CONVERTIDO"), (CompraRepositorio.Obter(nota).Tipo, CompraRepositorio.Obter(pedido).Status));
         Assert.Equal((5m, 2m), (Saldo(a), Saldo(b)));
         Assert.Equal(new[] { 50m, 50m }, Titulos(nota).Select(t => t.Valor));
+    }
+
+    [Fact]
+    public void NotaEntrada_ResalvadaEmOutroDeposito_EstornaDoDepositoAntigo()
+    {
+        int p = Produto("ENT-DEP-TROCA");
+        int depA = DepositoRepositorio.PadraoId(), depB = DepositoRepositorio.Salvar(new Deposito { Nome = "Depósito B Entrada" });
+        int nota = CompraRepositorio.Salvar(new Compra { Tipo = TipoCompra.NotaEntrada, Emissao = "05/03/2025", FornecedorNome = "Forn Dep", DepositoId = depA },
+            new[] { Item(p, 5, 2m) }, Array.Empty<CompraParcela>());
+        var c = CompraRepositorio.Obter(nota); c.DepositoId = depB;
+        CompraRepositorio.Salvar(c, CompraRepositorio.Itens(nota), CompraRepositorio.Parcelas(nota));
+        Assert.Equal((0m, 5m), (DepositoRepositorio.Saldo(p, 0, depA), DepositoRepositorio.Saldo(p, 0, depB)));
+    }
+
+    [Fact]
+    public void Compra_FcpNaoEntraNoTotal()
+    {
+        var c = new Compra { ValorFcp = 2m, ValorFcpSt = 1m };   // no vNF da NF-e só o FCP-ST soma
+        c.Recalcular(new[] { new CompraItem { ValorTotal = 100m } });
+        Assert.Equal(101m, c.ValorTotal);
+    }
+
+    [Fact]
+    public void XmlDeNfeLeiauteAntigo_EmissaoSoComData_FicaNoMesmoDia()
+    {
+        XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
+        var xml = new XDocument(new XElement(ns + "NFe", new XElement(ns + "infNFe", new XAttribute("Id", "NFe35130522333444000181550010000001231000001234"),
+            new XElement(ns + "ide", new XElement(ns + "nNF", "123"), new XElement(ns + "dEmi", "2013-05-10")))));
+        Assert.Equal("10/05/2013", ImportadorNfe.Ler(xml).Emissao);
+    }
+
+    [Fact]
+    public void SpedFiscal_EntradaSemXml_LevaOIcmsDaCompraAoC100EAoC190()
+    {
+        var hoje = DateTime.Today.ToString("dd/MM/yyyy");
+        CompraRepositorio.Salvar(new Compra { Tipo = TipoCompra.NotaEntrada, NumeroNota = "88001", Emissao = hoje, DataEntrada = hoje, FornecedorNome = "Fornecedor Sped", BaseIcms = 100m, ValorIcms = 18m },
+            new[] { Item(Produto("ENT-SPED-A"), 1, 60m), Item(Produto("ENT-SPED-B"), 1, 40m) }, Array.Empty<CompraParcela>());
+        var linhas = SpedFiscalService.Gerar(DateTime.Today.Year, DateTime.Today.Month).Texto.Replace("\r\n", "\n").Split('\n').ToList();
+        int i = linhas.FindIndex(x => x.StartsWith("|C100|") && x.Split('|')[8] == "88001");
+        var c190 = linhas.Skip(i + 1).TakeWhile(x => !x.StartsWith("|C100|") && x.StartsWith("|C")).Single(x => x.StartsWith("|C190|"));
+        Assert.Equal(("18,00", "18,00"), (linhas[i].Split('|')[22], c190.Split('|')[7]));
     }
 
     [Fact]
@@ -133,6 +176,14 @@ public class EntradasTests
         Assert.Equal(2, InventarioRepositorio.Finalizar(id));
         Assert.Equal((7m, 8m), (Saldo(a), Saldo(b)));
         Assert.True(InventarioRepositorio.Obter(id)!.Finalizado);
+    }
+
+    [Fact]
+    public void Inventario_SaldoComMilharNaGrade_LidoInteiro()
+    {
+        // a grade mostra os saldos em N2 ("1.234,50"); é desse texto que sai o SaldoSistema/SaldoContado gravado
+        var dec = typeof(InventariosView).GetMethod("Dec", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(1234.5m, (decimal)dec.Invoke(null, new object[] { "1.234,50" })!);
     }
 
     [Fact]

@@ -165,6 +165,28 @@ public class FinanceiroTests
     }
 
     [Fact]
+    public void Cartao_ExtratoComEstornoNegativo_NaoEntraComoVenda()
+    {
+        var csv = Path.Combine(Path.GetTempPath(), "extrato-cartao-estorno.csv");
+        File.WriteAllText(csv, "Data Venda;Valor Bruto;Taxa;NSU\n01/02/2002;100,00;2,50;9101\n02/02/2002;-100,00;-2,50;9102\n");
+        var (cab, linhas, _) = ExtratoCartaoImportador.Ler(csv);
+        Assert.Equal(new[] { "9101" }, ExtratoCartaoImportador.Parsear(linhas, ExtratoCartaoImportador.AutoMapear(cab)).Select(e => e.Nsu));
+    }
+
+    [Fact]
+    public void ConciliacaoCartao_SelecaoComVendaJaConciliada_MantemOLoteDela()
+    {
+        int conta = ContaBancariaRepositorio.Salvar(new ContaBancaria { Nome = "Conta Conc", Banco = "Itaú" });
+        int venda = VendaRepositorio.Salvar(new Venda { Tipo = "PEDIDO", Data = Hoje, ClienteNome = "Cliente Conc" },
+            new[] { new VendaItem { TipoItem = "S", Descricao = "Serviço", Quantidade = 1, ValorUnitario = 30m } },
+            new[] { new VendaPagamento { Meio = "Cartão Crédito", Valor = 10m }, new VendaPagamento { Meio = "Cartão Crédito", Valor = 20m } });
+        var pags = VendaRepositorio.Pagamentos(venda).Select(p => p.Id).ToArray();
+        ConciliacaoCartaoRepositorio.Conciliar(new[] { pags[0] }, "CieloConc", conta, Hoje, "");
+        ConciliacaoCartaoRepositorio.Conciliar(pags, "CieloConc", conta, Hoje, "");   // a seleção da tela ainda com a já conciliada
+        Assert.Single(ConciliacaoCartaoRepositorio.LoteDe(pags[0])!.Vendas);
+    }
+
+    [Fact]
     public void PixDosBancos_SubstitutoRecebeOPixEOConectorAcha()
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();

@@ -85,6 +85,10 @@ public class LocacaoTests
         Assert.Equal("Betoneira 400L", grade.Rows[0].Cells["Descricao"].Value);
     }
 
+    [Fact]
+    public void ValorComPontoDecimal_NaoViraMilhar()
+        => Assert.Equal((12.5, 1250.5), (EquipamentoEditView.Num("12.5"), EquipamentoEditView.Num("1.250,50")));
+
     static IEnumerable<T> Todos<T>(Control c) where T : Control
         => c.Controls.Cast<Control>().SelectMany(f => (f is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(Todos<T>(f)));
 }

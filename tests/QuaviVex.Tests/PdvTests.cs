@@ -191,6 +191,22 @@ public class PdvTests
     }
 
     [Fact]
+    public void QuantidadePendenteFracionada_EntraNoProximoItem()
+    {
+        var (id, barras) = Produto(40m);
+        var p = ProdutoRepositorio.Obter(id)!;
+        p.VendeFracionado = true;
+        ProdutoRepositorio.Salvar(p);
+        NoPdv(pdv =>
+        {
+            Assert.True((bool)Chamar(pdv, "GarantirCupomAberto")!);
+            pdv.GetType().GetField("_qtdPendente", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(pdv, 0.5m);   // o que DefinirQtdPendente grava
+            Assert.True((bool)Chamar(pdv, "LancarProduto", barras)!);
+            Assert.Equal(0.5m, Campo<decimal>(Campo<System.Collections.IList>(pdv, "_itens")[0]!, "Quantidade"));
+        });
+    }
+
+    [Fact]
     public void SangriaESuprimento_MudamOCaixa_EFechamentoXeZBatemComAsVendas()
     {
         var aberta = CaixaSessaoRepositorio.Aberta()!;
@@ -213,5 +229,16 @@ public class PdvTests
         Assert.Equal((x.RecebidoDinheiro, x.SaldoEsperado), (z.RecebidoDinheiro, z.SaldoEsperado));
         Assert.Null(CaixaSessaoRepositorio.Aberta());
         EsperarImpressao(antes, novo => novo.Split(new[] { "%!PS" }, StringSplitOptions.None).Length > 2);   // X e Z
+    }
+
+    [Fact]
+    public void NotasEmitidas_OrdenadasPeloNumero_MarcadaEAQueApareceNaLinha()
+    {
+        for (int k = 0; k < 2; k++) Vender(new List<VendaPagamento> { new() { Ordem = 1, Meio = "Dinheiro" } }, out _);
+        using var dlg = new PdvNotasDialog();
+        var grade = Campo<System.Windows.Forms.DataGridView>(dlg, "_grid");
+        grade.Sort(grade.Columns[2], System.ComponentModel.ListSortDirection.Ascending);
+        grade.Rows[0].Cells[0].Value = true;
+        Assert.Equal((int)grade.Rows[0].Cells[2].Value, ((List<NotaFiscal>)Chamar(dlg, "Alvos")!).Single().Numero);
     }
 }

@@ -73,6 +73,11 @@ public class RegrasTests
             PixBrCode.Gerar("12345678000195", "João Padaria", "Belém", 10.50m, "VENDA-123"));
     }
 
+    [Fact]
+    public void PixBrCode_ChaveLongaComDescricao_Campo26AteNoventaENove()
+        => Assert.StartsWith("0002010102112699",   // 26 + tamanho em 2 dígitos: a descrição é cortada para caber
+            PixBrCode.Gerar(new string('a', 25) + "@exemplo.com.br", "Loja", "Belem", descricao: new string('d', 40)));
+
     [Theory]
     [InlineData(1, "um real")]
     [InlineData(0.01, "zero real e um centavo")]

@@ -76,6 +76,22 @@ public class VendasTests
     }
 
     [Fact]
+    public void PedidoEfetivado_ConvertidoEmMei_NaoBaixaEstoqueDeNovo()
+    {
+        var emp = EmpresaRepositorio.Atual(); var regime = emp.RegimeTributario;
+        emp.RegimeTributario = "MEI"; EmpresaRepositorio.Salvar(emp);
+        try
+        {
+            int a = Produto("Prego MEI", 10);
+            int ped = Venda("PEDIDO", Item(a, 3));
+            VendaRepositorio.EfetivarVenda(ped, false);
+            VendaRepositorio.Converter(ped);
+            Assert.Equal(7m, Saldo(a));
+        }
+        finally { emp.RegimeTributario = regime; EmpresaRepositorio.Salvar(emp); }
+    }
+
+    [Fact]
     public void Faturamento_NfeAutorizadaComDanfe_NfseDosServicos_CceECancelamento()
     {
         FiscalTeste.Garantir();
