@@ -718,7 +718,7 @@ public sealed class NfeEmissaoService
         string.IsNullOrWhiteSpace(v) ? fallback : v;
 
     // Último item do detalhamento absorve o resíduo de centavos (soma de acréscimos sempre bate com o total)
-    private static decimal RatearItem(ref decimal restante, decimal total, decimal vProd, decimal somaVProd, bool ultimo)
+    internal static decimal RatearItem(ref decimal restante, decimal total, decimal vProd, decimal somaVProd, bool ultimo)
     {
         if (total == 0 || somaVProd <= 0) return 0;
         var val = ultimo ? restante : Math.Round(total * vProd / somaVProd, 2);

@@ -369,12 +369,14 @@ namespace QuaviVex.Core.Fiscal
             // A compra não guarda ICMS/IPI por item: rateia os totais da nota pelo valor de cada
             // item (o último leva o resíduo), para C170/C190 somarem o mesmo que o C100.
             decimal soma = n.Itens.Sum(i => i.VlItem), bc = n.BcIcms, vl = n.VlIcms, bcSt = n.BcIcmsSt, vlSt = n.VlIcmsSt, ipi = n.VlIpi;
-            for (int k = 0; k < n.Itens.Count && soma > 0; k++)
+            for (int k = 0; k < n.Itens.Count; k++)
             {
-                var it = n.Itens[k];
-                decimal Parte(decimal total, ref decimal resto) { var v = k == n.Itens.Count - 1 ? resto : Math.Round(total * it.VlItem / soma, 2); resto -= v; return v; }
-                it.BcIcms = Parte(n.BcIcms, ref bc); it.VlIcms = Parte(n.VlIcms, ref vl);
-                it.BcIcmsSt = Parte(n.BcIcmsSt, ref bcSt); it.VlIcmsSt = Parte(n.VlIcmsSt, ref vlSt); it.VlIpi = Parte(n.VlIpi, ref ipi);
+                var it = n.Itens[k]; bool ultimo = k == n.Itens.Count - 1;
+                it.BcIcms = NfeEmissaoService.RatearItem(ref bc, n.BcIcms, it.VlItem, soma, ultimo);
+                it.VlIcms = NfeEmissaoService.RatearItem(ref vl, n.VlIcms, it.VlItem, soma, ultimo);
+                it.BcIcmsSt = NfeEmissaoService.RatearItem(ref bcSt, n.BcIcmsSt, it.VlItem, soma, ultimo);
+                it.VlIcmsSt = NfeEmissaoService.RatearItem(ref vlSt, n.VlIcmsSt, it.VlItem, soma, ultimo);
+                it.VlIpi = NfeEmissaoService.RatearItem(ref ipi, n.VlIpi, it.VlItem, soma, ultimo);
             }
             return n;
         }
