@@ -167,9 +167,9 @@ public sealed class TabelaPrecoEditDialog : Form
     {
         if (string.IsNullOrWhiteSpace(_txtNome.Text)) { MessageBox.Show(this, "Informe o nome da tabela.", "Tabela de Preço", MessageBoxButtons.OK, MessageBoxIcon.Warning); _txtNome.Focus(); return; }
         if (_grid.IsCurrentCellInEditMode) _grid.EndEdit();
-        if (_txtAjuste.Text.Trim().Length > 0 && !DecValido(_txtAjuste.Text)) { MessageBox.Show(this, "Informe um ajuste % válido.", "Tabela de Preço", MessageBoxButtons.OK, MessageBoxIcon.Warning); _txtAjuste.Focus(); return; }
+        if (_txtAjuste.Text.Trim().Length > 0 && !DecValido(_txtAjuste.Text, out _)) { MessageBox.Show(this, "Informe um ajuste % válido.", "Tabela de Preço", MessageBoxButtons.OK, MessageBoxIcon.Warning); _txtAjuste.Focus(); return; }
         foreach (DataGridViewRow r in _grid.Rows)
-            if (r.Tag is int && !DecValido(r.Cells["Preco"].Value?.ToString())) { MessageBox.Show(this, $"Informe um preço fixo válido para \"{r.Cells["Produto"].Value}\".", "Tabela de Preço", MessageBoxButtons.OK, MessageBoxIcon.Warning); _grid.CurrentCell = r.Cells["Preco"]; return; }
+            if (r.Tag is int && !DecValido(r.Cells["Preco"].Value?.ToString(), out _)) { MessageBox.Show(this, $"Informe um preço fixo válido para \"{r.Cells["Produto"].Value}\".", "Tabela de Preço", MessageBoxButtons.OK, MessageBoxIcon.Warning); _grid.CurrentCell = r.Cells["Preco"]; return; }
         int newId = TabelaPrecoRepositorio.Salvar(new TabelaPreco { Id = _id, Nome = _txtNome.Text.Trim(), Ativa = _chAtiva.Checked, Padrao = _chPadrao.Checked, AjustePct = Dec(_txtAjuste.Text) });
         var itens = new List<TabelaPrecoItem>();
         foreach (DataGridViewRow r in _grid.Rows)
@@ -178,17 +178,12 @@ public sealed class TabelaPrecoEditDialog : Form
         DialogResult = DialogResult.OK; Close();
     }
 
-    private static bool DecValido(string? s)
+    private static bool DecValido(string? s, out decimal v)
     {
         var t = s ?? "";
         if (!t.Contains(',')) t = t.Replace('.', ',');
-        return decimal.TryParse(t, NumberStyles.Any, PtBr, out _);
+        return decimal.TryParse(t, NumberStyles.Any, PtBr, out v);
     }
 
-    private static decimal Dec(string? s)
-    {
-        var t = s ?? "";
-        if (!t.Contains(',')) t = t.Replace('.', ',');
-        return decimal.TryParse(t, NumberStyles.Any, PtBr, out var v) ? v : 0;
-    }
+    private static decimal Dec(string? s) => DecValido(s, out var v) ? v : 0;
 }
