@@ -46,11 +46,13 @@ public class RegrasTests
     }
 
     [Fact]
-    public void Seguranca_HashSha256Hex()
+    public void Seguranca_HashComSal_ConfereTambemOAntigo()
     {
-        Assert.Equal("8C6976E5B5410415BDE908BD4DEE15DFB167A9C873FC4BB8A81F6F2AB448A918", Seguranca.Hash("admin"));
-        Assert.True(Seguranca.Confere("admin", Seguranca.Hash("admin").ToLowerInvariant()));
+        Assert.NotEqual(Seguranca.Hash("admin"), Seguranca.Hash("admin"));   // mesma senha, hashes diferentes
+        Assert.True(Seguranca.Confere("admin", Seguranca.Hash("admin")));
         Assert.False(Seguranca.Confere("Admin", Seguranca.Hash("admin")));
+        Assert.True(Seguranca.Confere("admin", "8c6976e5b5410415bde908bd4dee15dfb167a9c873fc4bb8a81f6f2ab448a918"));   // SHA256 já gravado
+        Assert.False(Seguranca.Confere("Admin", "8C6976E5B5410415BDE908BD4DEE15DFB167A9C873FC4BB8A81F6F2AB448A918"));
     }
 
     [Fact]
