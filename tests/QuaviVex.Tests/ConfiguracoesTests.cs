@@ -109,6 +109,22 @@ public class ConfiguracoesTests
     }
 
     [Fact]
+    public void ImportadorSistemaExterno_MesmaVendaEmDoisTerminais_ImportaAsDuasParcelas()
+    {
+        var arq = Path.Combine(Path.GetTempPath(), $"sistema-externo-{Guid.NewGuid():N}.db");
+        int num = new Random().Next(100000, 999999);
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + arq + ";Pooling=False"))
+        {
+            cn.Open();
+            cn.Execute("CREATE TABLE DNF (TERMINAL, NUMERO, NOMEADQUIRENTE, CPFCNPJADQUIRENTE, DATAEMISSAO, CANCELADO); CREATE TABLE DNFPARCELASPRAZO (TERMINAL, NUMERO, ORDEM, VALOR, VENCIMENTO)");
+            foreach (var t in new[] { 1, 2 })
+                cn.Execute("INSERT INTO DNF VALUES (@t, @num, 'Ana', '', '2024-01-10', 0); INSERT INTO DNFPARCELASPRAZO VALUES (@t, @num, 1, 50.0, '2024-02-10')", new { t, num });
+        }
+        Assert.Equal(2, ImportadorSistemaExterno.Importar(arq, false, false, true, true).Receber);
+        Assert.Equal(0, ImportadorSistemaExterno.Importar(arq, false, false, true, true).Receber);   // de novo: as duas já estão
+    }
+
+    [Fact]
     public void Importador_CsvComQuebraDeLinhaEntreAspas_FicaNumRegistro()
     {
         var csv = Path.GetTempFileName();

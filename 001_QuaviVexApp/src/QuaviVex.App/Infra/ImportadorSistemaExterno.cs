@@ -229,7 +229,7 @@ public static class ImportadorSistemaExterno
         // TERMINAL entra no JOIN porque NUMERO sozinho pode repetir entre caixas distintos.
         var docs = cn.Query(
             @"
-            SELECT p.NUMERO, p.ORDEM, p.VALOR, p.VENCIMENTO,
+            SELECT p.TERMINAL, p.NUMERO, p.ORDEM, p.VALOR, p.VENCIMENTO,
                    d.NOMEADQUIRENTE, d.CPFCNPJADQUIRENTE, d.DATAEMISSAO
               FROM DNFPARCELASPRAZO p
               JOIN DNF d ON d.TERMINAL = p.TERMINAL AND d.NUMERO = p.NUMERO
@@ -240,6 +240,7 @@ public static class ImportadorSistemaExterno
         {
             var numero = L(d, "NUMERO");
             var ordem = L(d, "ORDEM");
+            var terminal = $"Terminal {S(d, "TERMINAL")}";
             try
             {
                 var valor = D(d, "VALOR");
@@ -248,13 +249,14 @@ public static class ImportadorSistemaExterno
                 var nome = Acentos(S(d, "NOMEADQUIRENTE"));
                 if (nome.Length == 0) nome = "Consumidor";
 
-                // Identifica a parcela de origem por NUMERO+ORDEM; o CPF/CNPJ pode vir
-                // zerado (consumidor não identificado) e não serve para isso.
+                // Identifica a parcela de origem por TERMINAL+NUMERO+ORDEM (o terminal fica nas observações;
+                // a importada antes sem ele confere só por NUMERO+ORDEM); o CPF/CNPJ pode vir zerado
+                // (consumidor não identificado) e não serve para isso.
                 if (pular)
                 {
                     var ja = conn.ExecuteScalar<int>(
-                        "SELECT COUNT(*) FROM Titulos WHERE Tipo='RECEBER' AND OrigemTipo='IMPORTACAO' AND OrigemId=@n AND Parcela=@o",
-                        new { n = (int)numero, o = (int)ordem });
+                        "SELECT COUNT(*) FROM Titulos WHERE Tipo='RECEBER' AND OrigemTipo='IMPORTACAO' AND OrigemId=@n AND Parcela=@o AND Observacoes IN (@t, '')",
+                        new { n = (int)numero, o = (int)ordem, t = terminal });
                     if (ja > 0) { res.Pulados++; continue; }
                 }
 
@@ -269,7 +271,8 @@ public static class ImportadorSistemaExterno
                     Descricao = $"Venda a prazo nº {numero}",
                     Emissao = Data(S(d, "DATAEMISSAO")),
                     Vencimento = Data(S(d, "VENCIMENTO")),
-                    Valor = valor
+                    Valor = valor,
+                    Observacoes = terminal
                 };
                 TituloRepositorio.Salvar(t);
                 res.Receber++;
