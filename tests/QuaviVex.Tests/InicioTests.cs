@@ -32,4 +32,16 @@ public class InicioTests
         Assert.Equal(new[] { "home", "cad.fornecedores" }, abas.TabPages.Cast<TabPage>().Select(p => p.Name));
         Assert.Equal("cad.fornecedores", abas.SelectedTab!.Name);
     }
+
+    [Fact]
+    public void Home_LinhaDoRankingComNomeLongo_NaoPassaPorCimaDoValor()
+    {
+        var linhaTop = typeof(QuaviVex.App.Telas.HomeView).GetMethod("LinhaTop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var linha = (Control)linhaTop.Invoke(null, new object[] { 1, new string('X', 80), "R$ 1.234,00" })!;
+        linha.Width = 300;
+        linha.PerformLayout();
+        var lbls = linha.Controls.OfType<Label>().ToList();
+        var nome = lbls.Single(l => l.Dock == DockStyle.Fill);
+        Assert.True(nome.Right <= lbls.Single(l => l.Dock == DockStyle.Right).Left);
+    }
 }

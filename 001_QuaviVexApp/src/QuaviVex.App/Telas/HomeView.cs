@@ -376,8 +376,8 @@ public sealed class HomeView : UserControl
             Text = $"{pos}.  {nome}", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
             AutoEllipsis = true, ForeColor = UiTheme.Texto, Font = UiTheme.Base, BackColor = Color.Transparent
         };
+        linha.Controls.Add(lblNome);                            // Fill inscrito antes → fica com o que o valor deixa
         linha.Controls.Add(lblValor);
-        linha.Controls.Add(lblNome);
         linha.Controls.Add(new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Color.FromArgb(242, 244, 247) });
         return linha;
     }
