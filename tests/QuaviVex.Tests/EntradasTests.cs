@@ -165,7 +165,7 @@ public class EntradasTests
     [Fact]
     public void Inventario_Finalizado_AjustaOsSaldosContados()
     {
-        int a = Produto("ENT-INV-A", 10m), b = Produto("ENT-INV-B", 5m);
+        int a = Produto("ENT-INV-A", 10m, "7890000000111"), b = Produto("ENT-INV-B", 5m);
         var inv = new Inventario { Data = "04/03/2025", Descricao = "Balanço", DepositoId = DepositoRepositorio.PadraoId() };
         int id = InventarioRepositorio.Salvar(inv, new[]
         {
@@ -173,6 +173,7 @@ public class EntradasTests
             new InventarioItem { ProdutoId = b, SaldoSistema = 5m, SaldoContado = 8m, Contado = true },
         });
 
+        Assert.Equal("7890000000111", InventarioRepositorio.Itens(id)[0].CodigoBarras);   // o rascunho reaberto acha pelo código de barras
         Assert.Equal(2, InventarioRepositorio.Finalizar(id));
         Assert.Equal((7m, 8m), (Saldo(a), Saldo(b)));
         Assert.True(InventarioRepositorio.Obter(id)!.Finalizado);

@@ -24,7 +24,9 @@ public static class InventarioRepositorio
     {
         using var con = Db.Abrir();
         return con.Query<InventarioItem>(
-            "SELECT * FROM InventarioItens WHERE InventarioId=@id ORDER BY Id",
+            @"SELECT i.*, COALESCE(v.CodigoBarras, p.CodigoBarras, '') AS CodigoBarras FROM InventarioItens i
+              LEFT JOIN Produtos p ON p.Id=i.ProdutoId LEFT JOIN ProdutoVariacoes v ON v.Id=i.VariacaoId
+              WHERE i.InventarioId=@id ORDER BY i.Id",
             new { id = inventarioId }).ToList();
     }
 

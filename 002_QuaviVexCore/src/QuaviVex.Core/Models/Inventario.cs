@@ -22,6 +22,7 @@ public sealed class InventarioItem
     public int ProdutoId { get; set; }
     public int VariacaoId { get; set; }
     public string Codigo { get; set; } = "";
+    public string CodigoBarras { get; set; } = "";   // do produto ou da variação (não é gravado no item)
     public string Descricao { get; set; } = "";
     public decimal SaldoSistema { get; set; }
     public decimal SaldoContado { get; set; }

@@ -256,7 +256,7 @@ public sealed class InventariosView : UserControl
         _gridItens.Rows.Clear();
         foreach (var it in InventarioRepositorio.Itens(inv.Id))
         {
-            int n = _gridItens.Rows.Add(it.ProdutoId, it.VariacaoId, "", it.Codigo, it.Descricao,
+            int n = _gridItens.Rows.Add(it.ProdutoId, it.VariacaoId, it.CodigoBarras, it.Codigo, it.Descricao,
                 it.SaldoSistema.ToString("N2", PtBr), it.Contado ? it.SaldoContado.ToString("N2", PtBr) : "", "");
             AtualizarDiferenca(_gridItens.Rows[n]);
         }
