@@ -288,9 +288,13 @@ public sealed class ImportarExtratoCartaoView : UserControl
 
         try
         {
-            int n = RecebivelCartaoRepositorio.SalvarDoExtrato(OperadoraSel, ModalidadeSel, _extrato);
-            int casadas = _extrato.Count(e => e.Casado);
-            int semCasa = _extrato.Count(e => !e.Casado);
+            // Vai o que está marcado e o repasse sem venda (que não tem marca); sem data de crédito no arquivo, vale a do depósito.
+            var sel = Selecionadas().ToList();
+            var linhas = _extrato.Where(e => !e.Casado || sel.Contains(e)).ToList();
+            foreach (var l in linhas.Where(l => l.DataPagamento.Length == 0)) l.DataPagamento = _txtDeposito.Text.Trim();
+            int n = RecebivelCartaoRepositorio.SalvarDoExtrato(OperadoraSel, ModalidadeSel, linhas);
+            int casadas = linhas.Count(e => e.Casado);
+            int semCasa = linhas.Count(e => !e.Casado);
 
             MessageBox.Show(this,
                 $"{n} recebível(is) importado(s) de {OperadoraSel}.\n\n" +
