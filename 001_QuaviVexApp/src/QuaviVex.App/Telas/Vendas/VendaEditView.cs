@@ -1343,7 +1343,8 @@ public sealed class VendaEditView : UserControl
             if (!int.TryParse(r.Cells["RefId"].Value?.ToString(), out int pid) || pid <= 0) continue;
             var pr = ProdutoRepositorio.Obter(pid); if (pr is null) continue;
             int vid = r.Tag is ValueTuple<int, string> t ? t.Item1 : 0;   // preserva a variação do item
-            var preco = ctx.Resolver(pr.Id, vid, pr.PrecoVenda, pr.Grupo ?? "", out _, out _);
+            decimal vp = vid > 0 ? ProdutoVariacaoRepositorio.DoProduto(pr.Id).FirstOrDefault(v => v.Id == vid)?.PrecoVenda ?? 0 : 0;
+            var preco = ctx.Resolver(pr.Id, vid, vp > 0 ? vp : pr.PrecoVenda, pr.Grupo ?? "", out _, out _);   // sobre o preço da variação, se houver
             r.Cells["VlrUnit"].Value = preco.ToString("N2", PtBr);
             RecalcularLinha(r);
         }
